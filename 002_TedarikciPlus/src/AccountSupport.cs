@@ -1,0 +1,134 @@
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using TedarikciPlus.Licensing;
+using TedarikciPlus.Security;
+
+namespace TedarikciPlus;
+
+internal enum SupplierSignInPhase
+{
+    Connecting,
+    SavedSession,
+    Credentials,
+    RetryingSavedSession,
+    Verification,
+    VerificationReady
+}
+
+internal sealed record SupplierSignInProgress(SupplierSignInPhase Phase, string Message)
+{
+    internal bool NeedsAttention => Phase is SupplierSignInPhase.RetryingSavedSession or SupplierSignInPhase.Verification;
+    internal string Title => Phase == SupplierSignInPhase.Verification
+        ? "Girişi tamamlayın"
+        : "Giriş tamamlanamadı";
+}
+
+internal static class AppUpdates
+{
+    internal static async Task<UpdatePlan> PrepareAsync(LicenseApiClient client, SignedEnvelope envelope, IProgress<int>? progress, CancellationToken ct)
+    {
+        var manifest = SignedPackages.Verify<ReleaseManifest>(envelope, ReleaseTrust.PublicKey);
+        SignedPackages.Validate(manifest);
+        var current = typeof(AppUpdates).Assembly.GetName().Version;
+        if (Version.Parse(manifest.Version) <= current)
+            throw new InvalidOperationException("Daha eski veya aynı sürüm kurulamaz.");
+        var id = Guid.NewGuid().ToString("N");
+        var folder = Path.Combine(AccountStore.DirectoryPath, "Updates", id);
+        Directory.CreateDirectory(folder);
+        SignedPackages.PlainPath(folder);
+        var zip = Path.Combine(folder, "package.zip");
+        await using (var file = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        {
+            long offset = 0;
+            while (offset < manifest.Bytes)
+            {
+                var chunk = await client.UpdateChunkAsync(new(manifest.Version, manifest.Sha256, offset), ct);
+                if (chunk.Offset != offset || chunk.Bytes.Length is <= 0 or > 256 * 1024 || offset + chunk.Bytes.Length > manifest.Bytes ||
+                    chunk.Last != (offset + chunk.Bytes.Length == manifest.Bytes)) throw new InvalidDataException("İndirme parçası geçersiz.");
+                await file.WriteAsync(chunk.Bytes, ct);
+                offset += chunk.Bytes.Length;
+                progress?.Report((int)(offset * 100 / manifest.Bytes));
+            }
+            await file.FlushAsync(ct);
+        }
+        var target = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        var stage = Path.Combine(Path.GetDirectoryName(target)!, ".update-" + id);
+        await Task.Run(() => SignedPackages.Extract(zip, stage, manifest), ct);
+        var helper = Path.Combine(folder, "helper");
+        Directory.CreateDirectory(helper);
+        foreach (var file in Directory.GetFiles(Path.Combine(target, "updater"))) File.Copy(file, Path.Combine(helper, Path.GetFileName(file)));
+        var plan = new UpdatePlan(id, target, stage, Environment.ProcessId, envelope);
+        File.WriteAllText(Path.Combine(folder, "plan.json"), JsonSerializer.Serialize(plan, SignedPackages.Json));
+        return plan;
+    }
+
+    internal static void Start(UpdatePlan plan)
+    {
+        if (Process.Start(new ProcessStartInfo(Path.Combine(AccountStore.DirectoryPath, "Updates", plan.Id, "helper", "TedarikciPlus.Updater.exe"))
+        { Arguments = plan.Id, UseShellExecute = false, CreateNoWindow = true }) is null)
+            throw new IOException("Güncelleyici açılamadı.");
+    }
+
+    internal static void ConfirmStartup(string[] args)
+    {
+        if (args.Length != 2 || args[0] != "--updated") return;
+        if (!Guid.TryParseExact(args[1], "N", out _)) throw new InvalidDataException("Güncelleme kimliği geçersiz.");
+        var folder = Path.Combine(AccountStore.DirectoryPath, "Updates", args[1]);
+        var plan = JsonSerializer.Deserialize<UpdatePlan>(File.ReadAllText(Path.Combine(folder, "plan.json")), SignedPackages.Json)!;
+        var release = SignedPackages.Verify<ReleaseManifest>(plan.Release, ReleaseTrust.PublicKey);
+        if (Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory) != Path.GetFullPath(plan.Target) ||
+            new Version(release.Version) != new Version(typeof(AppUpdates).Assembly.GetName().Version!.ToString(3)))
+            throw new InvalidDataException("Yeni sürüm doğrulanamadı.");
+        SignedPackages.VerifyDirectory(plan.Target, release);
+        var final = Path.Combine(folder, "ack.json"); var pending = Path.Combine(folder, "ack.pending");
+        File.WriteAllText(pending, JsonSerializer.Serialize(new { id = plan.Id, version = release.Version }));
+        File.Move(pending, final, true);
+    }
+}
+
+public partial class AccountEditor : Window
+{
+    private readonly Func<Fields, string?> save;
+
+    internal AccountEditor(MainWindow owner, SupplierAccount? existing, Func<Fields, string?> save)
+    {
+        this.save = save;
+        InitializeComponent();
+        Owner = owner;
+        Resources.MergedDictionaries.Add(owner.Resources);
+        Title = Heading.Text = existing is null ? "Yeni toptancı" : "Toptancı hesabını düzenle";
+        SaveButton.Content = existing is null ? "Hesabı kaydet" : "Değişiklikleri kaydet";
+        ReadySuppliers.ItemsSource = SharedSupplierCatalog.Profiles.OrderBy(p => p.Name).ToArray();
+        if (existing is not null)
+        {
+            SupplierInput.Text = existing.Supplier; LoginUrlInput.Text = existing.PortalUrl;
+            CustomerCodeInput.Text = existing.CustomerCode; UserNameInput.Text = existing.UserName;
+            PasswordHint.Visibility = Visibility.Visible;
+        }
+        Loaded += (_, _) => SupplierInput.Focus();
+        Closed += (_, _) => PasswordInput.Clear();
+    }
+
+    private void Save(object sender, RoutedEventArgs e)
+    {
+        var fields = new Fields(SupplierInput.Text.Trim(), LoginUrlInput.Text.Trim(),
+            CustomerCodeInput.Text.Trim(), UserNameInput.Text.Trim(), PasswordInput.Password);
+        var error = save(fields);
+        if (error is null) { DialogResult = true; return; }
+        ErrorText.Text = error; ErrorText.Visibility = Visibility.Visible;
+    }
+
+    private void SelectReadySupplier(object sender, SelectionChangedEventArgs e)
+    {
+        if (ReadySuppliers.SelectedItem is not SharedSupplierProfile profile) return;
+        SupplierInput.Text = profile.Name;
+        LoginUrlInput.Text = profile.PortalUrl;
+    }
+
+    internal sealed record Fields(string Supplier, string LoginUrl, string CustomerCode, string UserName, string Password);
+}

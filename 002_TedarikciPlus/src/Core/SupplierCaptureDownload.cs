@@ -1,0 +1,4 @@
+namespace TedarikciPlus;
+using System.Text.Json;
+
+internal sealed record SupplierCaptureDownload(string FileName, JsonElement Har);

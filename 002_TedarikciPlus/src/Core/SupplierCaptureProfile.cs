@@ -1,0 +1,3 @@
+namespace TedarikciPlus;
+
+internal sealed record SupplierCaptureProfile(Guid Id, SharedSupplierProfile Profile);

@@ -1,0 +1,10 @@
+namespace TedarikciPlus;
+
+internal enum SupplierSignInPhase
+{
+    Idle,
+    SigningIn,
+    Ready,
+    Verification,
+    Error
+}

@@ -1,0 +1,39 @@
+using System;
+using Microsoft.Web.WebView2.Core;
+
+namespace TedarikciPlus;
+
+internal sealed record PortalCartProduct(
+    string Route,
+    PortalCartControl Scope,
+    PortalCartControl Quantity,
+    PortalCartControl Add,
+    PortalCartControl DoubleClickRow = null,
+    PortalCartControl OpenControl = null);
+
+internal sealed record PortalCartOpen(
+    string Route,
+    PortalCartControl Control);
+
+internal sealed record PortalCartRows(
+    string Route,
+    string Container,
+    string RowTag,
+    string Shape,
+    int Code,
+    int Quantity);
+
+internal sealed record PortalCartRemove(
+    PortalCartControl Control,
+    PortalCartControl ContextTarget = null);
+
+internal sealed record PortalCartProfile(
+    string Key,
+    PortalCartProduct Product,
+    PortalCartOpen Open,
+    string ViewRoute,
+    PortalCartRows Rows = null,
+    bool Reused = false,
+    PortalCartRemove Remove = null);
+
+internal sealed record PortalSignInControl(string Tag, string Attribute, string Name);

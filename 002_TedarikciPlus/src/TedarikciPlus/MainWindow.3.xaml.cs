@@ -1,0 +1,5 @@
+namespace TedarikciPlus;
+
+public partial class MainWindow
+{
+}

@@ -1,0 +1,3 @@
+namespace TedarikciPlus;
+
+sealed record SearchEvidence(ProductIdentity Product, DateOnly Day);
