@@ -10,19 +10,9 @@ using TedarikciPlus.Security;
 
 namespace TedarikciPlus;
 
-internal enum SupplierSignInPhase
-{
-    Connecting,
-    SavedSession,
-    Credentials,
-    RetryingSavedSession,
-    Verification,
-    VerificationReady
-}
-
 internal sealed record SupplierSignInProgress(SupplierSignInPhase Phase, string Message)
 {
-    internal bool NeedsAttention => Phase is SupplierSignInPhase.RetryingSavedSession or SupplierSignInPhase.Verification;
+    internal bool NeedsAttention => Phase is SupplierSignInPhase.Error or SupplierSignInPhase.Verification;
     internal string Title => Phase == SupplierSignInPhase.Verification
         ? "Girişi tamamlayın"
         : "Giriş tamamlanamadı";

@@ -1,9 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
 
 namespace TedarikciPlus;
 

@@ -416,8 +416,6 @@ public partial class MainWindow : Window
         window.ShowDialog();
     }
 
-    private static string SupplierDiscountPath => Path.Combine(AccountStore.DirectoryPath, "supplier-discounts.json");
-
     private void LoadSupplierDiscounts()
     {
         try { supplierDiscounts = SupplierRuleFiles.Read<Dictionary<string, decimal>>(SupplierDiscountPath) ?? []; }

@@ -619,4 +619,7 @@ function warehouseState(cell) {
 }
 })
 """;
+
+    internal static string RecorderScript(B2bPortalAddress address, string id) =>
+        $"{Script}({JsonSerializer.Serialize(new { origin = address.Origin, recording = id }, Json)})";
 }

@@ -42,7 +42,6 @@ public partial class MainWindow : Window
     private readonly HashSet<string> excludedSearchSuppliers = new(StringComparer.Ordinal);
     private SearchSupplierChoice[] searchSupplierChoices = [];
     private bool batchSignInPending;
-    private bool cartAddPending => cartWindow?.IsOperationInProgress == true;
     private readonly HashSet<Guid> activeCaptureAccounts = [];
     private readonly Dictionary<string, Task<BitmapSource>> requestedLogos = new(StringComparer.Ordinal);
     private readonly Dictionary<string, BitmapSource> portalLogos = new(StringComparer.Ordinal);

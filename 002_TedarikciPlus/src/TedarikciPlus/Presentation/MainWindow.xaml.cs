@@ -26,16 +26,7 @@ namespace TedarikciPlus;
 public partial class MainWindow : Window
 {
     const string AccountSaveError = "Değişiklik kaydedilemedi. Yerel hesap dosyasına erişimi kontrol edin.";
-    readonly AccountStore store;
-    readonly List<string> recentSearches = [];
-    List<SupplierAccount> accounts;
-    readonly Dictionary<Guid, SupplierPortal> portals = [];
-    readonly HashSet<Guid> restoringCartAccounts = [];
-    RequestCartWindow cartWindow;
     bool cartWindowBusy;
-    ContinuousSearchLearning continuousLearning;
-    bool searchPending;
-    CancellationTokenSource searchCancellation;
     Button activeNavigation;
     FrameworkElement cartTrigger;
     bool cartSubmitting;
@@ -43,29 +34,6 @@ public partial class MainWindow : Window
     CancellationTokenSource cartQuantityLookup;
     PortalSaleQuantity cartSaleQuantity;
     bool isDarkMode;
-    static readonly (string Key, string Value)[] DarkPalette =
-    [
-        ("Canvas", "#0F1112"),
-        ("Surface", "#1C1F21"),
-        ("SurfaceMuted", "#24282A"),
-        ("FieldBrush", "#262A2C"),
-        ("FieldBorderBrush", "#3A3F41"),
-        ("Ink", "#F2F4F6"),
-        ("Muted", "#A4AAB1"),
-        ("Hairline", "#343A3D"),
-        ("Border", "#3A3F41"),
-        ("Accent", "#61A9E8"),
-        ("AccentStrong", "#084298"),
-        ("DisabledBrush", "#555B5E")
-    ];
-    readonly Dictionary<object, object> lightResources = [];
-    readonly System.Windows.Threading.DispatcherTimer copyFeedbackTimer =
-        new() { Interval = TimeSpan.FromSeconds(2.5) };
-    TedarikciPlus.Licensing.LicenseApiClient licenseClient;
-    readonly CancellationTokenSource lifetime = new();
-    readonly ConditionalWeakTable<PartOffer, SupplierAccount> offerAccounts = [];
-    readonly Dictionary<Guid, B2bPortalSearch.ResultPage> resultPages = [];
-    readonly HashSet<Guid> activeCaptureAccounts = [];
     bool licenseCheckPending;
     bool licenseEnded;
     long lastLicenseCheck = Environment.TickCount64;
@@ -75,69 +43,16 @@ public partial class MainWindow : Window
     bool showingAlternatives;
     string priceSearchReference;
     bool imagePreviewOpening;
-    Window resultsWindow;
     bool refreshingSearchBrands;
     IReadOnlyDictionary<PartOffer, PriceRecommendation> resultRecommendations;
     bool resultCanSortPrice;
     bool supplierSyncPending;
     DateTimeOffset lastSupplierSync;
-    bool batchSignInPending;
     bool showSessionSummary;
     Action refreshStockSearch;
     Func<Guid, Task> resumeStockSearch;
     StockSuggestionKey lastStockRejection;
-    string routedReference;
-    System.Windows.Threading.DispatcherTimer supplierScrollTimer;
-    double supplierHoverSpeed;
-    double? supplierScrollTarget;
-    TedarikciPlus.Security.SignedEnvelope availableUpdate;
     bool updatePending;
-    DateTimeOffset lastUpdateCheck;
-    string updateCheckError;
-    System.Windows.Forms.NotifyIcon trayIcon;
-    System.Drawing.Icon trayBrandIcon;
-    bool exiting;
-    public MainWindow()
-    {
-        InitializeComponent();
-        store = new AccountStore();
-        try
-        {
-            continuousLearning = StockSuggestionLearning.LoadContinuous();
-            SupplierSearchRulesStore.Load();
-            SupplierPriceRuleStore.Load();
-        }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
-        {
-            ShowStartupAccountError("Arama eşleştirme kuralları okunamadı.");
-            Application.Current.Shutdown();
-            return;
-        }
-        LoadAccounts(true);
-        ApplyEditionChrome();
-        if (AppEdition.StockSearch)
-            StockSuggestionLearning.RecordMigrationUsage();
-        InitializeDesign();
-        InitializeBranding();
-        licenseClient = LicenseTransport.Create("TedarikciPlus");
-        Loaded += async (_, _) => await InitializeOnlineSearchAsync();
-        KeyboardNavigation.SetTabNavigation(LeftNavigationPanel, KeyboardNavigationMode.Cycle);
-        KeyboardNavigation.SetTabNavigation(SearchPage, KeyboardNavigationMode.Cycle);
-        KeyboardNavigation.SetTabNavigation(SettingsPage, KeyboardNavigationMode.Cycle);
-        KeyboardNavigation.SetTabNavigation(ContactPage, KeyboardNavigationMode.Cycle);
-        Loaded += (_, _) =>
-        {
-            InitializeTray();
-            ReferenceInput.Focus();
-        };
-        Closing += (_, _) => lifetime.Cancel();
-        Closed += (_, _) =>
-        {
-            trayIcon?.Dispose();
-            trayBrandIcon?.Dispose();
-            lifetime.Dispose();
-        };
-    }
     bool cartAddPending => cartSubmitting || restoringCartAccounts.Count > 0 || cartWindowBusy;
     void ShowCartInformation()
     {

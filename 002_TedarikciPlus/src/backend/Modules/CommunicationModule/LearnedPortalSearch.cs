@@ -1,12 +1,6 @@
 namespace TedarikciPlus;
 
 internal static partial class LearnedPortalSearch {
-    internal sealed partial record Snapshot {
-        public PortalDomRows DomRows { get; init; }
-
-        public string ReplayStatus { get; init; }
-    }
-
     internal sealed record RecordingEvent(
         string Id,
         string Kind,

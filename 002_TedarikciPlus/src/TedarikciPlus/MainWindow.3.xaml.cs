@@ -1,5 +1,0 @@
-namespace TedarikciPlus;
-
-public partial class MainWindow
-{
-}
