@@ -63,11 +63,19 @@ internal sealed class LicenseApiClient : IDisposable
     internal Task<JsonElement> SaveCompanyUserAsync(SaveCompanyUserRequest request, CancellationToken ct = default)
         => Send<JsonElement>("/v1/company/save", request, ct);
 
-    internal static LicenseApiClient Open()
+    internal static LicenseApiClient Open() => new();
+
+    internal LicenseApiClient() : this(ReadConfiguration(), ReadDeviceKey())
     {
-        var config = JsonSerializer.Deserialize<LicenseApiConfiguration>(
-                         File.ReadAllText(Path.Combine(AccountStore.DirectoryPath, "license-api.json")), Json) ??
-                     throw new InvalidDataException("Lisans sunucusu yapılandırması bulunamadı.");
+    }
+
+    private static LicenseApiConfiguration ReadConfiguration() =>
+        JsonSerializer.Deserialize<LicenseApiConfiguration>(
+            File.ReadAllText(Path.Combine(AccountStore.DirectoryPath, "license-api.json")), Json) ??
+        throw new InvalidDataException("Lisans sunucusu yapılandırması bulunamadı.");
+
+    private static byte[] ReadDeviceKey()
+    {
         Directory.CreateDirectory(AccountStore.DirectoryPath);
         var keyPath = Path.Combine(AccountStore.DirectoryPath, "license-device-key.dat");
         using var generated = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -92,15 +100,7 @@ internal sealed class LicenseApiClient : IDisposable
             }
         }
 
-        var keyData = ProtectedData.Unprotect(File.ReadAllBytes(keyPath), null, DataProtectionScope.CurrentUser);
-        try
-        {
-            return new LicenseApiClient(config, keyData);
-        }
-        finally
-        {
-            CryptographicOperations.ZeroMemory(keyData);
-        }
+        return ProtectedData.Unprotect(File.ReadAllBytes(keyPath), null, DataProtectionScope.CurrentUser);
     }
 
     internal LicenseApiClient(LicenseApiConfiguration config, byte[] privateKey)
@@ -143,6 +143,7 @@ internal sealed class LicenseApiClient : IDisposable
         };
         key = ECDsa.Create();
         key.ImportPkcs8PrivateKey(privateKey, out _);
+        CryptographicOperations.ZeroMemory(privateKey);
         publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
     }
 
@@ -279,6 +280,15 @@ internal sealed class LicenseApiClient : IDisposable
     internal Task<LicenseRequestReceipt> RequestLicenseAsync(
         NewLicenseRequest request, CancellationToken ct = default)
         => Send<LicenseRequestReceipt>("/v1/license-requests", request, ct);
+
+    internal Task<LicenseRequestReceipt> SubmitRequestAsync(
+        LicenseRequestSubmission submission, CancellationToken ct = default)
+    {
+        var request = submission.ToRequest();
+        return request.ValidationError() is { } error
+            ? throw new HttpRequestException(error, null, HttpStatusCode.BadRequest)
+            : RequestLicenseAsync(request, ct);
+    }
 
     internal Task<LicenseRequestInfo[]> LicenseRequestsAsync(CancellationToken ct = default)
         => Send<LicenseRequestInfo[]>("/v1/admin/license-requests", new { }, ct);

@@ -46,6 +46,24 @@ public sealed record NewLicenseRequest(
     }
 }
 
-public sealed record LicenseRequestReceipt(Guid Id);
+public sealed record LicenseRequestReceipt(Guid Id, bool? ContactedByMail = null)
+{
+    public string RequestNo => Id.ToString("N")[..8].ToUpperInvariant();
+}
+
+/// <summary>The purchase request form as typed; the optional fields are null when left empty.</summary>
+public sealed record LicenseRequestSubmission(
+    string Company,
+    string DisplayName,
+    string Email,
+    string Phone,
+    string? TaxOffice,
+    string? TaxNumber,
+    string? UserCount,
+    string? Address)
+{
+    public NewLicenseRequest ToRequest() => new(DisplayName, Email, Phone, Company, TaxOffice ?? "", TaxNumber ?? "",
+        UserCount is null ? 1 : int.TryParse(UserCount, out var count) ? count : 0, Address ?? "");
+}
 
 public sealed record LicenseRequestInfo(Guid Id, NewLicenseRequest Details, DateTimeOffset CreatedAt);

@@ -1402,8 +1402,6 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
     Activate();
     _ = StartAsync();
   }
-  internal static bool IsLegacyAdaOto(string name) =>
-    Key(name).Contains("ADAOTO", StringComparison.Ordinal) || Key(name) == "DINAMIKOTO";
   internal static string ProfileFolder(SupplierAccount account) =>
     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TedarikciPlus",
       LegacyAdaPortal.IsSameOrigin(account.PortalUrl) ? "AdaOto" : "Portals", account.Id.ToString("N"));
@@ -1586,8 +1584,6 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
     ResultsImported?.Invoke(latest);
     Hide();
   }
-  private static string Key(string value) =>
-    string.Concat(value.ToUpperInvariant().Normalize(System.Text.NormalizationForm.FormD).Where(char.IsLetterOrDigit)).Replace('ı', 'I');
   private void ReportSignInIssue(string message, bool verification = false) =>
     SetSignInProgress(IsReady
       ? new SupplierSignInProgress(SupplierSignInPhase.Ready, "Oturum açık")
