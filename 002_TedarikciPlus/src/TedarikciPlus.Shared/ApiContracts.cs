@@ -8,4 +8,4 @@ public sealed record ApiProof(string Challenge, string Token, string PublicKey, 
 public sealed record ChallengeResponse(string Challenge);
 public sealed record ApiError(string Code, string Message);
 public sealed record LicenseInfo(Guid Id, string Company, string Status, DateTimeOffset StartsAt, DateTimeOffset ExpiresAt, int DeviceLimit, int UserLimit = 1);
-public sealed record SessionLease(UserInfo User, LicenseInfo License, DateTimeOffset ServerTime, double ValidForSeconds);
+public sealed record SessionLease(UserInfo User, LicenseInfo License, DateTimeOffset ServerTime, double ValidForSeconds, int CaptureQuota = 1);

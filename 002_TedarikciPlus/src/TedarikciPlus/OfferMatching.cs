@@ -2,6 +2,15 @@ using System.Text.RegularExpressions;
 
 namespace TedarikciPlus;
 
+/// <summary>How a typed reference is matched: decided from the rows, or forced to OEM, part code or product.</summary>
+internal enum OfferSearchMode
+{
+    Automatic,
+    Oem,
+    PartCode,
+    Product
+}
+
 internal static class OfferMatching
 {
     private static readonly Regex OemListSeparator = new(@"[,;|\r\n]+|\s*/\s*");
