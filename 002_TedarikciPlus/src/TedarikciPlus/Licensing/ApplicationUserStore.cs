@@ -85,5 +85,8 @@ internal sealed class RememberedLoginStore(string? directory)
         }
     }
 
-    internal void Clear() => File.Delete(path);
+    internal void Clear()
+    {
+        if (File.Exists(path)) File.Delete(path);
+    }
 }
