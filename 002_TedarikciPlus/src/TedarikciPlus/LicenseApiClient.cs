@@ -105,46 +105,53 @@ internal sealed class LicenseApiClient : IDisposable
 
     internal LicenseApiClient(LicenseApiConfiguration config, byte[] privateKey)
     {
-        if (!Uri.TryCreate(config.Url, UriKind.Absolute, out var uri) || uri.Scheme != "https" ||
-            uri.UserInfo.Length != 0 || uri.AbsolutePath != "/" || uri.Query.Length != 0 || uri.Fragment.Length != 0)
+        // The caller hands over the key bytes; they are wiped whether or not the client comes up.
+        try
         {
-            throw new InvalidDataException("Lisans sunucusu HTTPS adresi geçersiz.");
-        }
-
-        byte[]? pin = string.IsNullOrWhiteSpace(config.CertificateSha256)
-            ? null
-            : Convert.FromHexString(config.CertificateSha256);
-        if (pin is not null && pin.Length != SHA256.HashSizeInBytes)
-            throw new InvalidDataException("Lisans sunucusu sertifikası geçersiz.");
-        var handler = new HttpClientHandler
-        {
-            AllowAutoRedirect = false,
-            UseCookies = false,
-            ServerCertificateCustomValidationCallback = (_, cert, _, errors) =>
+            if (!Uri.TryCreate(config.Url, UriKind.Absolute, out var uri) || uri.Scheme != "https" ||
+                uri.UserInfo.Length != 0 || uri.AbsolutePath != "/" || uri.Query.Length != 0 || uri.Fragment.Length != 0)
             {
-                if (cert is null || errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable) ||
-                    errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
-                {
-                    return false;
-                }
-
-                if (pin is null) return errors == SslPolicyErrors.None;
-                return DateTime.UtcNow >= cert.NotBefore.ToUniversalTime() &&
-                    DateTime.UtcNow <= cert.NotAfter.ToUniversalTime() &&
-                    CryptographicOperations.FixedTimeEquals(pin,
-                        SHA256.HashData(cert.RawData));
+                throw new InvalidDataException("Lisans sunucusu HTTPS adresi geçersiz.");
             }
-        };
-        http = new HttpClient(handler)
+
+            byte[]? pin = string.IsNullOrWhiteSpace(config.CertificateSha256)
+                ? null
+                : Convert.FromHexString(config.CertificateSha256);
+            if (pin is not null && pin.Length != SHA256.HashSizeInBytes)
+                throw new InvalidDataException("Lisans sunucusu sertifikası geçersiz.");
+            var handler = new HttpClientHandler
+            {
+                AllowAutoRedirect = false,
+                UseCookies = false,
+                ServerCertificateCustomValidationCallback = (_, cert, _, errors) =>
+                {
+                    if (cert is null || errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable) ||
+                        errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
+                    {
+                        return false;
+                    }
+
+                    if (pin is null) return errors == SslPolicyErrors.None;
+                    return DateTime.UtcNow >= cert.NotBefore.ToUniversalTime() &&
+                        DateTime.UtcNow <= cert.NotAfter.ToUniversalTime() &&
+                        CryptographicOperations.FixedTimeEquals(pin,
+                            SHA256.HashData(cert.RawData));
+                }
+            };
+            http = new HttpClient(handler)
+            {
+                BaseAddress = uri,
+                Timeout = TimeSpan.FromSeconds(45),
+                MaxResponseContentBufferSize = 4 * 1024 * 1024
+            };
+            key = ECDsa.Create();
+            key.ImportPkcs8PrivateKey(privateKey, out _);
+            publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+        }
+        finally
         {
-            BaseAddress = uri,
-            Timeout = TimeSpan.FromSeconds(45),
-            MaxResponseContentBufferSize = 4 * 1024 * 1024
-        };
-        key = ECDsa.Create();
-        key.ImportPkcs8PrivateKey(privateKey, out _);
-        CryptographicOperations.ZeroMemory(privateKey);
-        publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+            CryptographicOperations.ZeroMemory(privateKey);
+        }
     }
 
     internal async Task<SessionLease> LoginAsync(string email, string password, CancellationToken ct = default)
