@@ -10,14 +10,6 @@ using TedarikciPlus.Security;
 
 namespace TedarikciPlus;
 
-internal sealed record SupplierSignInProgress(SupplierSignInPhase Phase, string Message)
-{
-    internal bool NeedsAttention => Phase is SupplierSignInPhase.Error or SupplierSignInPhase.Verification;
-    internal string Title => Phase == SupplierSignInPhase.Verification
-        ? "Girişi tamamlayın"
-        : "Giriş tamamlanamadı";
-}
-
 internal static class AppUpdates
 {
     internal static async Task<UpdatePlan> PrepareAsync(LicenseApiClient client, SignedEnvelope envelope, IProgress<int>? progress, CancellationToken ct)

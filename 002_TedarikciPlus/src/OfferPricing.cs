@@ -148,7 +148,7 @@ internal static class OfferPricing
 
     private static ProductIdentity? StockProduct(string? reference)
     {
-        StockCodeShape? shape = StockCodeShape.Parse(reference, strictCompositeSeparatorSpacing: true);
+        StockCodeShape? shape = StockCodeShape.Parse(reference);
         return shape is null ? null : new ProductIdentity(shape.Prefix, shape.BaseCode);
     }
 
@@ -167,7 +167,7 @@ internal static class OfferPricing
         // A proven reference is a stronger basis than an empty supplier
         // block. It still has to agree with the supplier's reported brand,
         // or with its manufacturer when no brand is reported.
-        if (approvedProducts.Count > 0 && StockCodeShape.Parse(offer.Reference, strictCompositeSeparatorSpacing: true) is { } stockShape)
+        if (approvedProducts.Count > 0 && StockCodeShape.Parse(offer.Reference) is { } stockShape)
         {
             ProductIdentity referenceProduct = new(stockShape.Prefix, stockShape.BaseCode);
             if (approvedProducts.Contains(referenceProduct) && (brand.Length == 0

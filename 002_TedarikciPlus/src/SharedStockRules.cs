@@ -18,7 +18,7 @@ internal sealed class SharedStockRules
         SupportsFlexibleCodes = supportsFlexibleCodes;
         approved = (approvals ?? []).ToDictionary(item => (item.Integration, item.Query));
         var parsedApprovals = approved.Values
-            .Select(item => new { Approval = item, Shape = StockCodeShape.Parse(item.Query, requireSeparator: false, requiredBrand: item.PortalBrand) })
+            .Select(item => new { Approval = item, Shape = StockCodeShape.Parse(item.Query, allowCompact: true, knownPrefix: item.PortalBrand) })
             .Select(row => new
             {
                 row.Approval,
@@ -110,8 +110,8 @@ internal sealed class SharedStockRules
         var input = StockCodeShape.Parse(key);
         var equivalent = input is null ? Enumerable.Empty<SharedProductApproval>()
             : approved.Values.Where(item => item.Integration == integration
-                && StockCodeShape.Parse(item.Query, requireSeparator: false,
-                    requiredBrand: item.PortalBrand) is { } shape
+                && StockCodeShape.Parse(item.Query, allowCompact: true,
+                    knownPrefix: item.PortalBrand) is { } shape
                 && shape.Prefix == input.Prefix
                 && ManufacturerCodeIdentity.Equivalent(input.Prefix,
                     shape.BaseCode, input.BaseCode));
@@ -127,7 +127,7 @@ internal sealed class SharedStockRules
     {
         var compact = SelectCompact(integration, reference);
         if (compact is not null) return compact;
-        var input = StockCodeShape.Parse(reference, requireSeparator: false);
+        var input = StockCodeShape.Parse(reference, allowCompact: true);
         return input is null ? null
             : Manual.FirstOrDefault(rule =>
                     rule.Integration == integration && rule.Brand == input.Prefix)
@@ -150,7 +150,7 @@ internal sealed class SharedStockRules
 
     internal string? SelectCompact(string integration, string reference)
     {
-        var input = StockCodeShape.Parse(reference, requireSeparator: true);
+        var input = StockCodeShape.Parse(reference, allowCompact: false);
         return input is not null && Manual.FirstOrDefault(rule =>
                 rule.Integration == integration && rule.Brand == input.Prefix
                     && rule.Separator.Length == 0) is { } compact
@@ -188,7 +188,7 @@ internal sealed class SharedStockRules
     }
 
     internal static bool ExactStock(PartOffer offer, string code) =>
-        offer.CodeState == StockCodeState.Confirmed
+        offer.CodeState == StockCodeState.Available
         && SmartProductCode.Normalize(offer.Reference) == SmartProductCode.Normalize(code);
 
     internal static PartOffer? FindExact(StockCodeShape input, string code,

@@ -130,7 +130,7 @@ public partial class StockPatternWindow : Window
                     code,
                     result.Offers);
                 var similarBase = result.Offers.Count(offer =>
-                    offer.CodeState == StockCodeState.Exact &&
+                    offer.CodeState == StockCodeState.Available &&
                     StockCodeShape.ForBase(offer.Reference, sample) is not null);
                 var confirmsProduct = result.Completed && exact is not null && similarBase == 1;
                 valid &= confirmsProduct;
@@ -151,7 +151,7 @@ public partial class StockPatternWindow : Window
                 valid = result.Completed &&
                     SharedStockRules.FindExact(expectedShape, code, result.Offers) is not null &&
                     result.Offers.Count(offer =>
-                        offer.CodeState == StockCodeState.Exact &&
+                        offer.CodeState == StockCodeState.Available &&
                         StockCodeShape.ForBase(offer.Reference, sample) is not null) == 1;
                 lines.Add($"{sample} · {(valid ? $"Dönen kod {code}" : "Ana kodla tek, tam bir stok eşleşmesi çıkmadı.")}");
             }

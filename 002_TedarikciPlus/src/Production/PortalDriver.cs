@@ -13,7 +13,9 @@ internal sealed record PortalCartProduct(
 
 internal sealed record PortalCartOpen(
     string Route,
-    PortalCartControl Control);
+    PortalCartControl Control,
+    string? CodeQuery = null,
+    string? BrandQuery = null);
 
 internal sealed record PortalCartRows(
     string Route,
@@ -29,11 +31,15 @@ internal sealed record PortalCartRemove(
 
 internal sealed record PortalCartProfile(
     string Key,
-    PortalCartProduct Product,
-    PortalCartOpen Open,
-    string ViewRoute,
+    PortalCartProduct Product = null,
+    PortalCartOpen Open = null,
+    string ViewRoute = null,
     PortalCartRows Rows = null,
     bool Reused = false,
-    PortalCartRemove Remove = null);
+    PortalCartRemove Remove = null)
+{
+    // The script passes an add takes: two when the product row must first be opened, else one.
+    internal int SubmissionGates => Product?.DoubleClickRow is null ? 1 : 2;
+}
 
 internal sealed record PortalSignInControl(string Tag, string Attribute, string Name);

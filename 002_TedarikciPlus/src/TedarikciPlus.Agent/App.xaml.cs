@@ -99,6 +99,18 @@ internal sealed class SupplierCaptureOutbox(Guid userId, Guid accountId, string?
     internal void Remove(Guid id) { if (Read()?.Id == id) File.Delete(path); }
 }
 
+/// <summary>The supplier carts that <see cref="RequestCartWindow"/> shows and edits.</summary>
+internal interface ISupplierCartSource
+{
+    bool CanWork { get; }
+    void SetBusy(bool value);
+    CartSupplierChoice[] Choices();
+    void OpenPortal(CartSupplierChoice choice);
+    Task<RequestPortal.Cart[]> CartsAsync(CartSupplierChoice choice, CancellationToken token);
+    Task<RequestPortal.CartItem[]> RowsAsync(CartSupplierChoice choice, int cartId, CancellationToken token);
+    Task<bool> RemoveAsync(CartSupplierChoice choice, RequestPortal.CartItem selected, CancellationToken token);
+}
+
 internal sealed record CartSupplierChoice(SupplierAccount Account, string Label, string Detail, string State, bool Ready, bool Supported);
 
 internal sealed class SupplierCartSource(Func<SupplierAccount[]> accounts, Func<SupplierAccount, CoreWebView2?> session, Action<SupplierAccount> openPortal, Func<bool> canWork, Func<Task<bool>> authorize, Action<bool> setBusy, Func<SupplierAccount, PortalCartProfile?>? profileFor = null, Action<string>? trace = null) : ISupplierCartSource
@@ -155,7 +167,7 @@ internal sealed class SupplierCartSource(Func<SupplierAccount[]> accounts, Func<
             var snapshot = LearnedPortalCart.ReadRowsSnapshot(raw);
             if (snapshot is { Unreadable: 0 }) return [.. snapshot.Rows.Select(row =>
             {
-                var quantity = LearnedPortalCart.TryCartQuantity(new(new[] { row }, 0, null), SmartProductCode.Normalize(row.Code));
+                var quantity = LearnedPortalCart.TryCartQuantity(new(new[] { row }, 0, null), SmartProductCode.Normalize(row.Code), null);
                 if (quantity is not (> 0 and <= int.MaxValue))
                     throw new InvalidOperationException("Sepetteki miktar okunamadı. Portalda kontrol edin.");
                 return new RequestPortal.CartItem(1, 0, 0, row.Code, row.Name ?? "", row.Brand ?? "", (int)quantity.Value,

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using RequestPortal;
+using static TedarikciPlus.RequestPortal;
 
 namespace TedarikciPlus;
 

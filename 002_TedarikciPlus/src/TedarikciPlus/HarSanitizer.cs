@@ -120,7 +120,7 @@ internal sealed class HarSanitizer
             : Scrub(value);
     }
 
-    internal string Body(string text, bool request)
+    internal string Body(string text, bool request = false)
     {
         if (Encoding.UTF8.GetByteCount(text) > 524288) return "";
         try

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Web.WebView2.Core;
 namespace TedarikciPlus;
 static partial class LearnedPortalSearch
 {
@@ -619,6 +620,16 @@ function warehouseState(cell) {
 }
 })
 """;
+
+    // Runs the learned search in the page: reads its controls and result rows, or with `replay` focuses the
+    // field ("focus") or submits the query ("submit"). Null when the page is not the learned route.
+    internal static async Task<Snapshot?> ReadAsync(CoreWebView2 browser, B2bPortalAddress address, string route,
+        CancellationToken cancellation, PortalSearchLayout? layout = null, string? query = null, bool allowQuery = false,
+        bool baselineOnly = false, string? sample = null, string? replay = null) =>
+        ReadSnapshot(await browser.ExecuteScriptAsync($"{Script}({JsonSerializer.Serialize(new {
+            origin = address.Origin, route, layout, query, allowQuery, sample, baselineOnly, replay }, Json)})").WaitAsync(cancellation));
+
+    internal static Snapshot? ReadSnapshot(string json) => JsonSerializer.Deserialize<Snapshot>(json, Json);
 
     internal static string RecorderScript(B2bPortalAddress address, string id) =>
         $"{Script}({JsonSerializer.Serialize(new { origin = address.Origin, recording = id }, Json)})";

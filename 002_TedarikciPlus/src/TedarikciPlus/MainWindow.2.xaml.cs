@@ -201,6 +201,7 @@ public partial class MainWindow : Window
     {
         this.store = store;
         InitializeComponent();
+        ModalThemeBridge.Toggle = ThemeToggleButton;
         RefreshSearchBrands([]);
         InitializeDesign();
         InitializeOnlineSearch();

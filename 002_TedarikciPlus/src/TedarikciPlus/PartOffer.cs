@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Windows.Media.Imaging;
-using RequestPortal;
+using static TedarikciPlus.RequestPortal;
 
 namespace TedarikciPlus;
 
@@ -30,7 +30,7 @@ public sealed record PartOffer(
 
     /// <summary>True when the result carries a value safe to copy.</summary>
     public bool HasCopyableStockCode =>
-        CodeState == StockCodeState.Exact &&
+        CodeState == StockCodeState.Available &&
         !string.IsNullOrWhiteSpace(Reference);
 
     /// <summary>

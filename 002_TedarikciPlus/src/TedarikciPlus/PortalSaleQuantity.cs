@@ -27,9 +27,23 @@ internal sealed record PortalSaleQuantity(
         "SATISKATI", "SIPARISKATI", "ADETKATI"
     ];
 
+    // What the portal's cart row says about the pack ("matched", "ambiguous", "missing-row", ...), and the
+    // confirmed quantity and unit one portal quantity stands for.
+    public string? Status { get; init; }
+    public string? Maker { get; init; }
+    public string? Pack { get; init; }
+    public int? Quantity { get; init; }
+    public string? Unit { get; init; }
+
     internal bool HasInformation => Minimum is > 0 || Step is > 1 || Suggested is > 0;
 
-    internal string Message => string.Join(
+    internal static PortalSaleQuantity Unknown(string message) => new() { Status = "unknown", Message = message };
+
+    private readonly string? message;
+
+    internal string Message { get => message ?? Rules; init => message = value; }
+
+    private string Rules => string.Join(
         " ",
         new[]
         {

@@ -185,3 +185,6 @@ static class PortalSignIn
 
 /// <summary>Portal state visible to native code.</summary>
 readonly record struct PortalObservation(PortalPage Page, bool CanSearch = false, Uri? SearchPage = null);
+
+/// <summary>What the supplier portal's page shows; <see cref="Unknown"/> until it is first read.</summary>
+enum PortalPage { Unknown, Loading, Login, SignedOut, Credentials, Blocked, SignedIn, Unavailable, AddressRequired }

@@ -214,9 +214,9 @@ sealed class PostgresSearchMemory
                 "rejection", new { key, hide }, token);
             return;
         }
-        var shape = StockCodeShape.Parse(key.Query, allowPortalPrefix: false, sourceBrand: key.Brand);
+        var shape = StockCodeShape.Parse(key.Query, allowCompact: false, knownPrefix: key.Brand);
         if (shape is null ||
-            StockCodeShape.ForBase(key.StockCode, shape.BaseCode, sourceBrand: null) is null) return;
+            StockCodeShape.ForBase(key.StockCode, shape.BaseCode, brand: null) is null) return;
         var cmd = Source.CreateCommand(
             "SELECT continuous_search.set_shared_stock_rejection($1, $2, $3, $4, $5)");
         try

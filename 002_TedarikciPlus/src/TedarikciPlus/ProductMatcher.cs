@@ -78,7 +78,7 @@ internal sealed record QueryExperience(
                 && chenHistory.All(h => h.WithoutVerifiedHit == 0)
                 && chenCandidate is not null)
             {
-                return [chenCandidate, .. candidates]
+                return new[] { chenCandidate }.Concat(candidates)
                     .DistinctBy(q => SmartProductCode.Normalize(q.Text))
                     .ToArray();
             }

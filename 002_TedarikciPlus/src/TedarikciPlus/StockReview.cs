@@ -18,7 +18,7 @@ internal sealed record StockSuggestionKey(
     {
         var query = input.Prefix + " " + input.BaseCode;
         if (conflicting
-            || offer.CodeState != CodeState.Verified
+            || offer.CodeState != StockCodeState.Available
             || (!SharedStockRules.SupportsSpelling(offer, input)
                 && (!SharedStockRules.SupportsReportedBrand(offer, input)
                     || !CloseCode(input.BaseCode, ProductObservation.Code(offer.Catalog?.ManufacturerCode))
@@ -78,7 +78,7 @@ internal sealed record StockSuggestionKey(
         PartOffer offer,
         IReadOnlySet<string>? referenceOems)
     {
-        if (offer.CodeState != CodeState.Verified)
+        if (offer.CodeState != StockCodeState.Available)
             return (false, "Toptancı stok kodu doğrulanamadı.");
 
         var requested = StockCodeShape.Parse(Query, false, Brand);

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using RequestPortal;
+using static TedarikciPlus.RequestPortal;
 
 namespace TedarikciPlus;
 
@@ -178,7 +178,7 @@ internal sealed partial class RequestCartWindow : Window
 
  async Task RunAsync(Func<Task> work,bool mutation=false)
  {
-  busy=true;mutating=mutation;var focused=IsKeyboardFocusWithin;SupplierPopup.IsOpen=false;
+  busy=true;source.SetBusy(true);mutating=mutation;var focused=IsKeyboardFocusWithin;SupplierPopup.IsOpen=false;
   SupplierSearchFrame.IsEnabled=SupplierSuggestions.IsEnabled=RefreshCartButton.IsEnabled=OpenCartPortalButton.IsEnabled=CartChoices.IsEnabled=CanRemoveRows=false;
   RefreshCartButton.Content="⏳ Yenileniyor";
   try{await work();}catch(OperationCanceledException){CartStatus.Text="İşlem iptal edildi.";}
@@ -188,7 +188,7 @@ internal sealed partial class RequestCartWindow : Window
   catch{CartStatus.Text="Sepet şu anda okunamadı.";}
   finally
   {
-   busy=false;mutating=false;SupplierSearchFrame.IsEnabled=SupplierSuggestions.IsEnabled=OpenCartPortalButton.IsEnabled=true;
+   busy=false;source.SetBusy(false);mutating=false;SupplierSearchFrame.IsEnabled=SupplierSuggestions.IsEnabled=OpenCartPortalButton.IsEnabled=true;
    RefreshCartButton.IsEnabled=selected is{Ready:true,Supported:true};CartChoices.IsEnabled=selected is{Ready:true,Supported:true};
    CanRemoveRows=selected is{Ready:true,Supported:true}&&CartRows.Items.Count>0;
    if(deleteTrigger is Button trigger) trigger.IsEnabled=true;

@@ -9,7 +9,7 @@ internal static partial class LearnedPortalSearch
         CoreWebView2 browser, B2bPortalAddress address, PortalSearchStep step,
         CancellationToken cancellation)
     {
-        if (PortalSearchProfiles.Route(address, browser.Source, top: true) != step.Route)
+        if (PortalSearchProfiles.Route(address, browser.Source, true) != step.Route)
             return false;
         string payload = JsonSerializer.Serialize(new {
             origin = address.Origin, route = step.Route, step, baselineOnly = true

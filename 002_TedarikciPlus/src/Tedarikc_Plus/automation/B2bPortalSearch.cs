@@ -140,9 +140,10 @@ const findProductCommand = field => {
   const exact = rows.filter(row => row.exact);
   const match = exact.length === 1 ? exact[0] : rows.filter(row => row.identifier).length === 1 ? rows.find(row => row.identifier) : null;
   return JSON.stringify({ status: match ? 'matched' : exact.length ? 'ambiguous' : 'missing-row', maker: match?.maker, pack: match?.pack, quantity: null, stamp: performance.timeOrigin + '|' + location.href });
-})({{JsonSerializer.Serialize(cartProfile.Rows.Root)}}, {{JsonSerializer.Serialize(cartProfile.Open?.CodeQuery ?? "id")}}, {{JsonSerializer.Serialize(cartProfile.Open?.BrandQuery ?? "-")}})
+})({{JsonSerializer.Serialize(cartProfile.Rows.Container)}}, {{JsonSerializer.Serialize(cartProfile.Open?.CodeQuery ?? "id")}}, {{JsonSerializer.Serialize(cartProfile.Open?.BrandQuery ?? "-")}})
 """;
-            var result = JsonSerializer.Deserialize<PortalSaleQuantity>(await browser.ExecuteScriptAsync(script).WaitAsync(token))!;
+            var result = JsonSerializer.Deserialize<PortalSaleQuantity>(
+                JsonSerializer.Deserialize<string>(await browser.ExecuteScriptAsync(script).WaitAsync(token))!, QuantityJson)!;
             if (result.Quantity.HasValue)
             {
                 return result;
@@ -468,7 +469,7 @@ const findProductCommand = field => {
         return minimum is { } required && count >= required && count.HasValue ||
             minimum is null && snapshot.Unreadable == 0 ? count : null;
     }
-    private static string RowFailure(string response) => response switch
+    internal static string RowFailure(string response) => response switch
     {
         "wrong-page" => "İlk aramanın portal sonuç sayfası değişti veya sepet profilindeki sayfayla uyuşmuyor.",
         "ambiguous-product" => "Aynı stok koduna sahip birden çok portal satırı var. Ürün eklenmedi.",
@@ -487,7 +488,7 @@ const findProductCommand = field => {
         Action<IReadOnlyList<PartOffer>>? onOffers = null, bool restoreSession = true)
     {
         if (useLearnedProfile && signedInBrowser is not null &&
-            PortalSearchProfiles.Local.TryLoad(PortalSearchProfiles.Key(account), out var profile))
+            PortalSearchProfiles.Local.Find(account) is { } profile)
         {
             return await RunLearnedAsync(signedInBrowser, new(account.PortalUrl), account, profile,
                 reference, cancellation, onOffers);
@@ -517,7 +518,8 @@ const findProductCommand = field => {
             return SearchTrainingRequired();
         }
         var address = new B2bPortalAddress(account.PortalUrl);
-        responses ??= new(account, Received);
+        responses ??= new(signedInBrowser, address, account.Supplier);
+        responses.Received += Received;
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
         try
@@ -541,6 +543,7 @@ const findProductCommand = field => {
         }
         finally
         {
+            responses.Received -= Received;
             if (!ReferenceEquals(responses, signedInResults))
             {
                 responses.Dispose();
@@ -841,8 +844,8 @@ const findProductCommand = field => {
         Action<IReadOnlyList<PartOffer>>? onOffers, CancellationToken cancellation)
     {
         var address = portal.Address;
-        var browser = portal.Browser;
-        var result = PortalSearchProfiles.Local.TryLoad(PortalSearchProfiles.Key(account), out var profile)
+        var browser = portal.Session;
+        var result = PortalSearchProfiles.Local.Find(account) is { } profile
             ? await RunLearnedAsync(browser, address, account, profile, query, cancellation, onOffers)
             : await RunAsync(account, query, cancellation, browser, onOffers: onOffers);
         if (result.Offers.Count == 0)

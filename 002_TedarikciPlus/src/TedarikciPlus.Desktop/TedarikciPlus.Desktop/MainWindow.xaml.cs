@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         {
             matchingOffers =
             [
-                .. offers.Where(offer => offer.CodeState != CodeMatch.Exact || offer.IsStockSuggestion)
+                .. offers.Where(offer => offer.CodeState != StockCodeState.Available || offer.IsStockSuggestion)
             ];
         }
         else if (!isOem)

@@ -129,5 +129,13 @@ internal sealed class PortalCartSubmission(Microsoft.Web.WebView2.Core.CoreWebVi
 
     private void RequestEnded(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2DevToolsProtocolEventReceivedEventArgs args) { using var data = JsonDocument.Parse(args.ParameterObjectAsJson); pending.Remove(data.RootElement.GetProperty("requestId").GetString()!); }
 
+    // What an add to the cart came to.
+    internal abstract record Result(string Message);
+    internal sealed record LoginRequired(string Message) : Result(Message);
+    internal sealed record AmbiguousIdentity(string Message, PortalTrainingStep? Training) : Result(Message);
+    internal sealed record BlockResubmissionUnconfirmed(string Message) : Result(Message);
+    internal sealed record Rejected(string Message) : Result(Message);
+    internal sealed record SubmitSettled() : Result("");
+
     public void Dispose() { started.DevToolsProtocolEventReceived -= RequestStarted; finished.DevToolsProtocolEventReceived -= RequestEnded; failed.DevToolsProtocolEventReceived -= RequestEnded; }
 }

@@ -14,8 +14,6 @@ using System.Windows.Media.Animation;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Web;
-using Plus.Cloud;
-using Plus.Public;
 using Clipboard = System.Windows.Clipboard;
 using DataObject = System.Windows.DataObject;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;

@@ -15,8 +15,6 @@ using System.Windows.Threading;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Web;
-using Plus.Cloud;
-using Plus.Public;
 using Clipboard = System.Windows.Clipboard;
 using DataObject = System.Windows.DataObject;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;

@@ -30,7 +30,7 @@ internal sealed record PortalSearchLayout(
 internal sealed record PortalSearchProfile(
     string Key,
     string Route,
-    PortalSearchLayout Layout,
+    PortalSearchLayout? Layout = null,
     string? ResultRoute = null,
     string? StartRoute = null,
     PortalSearchStep[]? Steps = null,

@@ -225,7 +225,7 @@ sealed class SmartSearchEngine
             && query.Normalized == code.Normalized && (query.Product is null || raw.Length == 0);
         var verbatimCatalog = mode != OfferSearchMode.PartCode
             && OfferMatching.MatchesOemReference(offer.OemReference, query.Original);
-        return new(offer, verbatimStock || verbatimCatalog ? ProductMatch.VerbatimOnly : ProductMatch.Unverified,
+        return new(offer, verbatimStock || verbatimCatalog ? ProductMatch.Possible : ProductMatch.Unverified,
             null, null);
     }
     internal CodeAnalysis Analyze(string reference)

@@ -20,6 +20,8 @@ sealed class B2bPortalAddress
         Origin = entry.GetLeftPart(UriPartial.Authority);
     }
 
+    internal B2bPortalAddress(string entryPage) : this(new Uri(entryPage)) { }
+
     internal string Origin { get; }
 
     internal Uri SearchPage

@@ -56,7 +56,10 @@ internal static class LearnedPortalCart
     internal sealed record RemoveCapture(
         string Id, string Route, string Kind, string? Code = null, string? Label = null,
         PortalCartRemove? Remove = null);
-    internal sealed record ReplayIdentity(string? ProductId, string? Name, string? Brand);
+    internal sealed record ReplayIdentity(string? ProductId, string? Name, string? Brand)
+    {
+        internal bool HasAnyRow => !string.IsNullOrWhiteSpace(ProductId) || !string.IsNullOrWhiteSpace(Name) || !string.IsNullOrWhiteSpace(Brand);
+    }
     internal sealed record CartRow(
         string Code, int? Quantity = null, string? QuantityText = null)
     {
@@ -932,4 +935,15 @@ internal static class LearnedPortalCart
     internal static string StopRowsScript(string id) =>
         "if (window.__tedarikciPlusCartRows?.id === "
         + JsonSerializer.Serialize(id) + ") { window.__tedarikciPlusCartRows.abort.abort(); delete window.__tedarikciPlusCartRows; }";
+}
+
+/// <summary>Script parts shared by the cart scripts.</summary>
+internal static class PortalCartControlScript
+{
+    internal const string Visible = """
+        const visible = element => element.getClientRects().length > 0
+            && !element.closest('[hidden],[inert],[aria-hidden=true]')
+            && (element.checkVisibility?.({ opacityProperty: true, visibilityProperty: true, contentVisibilityAuto: true })
+                ?? getComputedStyle(element).visibility === 'visible');
+        """;
 }

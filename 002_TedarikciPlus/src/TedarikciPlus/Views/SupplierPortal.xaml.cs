@@ -1362,6 +1362,7 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
   }
   internal B2bPortalResults SearchResults { get; private set; }
   internal CoreWebView2 Session => Browser.CoreWebView2;
+  internal B2bPortalAddress Address => new(account.PortalUrl);
   internal PortalPage Page => page;
   internal bool IsReady => Page == PortalPage.SignedIn;
   internal Uri ProductSearchPage { get; private set; }

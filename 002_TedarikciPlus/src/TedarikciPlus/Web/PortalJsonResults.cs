@@ -171,7 +171,7 @@ internal sealed class PortalJsonResults : IDisposable
                     Value(profile.Description, item), Value(profile.Brand, item),
                     Value(profile.Oem, item),
                     PortalCatalogFields.Read(item, "json", profile.Code, profile.Price, profile.Stock),
-                    B2bPortalResults.ReadProductImage(item).Address,
+                    B2bPortalResults.ReadProductImage(item).Link,
                     SaleQuantity: PortalSaleQuantity.FromJson(item)));
         }
         return rows.Count > 0 || node.GetArrayLength() == 0 ? new Result(profile, [.. rows], received) : null;

@@ -161,7 +161,7 @@ internal static class SupplierSearch
                     .FirstOrDefault();
                 if (observedBrand is not null)
                 {
-                    var refined = StockCodeShape.Parse(reference, explicitSeparator: false, prefix: observedBrand);
+                    var refined = StockCodeShape.Parse(reference, allowCompact: true, knownPrefix: observedBrand);
                     if (refined is not null && refined.Prefix != plan.Input.Prefix)
                     {
                         plan = plan with
@@ -192,7 +192,7 @@ internal static class SupplierSearch
                 var conflicts = ProductObservation.ConflictingOffers(result.Offers);
                 var suggestions = result.Offers
                     .Where(offer =>
-                        offer.CodeState == PartCodeState.Known
+                        offer.CodeState == StockCodeState.Available
                         && !conflicts.Contains(offer)
                         // An exact-code match would have been the selection,
                         // and anything whose interpretation disagrees with the

@@ -36,7 +36,7 @@ internal static class B2bStockCode
     internal static (bool IsLegacy, string? Code) ReadLegacy(
         string value, string brand, StockCodeFormat format)
     {
-        bool decimalFirst = format is StockCodeFormat.Automatic or StockCodeFormat.LegacyDecimal;
+        bool decimalFirst = format is StockCodeFormat.Auto or StockCodeFormat.LegacyDecimal;
         int minimumLength = decimalFirst ? 12 : 4;
         if (value.Length < minimumLength || value.Length % 4 != 0) return default;
         var decimalSource = format != StockCodeFormat.LegacyHex

@@ -184,7 +184,7 @@ internal sealed partial class ContinuousSearchLearning
                 if (integration is null) continue;
                 var observations = outcome.Result.Offers
                     .Select(offer => ProductObservation.Create(
-                        integration, offer, seen, Unidentified: false))
+                        integration, offer, seen))
                     .OfType<ProductObservation>();
                 foreach (var chunk in observations.Chunk(250)) SaveObservations(chunk);
             }
