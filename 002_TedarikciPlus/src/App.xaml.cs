@@ -8,6 +8,8 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        AppUpdates.ConfirmStartup(e.Args);
+        SharedSupplierCatalog.LoadCache();
         SignIn(null);
     }
 
@@ -22,5 +24,12 @@ public partial class App : Application
         }
 
         AccountStore.UseApplicationUser(user.Id, user.IsOwner);
+        var main = new MainWindow();
+        main.LicenseSessionEnded += SignIn;
+        main.InitializeLicense(login.LicenseClient);
+        MainWindow = main;
+        // From here closing the main window ends the app; an ended licence session switches back before it closes.
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        main.Show();
     }
 }

@@ -18,6 +18,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Threading;
+using System.Collections.ObjectModel;
 using MailMessage = System.Net.Mail.MailMessage;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -26,30 +28,81 @@ using WForms = System.Windows.Forms;
 namespace TedarikciPlus;
 public partial class MainWindow : Window
 {
-    private async Task RunSearchAsync(SearchTrainingContext context)
+    private async Task RunSupplierSearchAsync(SupplierAccount? selected = null, bool ignoreBrandRouting = false)
     {
-        var engine = await Task.Run(() => smartSearchStore.LoadEngine(resolver, useManualSearch));
-        if (engine is null || searchPending || cartAddPending || batchSignInPending)
+        if (searchPending || batchSignInPending || cartAddPending) return;
+        if (!await VerifyLicenseOnline()) return;
+        if (searchPending || batchSignInPending || cartAddPending || lifetime.IsCancellationRequested) return;
+        var reference = ReferenceInput.Text.Trim();
+        if (ignoreBrandRouting && reference != routedReference) return;
+        if (reference.Length == 0) { SetSearchStatus("Bir parça veya OEM numarası girin.", false); ReferenceInput.Focus(); return; }
+        var available = selected == null ? SelectedSearchAccounts() : new[] { selected };
+        if (available.Length == 0)
         {
+            if (accounts.Count > 0) { SearchSupplierQuery.Focus(); SetSearchStatus("Aramak için en az bir toptancı seçin.", false); }
+            else SetSearchStatus("Aramaya başlamak için bir toptancı hesabı ekleyin.", false);
             return;
         }
-
-        var accountId = context.Account.Id;
-        var stockIndex = Array.FindIndex(partialResults ?? [], item => item.Account.Id == accountId);
-        var stock = stockIndex >= 0 ? partialResults![stockIndex].Stock : null;
-        var brandRoute = activeBrandRoute;
-        if (stock?.CanContinue == true && !stock.Suggestions.Any(offer => !rejectedStockSuggestions.Contains(StockSuggestionKey.Create(
-            stock.Plan.Scope, stock.Plan.CanonicalQuery, offer))))
+        var brandRoute = selected == null && !ignoreBrandRouting ? brandSupplierMemory.FindRoute(reference, OfferSearchMode.Automatic) : null;
+        if (brandRoute is { Exclusive: false } && excludedSearchSuppliers.Count > 0) brandRoute = null;
+        var exclusive = brandRoute is { Exclusive: true };
+        var routedAccounts = exclusive ? available.Where(brandRoute!.Matches).ToArray() : available;
+        var localSearchAccounts = PortalSearchProfiles.Local.ConfiguredAccounts(routedAccounts);
+        var unconfiguredSearchAccounts = routedAccounts.Length - localSearchAccounts.Length;
+        var openAccounts = localSearchAccounts.Where(account => account.IsAuthenticated).ToArray();
+        var prioritizedAccounts = brandRoute is { Exclusive: false } ? openAccounts.Where(brandRoute.Matches).ToArray() : [];
+        var prioritySupplierName = brandRoute?.SupplierKey switch { "dinamik" => "Dinamik", "martas" => "Martaş", _ => prioritizedAccounts.FirstOrDefault()?.Supplier };
+        var routeStatus = exclusive ? $"{brandRoute!.Brand} · Yalnızca {prioritySupplierName} aranıyor."
+            : prioritizedAccounts.Length > 0 ? $"{brandRoute!.Brand} · Önce {prioritySupplierName} aranıyor." : null;
+        var skippedAccounts = localSearchAccounts.Length - openAccounts.Length;
+        var skippedStatus = (skippedAccounts == 0 ? "" : $" · {skippedAccounts} kapalı oturum atlandı") +
+            (unconfiguredSearchAccounts == 0 ? "" : $" · {unconfiguredSearchAccounts} arama kurulumu eksik tedarikçi atlandı");
+        if (openAccounts.Length == 0)
         {
+            ResetSearchResults(); ShowSearchResults([], reference);
+            if (exclusive)
+            {
+                var reason = routedAccounts.Length == 0 ? accounts.Any(brandRoute!.Matches) ? "Bu toptancı arama seçiminde kapalı." : "Hesap kayıtlı değil."
+                        : localSearchAccounts.Length == 0 ? "Arama kurulumu eksik." : "Oturum kapalı. Önce giriş yapın.";
+                var status = $"{brandRoute!.Brand} · Yalnızca {prioritySupplierName} aranır. {reason}";
+                SetBrandRouteStatus(reference, status); SetSearchStatus(status, false); return;
+            }
+            SetSearchStatus(localSearchAccounts.Length == 0 ? "Arama kurulumu hazır tedarikçi yok. Ayarlardan toptancı desteği talep edin veya hazır profilleri yenileyin."
+                : selected == null ? "Açık toptancı oturumu yok. Aramak için bir toptancıya giriş yapın."
+                : $"{selected.Supplier} oturumu kapalı. Aramadan önce giriş yapın.", false);
             return;
         }
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-        searchCancellation = cancellation;
-        searchPending = true;
-        ReferenceInput.IsReadOnly = true;
+        searchCancellation = cancellation; searchPending = true; RememberSearch(reference);
+        var useManualSearch = SmartSearchStore.Enabled;
+        var resolver = continuousLearning?.Current;
+        CodeAnalysis? query = null;
         SearchProgress.Visibility = Visibility.Visible;
         UpdateAccountButtons();
-        void RecordMeasurements(SupplierSearch.Outcome[] results, bool recordMeasurements = false)
+        ReferenceInput.IsReadOnly = true;
+        ResetSearchResults();
+        SetBrandRouteStatus(routeStatus == null ? null : reference, routeStatus);
+        var preview = new ObservableCollection<PartOffer>();
+        var pendingRows = new Queue<PartOffer>();
+        var previewedRows = new HashSet<(Guid AccountId, PartOffer Offer)>();
+        var completedResults = new Dictionary<Guid, SupplierSearch.Outcome>();
+        var receivedOffers = new Dictionary<Guid, IReadOnlyList<PartOffer>>();
+        var attemptedAccounts = new List<SupplierAccount>();
+        var previewMode = OfferSearchMode.Automatic;
+        var previewTimer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(16) };
+        Results.ItemsSource = preview; Results.Tag = null;
+        ResultPriceColumn.CanUserSort = false;
+        previewTimer.Tick += (_, _) =>
+        {
+            var batch = new List<PartOffer>();
+            while (batch.Count < 160 && pendingRows.TryDequeue(out var offer)) batch.Add(offer);
+            foreach (var offer in batch) preview.Add(offer);
+            if (preview.Count > 25_000) for (var i = preview.Count - 1; i >= 25_000; i--) preview.RemoveAt(i);
+        };
+        SetSearchStatus($"{reference} · {openAccounts.Length} açık oturumda aranıyor…{skippedStatus}", false);
+        var engine = await Task.Run(() => smartSearchStore.LoadEngine(resolver, useManualSearch));
+        if (useManualSearch || resolver != null) query = engine.Analyze(reference);
+        void RenderFinalResults(SupplierSearch.Outcome[] results, bool recordMeasurements = false)
         {
             var confirmedProcesses = new HashSet<PartOffer>(ReferenceEqualityComparer.Instance);
             var assessedOffers = new List<AssessedOffer>();
@@ -86,7 +139,7 @@ public partial class MainWindow : Window
                     keys.UnionWith(OfferMatching.OemKeys(offer.Catalog?.OemCodes));
                 }
             }
-            SetStockCodeReports(results.Where(static item => item.Stock is not null).Select(item => (item.Account, item.Stock!.Report)));
+            SetStockCodeReports(results.Where(static item => item.Result.CodeReport is not null).Select(item => (item.Account, item.Result.CodeReport!)));
             foreach (var item in results)
             {
                 var vendor = SupplierDisplayName(item.Account);
@@ -110,7 +163,7 @@ public partial class MainWindow : Window
                 var assessedByOffer = assessed.ToDictionary(static item => item.Offer, ReferenceEqualityComparer.Instance);
                 var computedProcesses = AdditionalProcessOffers(item.Account, offers, assessed, supplierSuccess);
                 var supplierConfirmedProcesses = OfferMatching.Find(
-                    offers, reference, OfferSearchMode.Automatic, computedProcesses.Contains).additional
+                    offers, reference, OfferSearchMode.Automatic, computedProcesses.Contains).Offers
                     .ToHashSet(ReferenceEqualityComparer.Instance);
                 foreach (var offer in offers)
                 {
@@ -194,34 +247,65 @@ public partial class MainWindow : Window
             }
         }
 
+        // A supplier's reported rows as the engine assesses them against the search; the verified ones count as matches.
+        AssessedOffer[] AssessOffers(SupplierAccount account, IReadOnlyList<PartOffer> offers, HashSet<object> reported)
+        {
+            var integration = SmartSearchEngine.IntegrationKey(account.PortalUrl);
+            var analysis = query ?? engine.Analyze(reference);
+            var conflicts = ProductObservation.ConflictingOffers(offers);
+            return [.. offers.Where(reported.Contains).Select(offer => integration is null
+                ? new AssessedOffer(offer, ProductMatch.Unverified, null)
+                : engine.Assess(integration, offer, analysis, OfferSearchMode.Automatic, conflicts.Contains(offer)))];
+        }
+
+        HashSet<object> AdditionalProcessOffers(SupplierAccount account, IReadOnlyList<PartOffer> offers,
+            IEnumerable<AssessedOffer> assessed, HashSet<object> reported) =>
+            assessed.Where(item => item.Match == ProductMatch.Verified && reported.Contains(item.Offer))
+                .Select(item => item.Offer).ToHashSet(ReferenceEqualityComparer.Instance);
+
         SupplierSearch.Outcome StoppedSearchOutcome(SupplierAccount account)
             => completedResults.GetValueOrDefault(account.Id)
                 ?? new(account, null, new B2bPortalSearch.Result("Arama durduruldu.", receivedOffers.GetValueOrDefault(account.Id) ?? []), null);
 
-        var results = partialResults is null ? [] : (SupplierSearch.Outcome[])partialResults.Clone();
-        RecordMeasurements(results);
+        SupplierSearch.Outcome[] results = [];
         try
         {
             int completedSuppliers = 0;
-            Task<SupplierSearch.Outcome[]> SearchAndLog(SupplierAccount[] stage)
+            // Each supplier's own search: its rows enter the preview as they are read.
+            Task<B2bPortalSearch.Result> searchAccount(SupplierAccount accountToQuery, string code, CancellationToken token) =>
+                QueryAccountTrackedAsync(accountToQuery, code, token, offers =>
+                {
+                    if (token.IsCancellationRequested) return;
+                    receivedOffers[accountToQuery.Id] = offers;
+                    foreach (var offer in offers)
+                        if (preview.Count < 25_000 && previewedRows.Add((accountToQuery.Id, offer))) pendingRows.Enqueue(offer);
+                    if (!previewTimer.IsEnabled) previewTimer.Start();
+                });
+            async Task<SupplierSearch.Outcome[]> Query(SupplierAccount[] stage, CancellationToken token)
             {
-                cancellation.Token.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested();
                 attemptedAccounts.AddRange(stage);
-                return SupplierSearch.RunAsync(stage, reference, OfferSearchMode.Automatic, engine,
-                    account => portals.TryGetValue(account.Id, out var portal) && portal.IsReady && portal.Session is not null,
-                    QueryAccountTrackedAsync, cancellation.Token,
-                    resolver is null ? null : supplierSearchGate,
-                    outcome =>
-                    {
-                        if (cancellation.IsCancellationRequested)
+                var outcomes = new SupplierSearch.Outcome[stage.Length];
+                await DynamicConcurrency.ForEachAsync(stage.Length, 15, async (position, pollCancellation) =>
+                {
+                    var account = stage[position];
+                    var outcome = await SupplierSearch.RunAsync([account], reference, OfferSearchMode.Automatic, engine,
+                        accountToQuery => portals.TryGetValue(accountToQuery.Id, out var portal) && portal.IsReady && portal.Session is not null,
+                        searchAccount, pollCancellation,
+                        resolver is null ? null : supplierSearchGate,
+                        outcome =>
                         {
-                            return;
-                        }
-                        completedResults[outcome.Account.Id] = outcome;
-                        RecordSupplierSearch(outcome);
-                        _ = QueryAccountAsync(outcome.Account, outcome.Result.Offers);
-                        SetSearchStatus($"{reference} · {++completedSuppliers}/{openAccounts.Length} toptancı tamamlandı…", false);
-                    }, rejectedStockSuggestions.Contains);
+                            if (token.IsCancellationRequested)
+                            {
+                                return;
+                            }
+                            completedResults[outcome.Account.Id] = outcome;
+                            RecordSupplierSearch(outcome);
+                            SetSearchStatus($"{reference} · {++completedSuppliers}/{openAccounts.Length} toptancı tamamlandı…", false);
+                        }, rejectedStockSuggestions.Contains);
+                    outcomes[position] = outcome[0];
+                }, token);
+                return outcomes;
             }
 
             async Task ExpandSupplierAsync(Guid accountId)
@@ -245,19 +329,19 @@ public partial class MainWindow : Window
                     {
                         var started = Stopwatch.StartNew();
                         var stockOutcome = await SupplierSearch.RunStockAsync(results[index].Account, reference, engine!, stock,
-                            QueryAccountTrackedAsync, supplierSearchGate,
+                            (account, code, token) => QueryAccountTrackedAsync(account, code, token), supplierSearchGate,
                             rejectedStockSuggestions.Contains, searchToken.Token);
                         searchToken.Token.ThrowIfCancellationRequested();
                         stockOutcome = stockOutcome with { Duration = results[index].Duration + started.Elapsed };
                         results[index] = stockOutcome;
                         RecordSupplierSearch(stockOutcome);
-                        RecordMeasurements(results);
+                        RenderFinalResults(results);
                     }
                     catch (OperationCanceledException) when (searchToken.IsCancellationRequested)
                     {
                         if (!lifetime.IsCancellationRequested)
                         {
-                            RecordMeasurements(results);
+                            RenderFinalResults(results);
                             SetSearchStatus("Arama durduruldu. Önceki sonuçlar korundu.", true);
                         }
                     }
@@ -273,152 +357,55 @@ public partial class MainWindow : Window
                 }
             }
 
-            var outcomes = new SupplierSearch.Outcome[openAccounts.Length];
-            await DynamicConcurrency.ForEachAsync(openAccounts.Length, 15, async (position, pollCancellation) =>
+            if (prioritizedAccounts.Length != 0)
             {
-                // Eligibility and the UI wait may resolve at any time. Apply
-                // every newly admitted account immediately instead of waiting
-                // for a fixedly sized wave to end.
-                while (unlockedCars.Count == 0 && !lifetime.IsCancellationRequested
-                    && !pollCancellation.IsCancellationRequested)
+                results = await Query(prioritizedAccounts, cancellation.Token);
+                var remainingAccounts = openAccounts.Where(brandRoute!.Skips).ToArray();
+                if (remainingAccounts.Length != 0 && !results.Any(result => !brandRoute.Matches(result.Account)))
                 {
-                    await Task.Delay(250, pollCancellation);
+                    SetBrandRouteStatus(reference, $"{brandRoute.Brand} · {prioritySupplierName} sonrasında diğer toptancılar aranıyor.");
+                    var firstResults = results;
+                    var secondResults = await Query(remainingAccounts, cancellation.Token);
+                    var combined = new SupplierSearch.Outcome[firstResults.Length + secondResults.Length];
+                    var copyPosition = 0;
+                    ReadOnlySpan<SupplierSearch.Outcome> first = firstResults;
+                    first.CopyTo(combined.AsSpan(copyPosition, first.Length));
+                    copyPosition += first.Length;
+                    ReadOnlySpan<SupplierSearch.Outcome> second = secondResults;
+                    second.CopyTo(combined.AsSpan(copyPosition, second.Length));
+                    copyPosition += second.Length;
+                    results = combined;
+                    SetBrandRouteStatus(reference, $"{brandRoute.Brand} · Önce {prioritySupplierName}, ardından diğer toptancılar arandı.");
                 }
-                if (lifetime.IsCancellationRequested || pollCancellation.IsCancellationRequested)
-                {
-                    return;
-                }
-                var account = openAccounts[position];
-                Task<B2bPortalSearch.Result> searchAccount(SupplierAccount accountToQuery, string code, CancellationToken cancellation)
-                {
-                    if (!portals.TryGetValue(accountToQuery.Id, out var searchPortal))
-                    {
-                        return QueryAccountTrackedAsync(accountToQuery, code, cancellation);
-                    }
-                    return Task.Run(() => B2bPortalSearch.RunKeepingResultPageAsync(accountToQuery, code, searchPortal,
-                        page => CaptureSearchPagerPage(accountToQuery, page),
-                        offers =>
-                        {
-                            if (cancellation.IsCancellationRequested)
-                            {
-                                return;
-                            }
-                            receivedOffers[accountToQuery.Id] = offers;
-                            _ = QueryAccountAsync(accountToQuery, offers);
-                        }, cancellation));
-                }
-                var outcome = await SupplierSearch.RunAsync([account], reference, OfferSearchMode.Automatic, engine,
-                    ready: accountToQuery => portals.TryGetValue(accountToQuery.Id, out var portal) && portal.IsReady && portal.Session is not null,
-                    searchAccount, CancellationToken.None,
-                    (resolver is not null || receivesWhenLocked?.Contains(account.Id) == true)
-                        ? supplierSearchGate : null,
-                    null, rejectedStockSuggestions.Contains,
-                    receivesWhenLocked: receivesWhenLocked?.Contains(account.Id) == true)
-                    .WaitAsync(pollCancellation);
-                outcomes[position] = outcome;
-            });
-            results = outcomes;
-            // Catchable successful responses have been recorded already.
-            // Stage diagnostics only, if any account produced no offer.
-            foreach (var account in openAccounts)
-            {
-                var index = Array.FindIndex(results, item => item.Account.Id == account.Id);
-                if (index >= 0 && results[index].Result.Offers.Count == 0
-                    && (resolver is not null || receivesWhenLocked?.Contains(account.Id) == true))
-                {
-                    await ReadPortalResultAsync(account, new List<PartOffer>());
-                }
-            }
-            await ExpandSupplierAsync(Guid.Empty);
-            RecordMeasurements(results);
-
-            if (resolver is not null)
-            {
-                var groups = results.Select(item => (
-                    Account: item.Account,
-                    InitialQueries: (item.Stock?.Plan.Queries.Length ?? 0) == 0
-                        && (item.Query ?? (InputParser.Parse(reference) is { } input
-                            ? new SupplierQuery(input, reference, (InputParser.CarCoreLength(input.Mode) is { } core
-                                && input.BaseCode.Length == core && input.BaseCode.Length < input.Value.Length
-                                    ? InputMode.FlexibleCode : input.Mode), 0, 0, true, 0, false, false) : null)) is { } query
-                            ? [query]
-                            : item.Stock?.Plan.ForAccount(item.Account.Id) ?? [],
-                        Offers: item.Result.Offers.ToArray())).ToArray();
-                (bool created, bool expanded) = await Task.Factory.StartNew(() =>
-                {
-                    var created = smartSearchStore.RecordLiveRun(resolver!, groups, reference, query?.Input.BaseCode ?? "", query?.Input.Prefix ?? 0);
-                    bool denied(SupplierAccount account) => !brandRoute.Matches(account);
-                    if (!todayExhausted && DateTime.Now - start < _smartSearchBudget
-                        && continuousLearning?.Completed is null)
-                    {
-                        var missing = resolver?.Shared.CandidatesByAccount ?? new();
-                        if (!missing.ContainsKey(Guid.Empty) && completedResults.TryGetValue(Guid.Empty, out var trainingOutcome)
-                            && trainingOutcome.Stock?.Plan is { CanContinue: true } trainingStock
-                            && brandRoute.HasStockedMatch(trainingOutcome, reference)
-                            && !trainingStock.Plan.Suggestions(resolver!.Shared.Suggestions).Any(offer
-                                => rejectedStockSuggestions.Contains(StockSuggestionKey.Create(
-                                    trainingStock.Plan.Scope, trainingStock.Plan.CanonicalQuery, offer))))
-                        {
-                            missing[Guid.Empty] = [new SupplierQuery(trainingStock.Plan.Input, trainingStock.Plan.CanonicalQuery,
-                                InputMode.StockCode, 0, 0, false, 1, false, false)];
-                        }
-                        var expanded = missing.Count > 0;
-                        // This also repairs old progress once, whether or not new
-                        // candidates are generated in this pass.
-                        overallSearchPending = smartSearchStore.MarkContinuousLearningStarted();
-                        if (expanded)
-                        {
-                            overallSearchPending |= smartSearchStore.ClearCompletion();
-                            continuousLearning = new(resolver!, normalBrands, normalBrandOems, brandRoute, lifetime.Token);
-                            var map = accounts.Select((account, index) => (index, account))
-                                .Where(item => missing.ContainsKey(item.account.Id))
-                                .ToDictionary(item => item.index, item => missing[item.account.Id]);
-                            if (map.Count > 0)
-                            {
-                                continuousLearning.Queue(map);
-                            }
-                        }
-                        return (created, expanded);
-                    }
-                    return (created, false);
-                }, CancellationToken.None, TaskCreationOptions.DenyChildAttach, smartSearchBackground).Unwrap();
-                if (expanded)
-                {
-                    SetSearchStatus("Arama tamamlandı. Geri kalan kampanyadaki karakter deneme mertebeleri tamamlanıyor; kapatmanız gerekmiyor.", false);
-                }
-                else
-                {
-                    SetSearchStatus(todayExhausted
-                        ? "Arama tamamlandı. Bugün kazanılan toplam bütçe doldu."
-                        : useManualSearch ? "Arama tamamlandı. Bilinen kodlar deneniyor; bilinmeyenler olduğu gibi bırakılıyor."
-                            : "Arama tamamlandı. Veribulma doğru ürünü bulunca gelecek aramaları hızlandıracak.",
-                        false);
-                }
+                else SetBrandRouteStatus(reference, $"{brandRoute.Brand} · {prioritySupplierName} arandı.");
             }
             else
             {
-                var newSeed = TryReplaceSmartSearchSkeleton();
-                switch (apiSeedStatus)
-                {
-                    case ApiSeedStatus.Downloaded when newSeed:
-                        SetSearchStatus("Arama tamamlandı. Veribulma aktif, ürün tohumu indirildi ve uyarlamalı sonraki deneme hazır.", false);
-                        break;
-                    case ApiSeedStatus.Offline:
-                        SetSearchStatus("Arama tamamlandı. Diğer toptancılarda standart deneme sırası kullanıldı; ürün tohumu için internet bağlantısı gerekiyor.", false);
-                        break;
-                    default:
-                        SetSearchStatus("Arama tamamlandı.", false);
-                        break;
-                }
+                results = await Query(openAccounts, cancellation.Token);
+                if (exclusive) SetBrandRouteStatus(reference, $"{brandRoute!.Brand} · Yalnızca {prioritySupplierName} arandı.");
             }
+            cancellation.Token.ThrowIfCancellationRequested();
+            previewTimer.Stop();
+            RenderFinalResults(results, true);
+            refreshStockSearch = async () =>
+            {
+                if (searchCancellation != null || searchPending) return;
+                searchPending = true;
+                try { results = await Query(openAccounts, lifetime.Token); RenderFinalResults(results, true); }
+                finally { searchPending = false; }
+            };
+            resumeStockSearch = ExpandSupplierAsync;
+            SetSearchStatus(useManualSearch ? "Arama tamamlandı. Bilinen kodlar deneniyor; bilinmeyenler olduğu gibi bırakılıyor."
+                : "Arama tamamlandı.", false);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
             // A newer search has already replaced this handle and owns the UI.
             if (!lifetime.IsCancellationRequested)
             {
-                RecordMeasurements(results);
-                SetSearchStatus("Arama durduruldu. Önceki sonuçlar korundu.", true);
+                var partialResults = attemptedAccounts.Select(StoppedSearchOutcome).ToArray();
+                RenderFinalResults(partialResults); refreshStockSearch = () => RenderFinalResults(partialResults);
+                SetSearchStatus($"Arama durduruldu · {completedResults.Count}/{openAccounts.Length} toptancı tamamlandı. Gelen sonuçlar korundu.", true);
             }
         }
         finally
@@ -429,10 +416,6 @@ public partial class MainWindow : Window
             ReferenceInput.IsReadOnly = false;
             SearchProgress.Visibility = Visibility.Collapsed;
             UpdateAccountButtons();
-            if (loginWaitCountdownActive)
-            {
-                StartLoginWaitCountdown();
-            }
         }
     }
 }

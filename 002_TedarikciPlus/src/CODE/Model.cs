@@ -8,7 +8,7 @@ namespace TedarikciPlus;
 // PortalUrl names the EXACT page that is the supplier's site (e.g.
 // "https://bayi.adaoto.com.tr/web/login"). A null LoginUrl means an older account was saved before
 // auto-login existed; only the legacy Ada Oto profile then falls back to its fixed address.
-internal sealed record SupplierAccount(
+internal sealed partial record SupplierAccount(
     Guid Id, string Supplier, string CustomerCode, string UserName, string Password,
     string? LoginUrl = null, Guid SignInRevision = default)
 {

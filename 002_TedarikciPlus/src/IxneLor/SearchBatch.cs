@@ -17,6 +17,13 @@ internal enum StockCodeFormat
     LegacyDecimal
 }
 
+// How a typed code is read: a separated stock code, or a compact code whose brand/base split is flexible.
+internal enum InputMode
+{
+    FlexibleCode,
+    StockCode
+}
+
 internal enum StockCodeState
 {
     Available,

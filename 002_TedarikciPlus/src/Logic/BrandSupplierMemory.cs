@@ -7,6 +7,7 @@ namespace TedarikciPlus;
 internal sealed record BrandSupplierRoute(string Brand, string SupplierKey, bool Exclusive)
 {
     internal bool Matches(SupplierAccount account) => SupplierRuleFiles.SupplierKey(account) == SupplierKey;
+    internal bool Skips(SupplierAccount account) => !Matches(account);
 
     internal bool HasStockedMatch(SupplierSearch.Outcome outcome, string reference)
     {

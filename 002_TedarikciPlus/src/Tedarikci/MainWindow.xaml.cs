@@ -282,14 +282,14 @@ public partial class MainWindow : Window
         
         void load()
         {
-            if (!portals.TryGetValue(learning.Current.Account.Id, out var supplier)
-                || supplier.Session?.CookieManager is not { } cookies)
+            if (accounts.FirstOrDefault(account => portals.TryGetValue(account.Id, out var supplier) && supplier.IsReady)
+                is not { } open || SearchResolver.IntegrationKey(open.PortalUrl) is not { } integration)
             {
                 count.Text = "Tedarikçi oturumu gerekiyor.";
                 list.ItemsSource = null;
                 return;
             }
-            var records = learning.LoadProductApprovals(cookies);
+            var records = learning.LoadProductApprovals(integration);
             var items = records.Select(StockApprovalItem.FromRecord).ToArray();
             list.ItemsSource = items;
             count.Text = records.HasErrors ? "Bu açık tedarikçi için onaylı eşleştirmeler geçici olarak alınamadı."
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
             list.ItemsSource = rejectedStockSuggestions.Rejected.Select(key => new
             {
                 key,
-                Label = $"{key.Query.ToUpperInvariant()} → {key.StockCode} · {key.PortalBrand}"
+                Label = $"{key.Query.ToUpperInvariant()} → {key.StockCode} · {key.Brand}"
             }).ToArray();
         }
         load();
@@ -397,7 +397,7 @@ public partial class MainWindow : Window
                 review.Text = entries.Count == 0 ? "Ortak incelemeye düşen öneri yok."
                     : "Ortak inceleme · İki veya daha fazla kurulumdan bildirilenler" + Environment.NewLine +
                       string.Join(Environment.NewLine, entries.Select(item =>
-                        $"{item.Account.Supplier} · {item.Key.Query.ToUpperInvariant()} → {item.Key.StockCode} · {item.Count} kurulum"));
+                        $"{accounts.FirstOrDefault(account => SearchResolver.IntegrationKey(account.PortalUrl) == item.Integration)?.Supplier ?? item.Integration[..8]} · {item.Query.ToUpperInvariant()} → {item.StockCode} · {item.Reports} kurulum"));
             }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
             catch (Exception ex) when (ex is NpgsqlException or TimeoutException)

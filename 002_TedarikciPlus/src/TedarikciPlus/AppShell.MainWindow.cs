@@ -5,7 +5,7 @@ namespace TedarikciPlus;
 
 public partial class MainWindow
 {
-    private void OpenAccountEditor(SupplierAccount? existing)
+    private void OpenAccountEditor(SupplierAccount? existing = null)
     {
         if (!storageAvailable || searchPending || batchSignInPending || cartAddPending)
         {

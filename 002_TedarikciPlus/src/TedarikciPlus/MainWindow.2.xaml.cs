@@ -82,7 +82,7 @@ public partial class MainWindow : Window
     private void RecordSupplierSearch(SupplierSearch.Outcome item)
     {
         brandSupplierMemory.Observe(item);
-        continuousLearning?.Enqueue(new(item));
+        continuousLearning?.Enqueue([item]);
         SmartSearchStore store = smartSearchStore;
         _ = Task.Run(() => store.RecordQueries(item));
     }
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
         if (cancellation is null || cancellation.IsCancellationRequested) return;
         cancellation.Cancel();
         UpdateAccountButtons();
-        SetSearchStatus("Arama durduruluyor… Gelen sonuçlar korunuyor.", icon: false);
+        SetSearchStatus("Arama durduruluyor… Gelen sonuçlar korunuyor.", false);
     }
     private async void TestSupplierSearch(object sender, RoutedEventArgs e)
     {
@@ -445,7 +445,7 @@ public partial class MainWindow : Window
                 if (portal.ReportedPreparation == SupplierPreparation.NeedsAction) ShowNextSignInNotice();
                 if (portal.ReportedPreparation == SupplierPreparation.Searchable)
                 {
-                    if (signInIssues.Remove(account.Id)) RefreshSignInSummary();
+                    if (signInIssues.Remove(account.Id)) RefreshSessionSummary();
                     ShowNextSignInNotice();
                 }
                 UpdateSessionNotification(account);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Windows.Media.Imaging;
 using static TedarikciPlus.RequestPortal;
 
 namespace TedarikciPlus;
@@ -7,7 +6,7 @@ namespace TedarikciPlus;
 /// <summary>
 /// One supplier's offer for the requested part, as shown in the results grid.
 /// </summary>
-public sealed record PartOffer(
+public sealed partial record PartOffer(
     string Supplier,
     string Brand,
     string Description,
@@ -142,11 +141,6 @@ public sealed record PartOffer(
     /// </summary>
     internal string? OriginalPriceLabel { get; init; }
 
-    /// <summary>
-    /// Supplier-distributed catalogue photo.
-    /// </summary>
-    public BitmapSource? ProductImage { get; init; }
-
     internal string? ProductImageLink { get; init; }
 
     /// <summary>
@@ -154,19 +148,6 @@ public sealed record PartOffer(
     /// a short-lived, user/session-bound WebView2 resource URL.
     /// </summary>
     internal Uri? ProductImageAddress { get; init; }
-
-    /// <summary>
-    /// Precise thumbnail/preview/full-size state. A product page still adds
-    /// its structured technical/document evidence when it is explicitly
-    /// opened; nothing here is inferred from an ambiguous stock sentence.
-    /// </summary>
-    public ProductPhoto? Photo { get; init; }
-
-    /// <summary>True when a product inspection is likely to show a photo,
-    /// technical sheet, or document even if no exact row reference exists.
-    /// </summary>
-    public bool CanInspectProductPhoto =>
-        HasCopyableStockCode || (Photo?.CanOpen ?? false);
 
     /// <summary>The shared stock interpretation used by both the grid and
     /// the technical preview.</summary>

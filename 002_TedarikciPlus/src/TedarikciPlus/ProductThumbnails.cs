@@ -228,6 +228,9 @@ namespace TedarikciPlus {
             }
         }
 
+        internal static async Task<BitmapSource?> DownloadAsync(CoreWebView2 browser, B2bPortalAddress address, Uri image,
+            CancellationToken token) => (await LoadAsync([image], address, browser, token)).GetValueOrDefault(image);
+
         internal static async Task<IReadOnlyDictionary<Uri, BitmapSource>> LoadAsync(
             IEnumerable<Uri> addresses, B2bPortalAddress address, CoreWebView2 browser, CancellationToken token,
             bool preview = false) {

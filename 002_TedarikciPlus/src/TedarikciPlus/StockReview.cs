@@ -140,3 +140,23 @@ internal sealed record StockSuggestionKey(
 
 /// <summary>Stock code reported for a query, with how often it was reported.</summary>
 internal sealed record StockReviewItem(string Integration, string Query, string StockCode, long Reports);
+
+// One approved match in the approvals list. A stale one no longer reads as a code of its brand.
+internal sealed record StockApprovalItem(string Label, StockApprovalItem.Entry Approval)
+{
+    internal sealed record Entry(SharedProductApproval Value, string Label, bool Stale);
+
+    internal static StockApprovalItem FromRecord(SharedProductApproval approval)
+    {
+        var label = $"{approval.Query} → {approval.StockCode}" + (approval.PortalBrand.Length > 0 ? $" · {approval.PortalBrand}" : "");
+        return new(label, new(approval, label, StockCodeShape.Parse(approval.Query, false, approval.PortalBrand) is null));
+    }
+}
+
+// The approved matches of one integration; HasErrors when the shared knowledge couldn't be read lately.
+internal sealed class ProductApprovalRecords(IReadOnlyList<SharedProductApproval> items, bool hasErrors) : IEnumerable<SharedProductApproval>
+{
+    internal bool HasErrors => hasErrors;
+    public IEnumerator<SharedProductApproval> GetEnumerator() => items.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+}

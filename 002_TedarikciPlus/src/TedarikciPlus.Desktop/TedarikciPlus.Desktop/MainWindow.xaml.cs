@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             $"{possible.Length} olası · {unverified.Length} doğrulanamayan";
         ApplySearchView();
     }
-    private void ShowSearchResults(PartOffer[] offers, string reference, OfferSearchMode mode,
+    private void ShowSearchResults(PartOffer[] offers, string reference, OfferSearchMode mode = OfferSearchMode.Automatic,
         Func<PartOffer, bool>? verifiedPart = null)
     {
         searchOffers = offers;
@@ -260,10 +260,9 @@ public partial class MainWindow : Window
         async Task<bool> TryAsync(string? value)
         {
             if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? candidate) ||
-                candidate == PartOffer.ProductImageAddress || !tried.Add(candidate))
+                candidate == offer.ProductImageAddress || !tried.Add(candidate))
                 return false;
-            BitmapSource? image = await ProductThumbnails.DownloadAsync(browser, address, value,
-                account.Id.ToString(), token);
+            BitmapSource? image = await ProductThumbnails.DownloadAsync(browser, address, candidate, token);
             if (image is null) return false;
             photo.Set(image, candidate);
             if (offer.HasCopyableStockCode) photoCache.Save(cacheKey, image, candidate);

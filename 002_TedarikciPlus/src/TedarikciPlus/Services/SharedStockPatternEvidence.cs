@@ -4,6 +4,9 @@ namespace TedarikciPlus;
 
 internal sealed record StockCodeShape(string Prefix, string Separator, string BaseCode)
 {
+    // A code written without a separator leaves its brand/base split to the pattern; a separated one is a stock code.
+    internal InputMode Mode => Separator.Length == 0 ? InputMode.FlexibleCode : InputMode.StockCode;
+
     static readonly Regex Separated = new(@"\A([^\s-]+)([ -])(.+)\z", RegexOptions.NonBacktracking);
     static readonly Regex Compact = new(@"\A([A-Z]{2,16})()([0-9]{7,24}[A-Z]{0,3})\z", RegexOptions.NonBacktracking);
 
@@ -107,5 +110,6 @@ internal sealed record StockPatternProgress(
     int ConfirmedProducts, bool Conflicting)
 {
     internal const int Required = 3;
+    internal string LengthPattern => $"{Prefix}{Separator}… {Math.Min(ConfirmedProducts, Required)}/{Required}";
     internal bool Active => !Conflicting && ConfirmedProducts >= Required;
 }

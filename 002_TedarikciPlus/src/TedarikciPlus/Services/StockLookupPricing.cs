@@ -23,5 +23,5 @@ namespace TedarikciPlus
         PartOffer Offer,
         ProductMatch Match,
         ProductIdentity Product,
-        PriceBasis PriceBasis);
+        PriceBasis PriceBasis = null);
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
@@ -8,6 +9,35 @@ namespace TedarikciPlus;
 
 public partial class SupplierPortal
 {
+  internal static string LogoKey(SupplierAccount account) => account.PortalHost;
+  internal bool IsTrainingCaptureActive => captureRecorder != null;
+  internal bool CredentialsMatchCapture { get; private set; }
+  internal SupplierPreparation ReportedPreparation => IsReady && ProductSearchPage != null ? SupplierPreparation.Searchable : page.State;
+
+  // A supplier in training (the owner's drafts or a granted training) is taught step by step; any other supplier
+  // gets the usage capture. Ending the session first clears the portal's sign-in so that it is taught from the login page.
+  internal void ShowTraining(PortalTrainingStep? repair = null, bool fromStart = false, bool endSession = false) {
+    if (!SharedSupplierCatalog.IsTraining(account)) {
+      ShowUsageCapture();
+      return;
+    }
+    StopSearchSetup();
+    CapturePanel.Visibility = Visibility.Collapsed;
+    setupLifetime = CancellationTokenSource.CreateLinkedTokenSource(browserLifetime.Token);
+    trainingRepair = repair;
+    retrainAll = fromStart || endSession;
+    if (endSession) {
+      suppressAutomaticRestore = true;
+      PortalSignIn.ResetAttempt(account);
+      try { File.Delete(PortalSignIn.AuthorizationPath(account)); }
+      catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+      Session?.CookieManager.DeleteAllCookies();
+      if (Session is { } browser) browser.Navigate(account.PortalUrl);
+    }
+    ShowTrainingStep(repair is PortalTrainingStep.Search ? PortalTrainingStep.Search : PortalTrainingStep.SignIn);
+    ShowPortal();
+  }
+
   // Signs in with the saved login while the window stays hidden: the learned form, or the native portal's own.
   private async Task RunBackgroundSignInAsync(CancellationToken cancellation) {
     backgroundSignInActive = true;
@@ -40,6 +70,7 @@ public partial class SupplierPortal
         }
         await Task.Delay(350, timeout.Token);
       }
+      CredentialsMatchCapture = submitted;
     } catch (OperationCanceledException) when (!cancellation.IsCancellationRequested && !browserLifetime.IsCancellationRequested) {
       ReportSignInIssue("Portal girişi zamanında tamamlanamadı. Portalı açıp girişi tamamlayın.");
     } catch (OperationCanceledException) {

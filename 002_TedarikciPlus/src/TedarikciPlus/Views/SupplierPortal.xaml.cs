@@ -1281,7 +1281,6 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
   internal event Action SupportRequested;
   internal event Action TrainingCompleted;
   private static readonly B2bPortalAddress LegacyAdaPortal = new(B2bPortalAddress.LegacyAdaOrigin);
-  internal void ShowTraining(PortalTrainingStep? repair = null, bool fromStart = false) => ShowUsageCapture();
   private void RestartTraining(object sender, RoutedEventArgs e) {
     if (trainingStep == PortalTrainingStep.Search) {
       var wasRetrain = retrainAll;

@@ -310,3 +310,33 @@ internal sealed class SupplierSearchGate
         }
     }
 }
+
+// Runs count jobs with at most maxConcurrency at a time; a job starts as soon as a running one ends.
+internal static class DynamicConcurrency
+{
+    internal static async Task ForEachAsync(int count, int maxConcurrency,
+        Func<int, CancellationToken, Task> body, CancellationToken cancellation)
+    {
+        using var slots = new SemaphoreSlim(Math.Max(1, maxConcurrency));
+        var running = new List<Task>(count);
+        for (var position = 0; position < count; position++)
+        {
+            await slots.WaitAsync(cancellation);
+            var current = position;
+            running.Add(Run());
+            async Task Run()
+            {
+                try { await body(current, cancellation); }
+                finally { slots.Release(); }
+            }
+        }
+        await Task.WhenAll(running);
+    }
+}
+
+// Decides whether results imported from a portal window may replace the displayed rows.
+internal static class SupplierSearchGuard
+{
+    internal static bool ShouldRefreshResultDisplay(bool invalidatedByMatching, bool busy, bool visible) =>
+        visible && !busy && !invalidatedByMatching;
+}

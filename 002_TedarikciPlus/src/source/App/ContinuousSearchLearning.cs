@@ -98,6 +98,9 @@ internal sealed partial class ContinuousSearchLearning
         }
     }
 
+    internal ProductApprovalRecords LoadProductApprovals(string integration) =>
+        new([.. Current.Shared.Approvals.Where(approval => approval.Integration == integration)], !SharedAvailable);
+
     internal bool SharedAvailable =>
         Volatile.Read(ref snapshot) is { Memory.SharedRevision: > 0 };
 
