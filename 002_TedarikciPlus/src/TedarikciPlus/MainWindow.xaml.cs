@@ -152,7 +152,8 @@ public partial class MainWindow
         if (client.Current is SessionLease session)
             smartSearchStore = new SmartSearchStore(
                 Path.Combine(AccountStore.DirectoryPath, "Users", session.User.Id.ToString("N")), AccountStore.DirectoryPath);
-        continuousLearning = ContinuousSearchLearning.Connect(AccountStore.DirectoryPath, client);
+        continuousLearning = ContinuousSearchLearning.Connect(AccountStore.DirectoryPath)
+            ?? ContinuousSearchLearning.Connect(AccountStore.DirectoryPath, client);
         SharedSupplierCatalog.UseDrafts = client.Current?.User.Role == "owner";
         UpdateSupplierManagement();
         RefreshSharedSuppliers();

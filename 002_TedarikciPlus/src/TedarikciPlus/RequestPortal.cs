@@ -68,13 +68,6 @@ internal static partial class RequestPortal
             throw new PortalException("Portal girişi tamamlanamadı. Kullanıcı bilgilerini kontrol edin.");
     }
 
-    internal static SearchResult ParseSearch(JsonElement root, SupplierAccount account)
-    {
-        var family = Family(account.PortalUrl) ?? throw new PortalException("Bu toptancı için yerel entegrasyon yok.");
-        var (offers, report) = B2bPortalResults.ParseResponse(root, account.Supplier);
-        return new([.. (offers ?? []).Select(offer => offer with { RequestProduct = new Product(family, offer.Reference) })], report);
-    }
-
     internal static Task<Cart[]> CartsAsync(CoreWebView2 browser, SupplierAccount account, CancellationToken token) =>
         RunAsync<Cart[]>(browser, account, new { action = "carts" }, token);
 

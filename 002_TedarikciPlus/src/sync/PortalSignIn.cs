@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 
 namespace TedarikciPlus;

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 
 namespace TedarikciPlus;

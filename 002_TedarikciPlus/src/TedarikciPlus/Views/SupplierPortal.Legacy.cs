@@ -1,10 +1,14 @@
 namespace TedarikciPlus;
 
-// The legacy Ada Oto check that SupplierAccount (a WPF-free record) needs, apart from the portal window.
+// The legacy Ada Oto check and the profile folder that WPF-free code needs, apart from the portal window.
 public partial class SupplierPortal
 {
   internal static bool IsLegacyAdaOto(string name) =>
     Key(name).Contains("ADAOTO", StringComparison.Ordinal) || Key(name) == "DINAMIKOTO";
   private static string Key(string value) =>
     string.Concat(value.ToUpperInvariant().Normalize(System.Text.NormalizationForm.FormD).Where(char.IsLetterOrDigit)).Replace('ı', 'I');
+  private static readonly B2bPortalAddress LegacyAdaPortal = new(B2bPortalAddress.LegacyAdaOrigin);
+  internal static string ProfileFolder(SupplierAccount account) =>
+    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TedarikciPlus",
+      LegacyAdaPortal.IsSameOrigin(account.PortalUrl) ? "AdaOto" : "Portals", account.Id.ToString("N"));
 }

@@ -1280,7 +1280,6 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
   }
   internal event Action SupportRequested;
   internal event Action TrainingCompleted;
-  private static readonly B2bPortalAddress LegacyAdaPortal = new(B2bPortalAddress.LegacyAdaOrigin);
   private void RestartTraining(object sender, RoutedEventArgs e) {
     if (trainingStep == PortalTrainingStep.Search) {
       var wasRetrain = retrainAll;
@@ -1402,9 +1401,6 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
     Activate();
     _ = StartAsync();
   }
-  internal static string ProfileFolder(SupplierAccount account) =>
-    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TedarikciPlus",
-      LegacyAdaPortal.IsSameOrigin(account.PortalUrl) ? "AdaOto" : "Portals", account.Id.ToString("N"));
   private Task StartAsync() {
     if (initialization?.IsCompleted == true && Session == null) initialization = null;
     return initialization ??= InitializePortalAsync();
