@@ -312,13 +312,10 @@ public partial class MainWindow : Window
             var save = new WpfSaveFileDialog
             {
                 Filter = "JPEG görseli|*.jpg|JPEG dosyası|*.jpeg", DefaultExt = "jpg",
-                FileName = System.Text.RegularExpressions.Regex.Replace(offer.Description, @"[\\/:*?""<>|]", "_") + ".jpg"
+                FileName = ProductPhotoExport.FileName(offer.Brand, offer.Reference)
             };
             if (save.ShowDialog(ResultDialogOwner) != true) return;
-            var encoder = new JpegBitmapEncoder { QualityLevel = 92 };
-            encoder.Frames.Add(BitmapFrame.Create(image));
-            using Stream stream = File.Create(save.FileName);
-            encoder.Save(stream);
+            ProductPhotoExport.SaveJpeg(image, save.FileName);
         };
         DockPanel.SetDock(download, Dock.Bottom);
         panel.Children.Add(download);
