@@ -64,7 +64,7 @@ public sealed class PortalTests
 
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var forged = SignedPackages.Sign(new AdapterManifest("1", scripts), other.ExportPkcs8PrivateKeyPem());
-        Assert.ThrowsAny<Exception>(() => AdapterRuntime.Accept(forged, () => true));
+        Assert.Throws<InvalidDataException>(() => AdapterRuntime.Accept(forged, () => true));
         AdapterRuntime.Clear();
     }
 
