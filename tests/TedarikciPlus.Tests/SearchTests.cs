@@ -170,5 +170,24 @@ public sealed class SearchTests
         Assert.True(route.Skips(Account("Birinci Oto", "b2b.birinci.example")));
         Assert.Equal(InputMode.StockCode, StockCodeShape.Parse("BOSCH 0986452041")!.Mode);
         Assert.Equal(InputMode.FlexibleCode, StockCodeShape.Parse("BOSCH0986452041", allowCompact: true)!.Mode);
+        Assert.Null(StockCodeShape.Parse("   "));
+        Assert.False(SmartProductCode.IsCode(" "));
+    }
+
+    // A finished search teaches the smart search: a verified hit of a candidate strategy is kept as its evidence,
+    // a failed query only counts as a failure.
+    [Fact]
+    public void FinishedSearchIsRecordedAsEvidenceOfItsStrategy()
+    {
+        var folder = TestData.Folder();
+        var store = new SmartSearchStore(folder);
+        var key = new StrategyKey("portal", SearchStrategy.BaseCode);
+        store.Record([new SearchMeasurement(new StrategyKey("portal", SearchStrategy.Original), true, true, key, new ProductIdentity("BOSCH", "0986452041")),
+            new SearchMeasurement(key, false, false)], new DateOnly(2026, 12, 10));
+        var learning = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "smart-search-learning.json"))).RootElement;
+        var candidate = Assert.Single(learning.GetProperty("Candidates").EnumerateArray());
+        Assert.Equal("BOSCH", candidate.GetProperty("Evidence")[0].GetProperty("Product").GetProperty("Brand").GetString());
+        var failed = learning.GetProperty("Statistics").EnumerateArray().Single(item => item.GetProperty("Key").GetProperty("Strategy").GetString() == "BaseCode");
+        Assert.Equal(1, failed.GetProperty("Failures").GetInt64());
     }
 }
