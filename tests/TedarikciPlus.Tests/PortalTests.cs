@@ -72,7 +72,7 @@ public sealed class PortalTests
     [Fact]
     public void AdapterAnswersBecomeValuesOrTheRightErrors()
     {
-        static string Raw(string json) => JsonSerializer.Serialize(json);
+        static string Raw(string json) => JsonSerializer.Serialize(new { result = new { type = "string", value = json } });
         var carts = RequestPortal.Read<RequestPortal.Cart[]>(Raw("""{"value":[{"id":3,"name":"Ana sepet","count":2}]}"""));
         Assert.Equal(new RequestPortal.Cart(3, "Ana sepet", 2), Assert.Single(carts));
         var refused = Assert.Throws<RequestPortal.PortalException>(() => RequestPortal.Read<bool>(Raw("""{"error":"Şifre hatalı."}""")));
@@ -80,7 +80,7 @@ public sealed class PortalTests
         var status = Assert.Throws<HttpRequestException>(() => RequestPortal.Read<bool>(Raw("""{"status":401,"error":"login"}""")));
         Assert.Equal(HttpStatusCode.Unauthorized, status.StatusCode);
         Assert.Equal("Toptancı oturumu kapalı. Portalda giriş yapın.", RequestPortal.UserMessage.For(status));
-        Assert.Throws<RequestPortal.PortalException>(() => RequestPortal.Read<bool>("null"));
+        Assert.Throws<RequestPortal.PortalException>(() => RequestPortal.Read<bool>("""{"exceptionDetails":{"text":"Uncaught"}}"""));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ namespace TedarikciPlus;
 /// The native integration of the portal families that <see cref="B2bPortalAddress"/> special-cases: the Mepa family,
 /// Remar and Oto İsmail. Their protocols stay in the signed adapter package: each call runs the family's script from
 /// <see cref="AdapterRuntime"/> in the portal's own signed-in page, with the shared <c>standard</c> script as its helper,
-/// and reads the JSON answer <c>{ value, error, status }</c> it returns.
+/// and reads the JSON answer <c>{ value, error, status }</c> its promise gives.
 /// </summary>
 internal static partial class RequestPortal
 {
@@ -85,13 +85,16 @@ internal static partial class RequestPortal
         if (!new B2bPortalAddress(new Uri(account.PortalUrl)).IsSameOrigin(browser.Source))
             throw new PortalException("Toptancı portalı açık değil. Portalda giriş yapın.");
         var script = $"(async () => JSON.stringify(await ({AdapterRuntime.Get(family)})({JsonSerializer.Serialize(request, Json)}, ({AdapterRuntime.Get("standard")}))))()";
-        return Read<T>(await browser.ExecuteScriptAsync(script).WaitAsync(token));
+        return Read<T>(await browser.CallDevToolsProtocolMethodAsync("Runtime.evaluate", JsonSerializer.Serialize(new {
+            expression = script, awaitPromise = true, returnByValue = true })).WaitAsync(token));
     }
 
-    /// <summary>Reads an adapter's answer as <c>ExecuteScriptAsync</c> returns it: a JSON string that holds the JSON.</summary>
+    /// <summary>Reads an adapter's answer as <c>Runtime.evaluate</c> returns it: the JSON text as the result's value.</summary>
     internal static T Read<T>(string raw)
     {
-        var answer = JsonSerializer.Deserialize<string>(raw) is { } text ? JsonSerializer.Deserialize<Answer<T>>(text, Json) : null;
+        using var evaluated = JsonDocument.Parse(raw);
+        var answer = evaluated.RootElement.TryGetProperty("result", out var result) && result.TryGetProperty("value", out var text)
+            && text.ValueKind == JsonValueKind.String ? JsonSerializer.Deserialize<Answer<T>>(text.GetString()!, Json) : null;
         if (answer?.Status is >= 400) throw new HttpRequestException(answer.Error, null, (HttpStatusCode)answer.Status.Value);
         if (answer?.Error is { } error) throw new PortalException(error);
         return answer is { Value: { } value } ? value : throw new PortalException("Portal yanıtı okunamadı.");
