@@ -42,6 +42,13 @@ public sealed class LearningTests
             learning.Enqueue([new SupplierSearch.Outcome(account, null, new B2bPortalSearch.Result("", [offer]) { Completed = true })]);
             var product = new ProductIdentity("BOSCH", "0986452041");
             Assert.Equal("BX 12345", await EventuallyAsync(() => learning.Current.Select(integration, product), code => code is not null));
+
+            // Three products found under one code shape make the supplier's stock pattern for the brand.
+            learning.EnqueueEvidence(new[] { "W712", "W713", "W714" }.Select(code => new StockPatternEvidence(integration, "MANN", code, "MN", "-", true)));
+            var progress = await EventuallyAsync(() => learning.Current.Shared.Progress.FirstOrDefault(item => item.Integration == integration),
+                item => item is { Active: true });
+            Assert.Equal(("MANN", "MN", "-", 3), (progress?.Brand, progress?.Prefix, progress?.Separator, progress?.ConfirmedProducts));
+            Assert.Equal(["MN-W799"], learning.Current.Shared.SelectLearned(integration, new ProductIdentity("MANN", "W799")));
         }
         finally { learning.Close(); }
     }

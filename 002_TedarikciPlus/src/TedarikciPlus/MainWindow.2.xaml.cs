@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     private SearchSupplierChoice[] searchSupplierChoices = [];
     private bool batchSignInPending;
     private readonly HashSet<Guid> activeCaptureAccounts = [];
-    private readonly Dictionary<string, Task<BitmapSource>> requestedLogos = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Task<BitmapSource?>> requestedLogos = new(StringComparer.Ordinal);
     private readonly Dictionary<string, BitmapSource> portalLogos = new(StringComparer.Ordinal);
     private string? routedReference;
     private DispatcherTimer? supplierScrollTimer;
@@ -83,6 +83,10 @@ public partial class MainWindow : Window
     {
         brandSupplierMemory.Observe(item);
         continuousLearning?.Enqueue([item]);
+        // A stock search that found the product shows how this supplier writes the brand's codes.
+        if (item.Stock is { Match: { } match, Plan: { } plan } && SearchResolver.IntegrationKey(item.Account.PortalUrl) is { } integration
+            && StockCodeShape.ForBase(match.Reference, plan.Input.BaseCode, plan.Input.Prefix) is { } shape)
+            continuousLearning?.EnqueueEvidence([new(integration, plan.Input.Prefix, plan.Input.BaseCode, shape.Prefix, shape.Separator, true)]);
         SmartSearchStore store = smartSearchStore;
         _ = Task.Run(() => store.RecordQueries(item));
     }
@@ -478,6 +482,7 @@ public partial class MainWindow : Window
             {
                 if (!ReferenceEquals(portals.GetValueOrDefault(account.Id), portal)) return;
                 if (logo is not null) portalLogos[SupplierPortal.LogoKey(account)] = logo;
+                if (logo is not null) PortalLogo.Save(new Uri(account.PortalUrl), logo);
                 account.LogoAvailable = logo is not null;
                 RefreshAccounts();
             });

@@ -37,9 +37,23 @@ public partial class MainWindow
                 Logo = portalLogos.GetValueOrDefault(SupplierPortal.LogoKey(account))
             };
             if (portals.TryGetValue(account.Id, out var portal)) shortcut.SetProgress(portal.SignInProgress);
+            var key = SupplierPortal.LogoKey(account);
+            if (shortcut.Logo is null && !requestedLogos.ContainsKey(key) && SupplierAccount.TryPortalUri(account.PortalUrl, out var address))
+                requestedLogos[key] = LoadLogoAsync(key, address);
             return shortcut;
         }).ToArray();
         UpdateSupplierScrollButtons();
+    }
+
+    // A supplier's logo: bundled, cached from an earlier session, or read from the portal's own icons.
+    private async Task<BitmapSource?> LoadLogoAsync(string key, Uri address)
+    {
+        var logo = await PortalLogo.GetAsync(address, lifetime.Token);
+        if (logo is null || lifetime.IsCancellationRequested) return logo;
+        portalLogos[key] = logo;
+        foreach (var shortcut in SupplierShortcuts.Items.OfType<SupplierShortcut>().Where(item => SupplierPortal.LogoKey(item.Account) == key))
+            shortcut.Logo = logo;
+        return logo;
     }
 
     private SupplierShortcut? ShortcutOf(Guid id) =>
