@@ -456,7 +456,7 @@ public partial class MainWindow : Window
                 RefreshAccounts();
                 SaveAccounts();
                 UpdatePreparationBanner();
-                MaybeOfferContinuousLearning();
+                UpdateBulkApprovalButton();
             });
             portal.SignInProgressChanged += progress => Dispatcher.BeginInvoke(() =>
             {

@@ -112,13 +112,6 @@ public partial class MainWindow
         if (openSettings) SetPage(AccountsPage, SettingsNavigation);
     }
 
-    private void MaybeOfferContinuousLearning()
-    {
-        if (continuousLearning is null || !accounts.Any(account => account.LastPreparation == SupplierPreparation.Searchable)) return;
-        BulkApproveStockSuggestions.IsEnabled = !searchPending && !cartAddPending && !batchSignInPending
-            && continuousLearning.Current.Shared.SupportsFlexibleCodes;
-    }
-
     private void SaveAccounts() => TrySaveAccounts(accounts);
 
     private void UpdateSupplierManagement()

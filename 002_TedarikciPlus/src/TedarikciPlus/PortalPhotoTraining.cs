@@ -17,10 +17,7 @@ internal static class PortalTrainingProfiles
         {
             var profiles = JsonNode.Parse(File.ReadAllText(path)) as JsonArray ?? throw new JsonException("Eğitim dosyası okunamadı.");
             var kept = new JsonArray([.. profiles.Where(profile => profile?["Key"]?.GetValue<string>() != key).Select(profile => profile?.DeepClone())]);
-            if (kept.Count == profiles.Count) continue;
-            var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try { File.WriteAllText(temporary, kept.ToJsonString()); File.Move(temporary, path, true); }
-            finally { File.Delete(temporary); }
+            if (kept.Count != profiles.Count) SupplierRuleFiles.Save(path, kept);
         }
     }
 }
@@ -43,21 +40,17 @@ internal static class PortalPhotoTraining
         path ??= LocalPath;
         if (profile is null || profile.Key.Length == 0 || !PortalSearchProfiles.IsRoute(profile.Route)
             || profile.NoImages != (profile.Control is null)) return false;
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(temporary, JsonSerializer.Serialize(Read(path).Where(item => item.Key != profile.Key).Append(profile)));
-            File.Move(temporary, path, true);
+            SupplierRuleFiles.Save(path, Read(path).Where(item => item.Key != profile.Key).Append(profile).ToArray());
             return true;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return false; }
-        finally { try { File.Delete(temporary); } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { } }
     }
 
     internal static PortalPhotoProfile[] Read(string? path = null)
     {
-        try { return JsonSerializer.Deserialize<PortalPhotoProfile[]>(File.ReadAllText(path ?? LocalPath)) ?? []; }
+        try { return SupplierRuleFiles.Read<PortalPhotoProfile[]>(path ?? LocalPath) ?? []; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return []; }
     }
 
