@@ -43,7 +43,11 @@ public sealed class MainWindowTests
         var release = SignedPackages.Sign(new ReleaseManifest("99.0.0", "", "package.zip", 10, new string('0', 64), []),
             other.ExportPkcs8PrivateKeyPem());
         await Assert.ThrowsAsync<InvalidDataException>(() => AppUpdates.PrepareAsync(null!, release, null, CancellationToken.None));
-        AppUpdates.ConfirmStartup(["--minimized"]);
+        var id = Guid.NewGuid().ToString("N");
+        var folder = Directory.CreateDirectory(Path.Combine(AccountStore.DirectoryPath, "Updates", id)).FullName;
+        File.WriteAllText(Path.Combine(folder, "plan.json"), "{}");
+        AppUpdates.ConfirmStartup(["--minimized", id]);
+        Assert.False(File.Exists(Path.Combine(folder, "ack.json")));
         Assert.Throws<InvalidDataException>(() => AppUpdates.ConfirmStartup(["--updated", "../../elsewhere"]));
     }
 }

@@ -154,9 +154,11 @@ public sealed class PortalTests
         var account = new SupplierAccount(Guid.NewGuid(), "Örnek", "", "u", "p", url);
         Assert.Throws<InvalidDataException>(() => SharedSupplierCatalog.Accept([profile with { SignIn = null! }]));
         SharedSupplierCatalog.Accept([profile]);
+        var cache = Path.Combine(AccountStore.DirectoryPath, "shared-supplier-catalog.json");
+        var kept = File.ReadAllText(cache);
         SharedSupplierCatalog.Accept([]);
         Assert.Null(SharedSupplierCatalog.Find(account));
-        SharedSupplierCatalog.Accept([profile]);
+        File.WriteAllText(cache, kept); // a new start: the file as the last run left it, nothing in memory
         SharedSupplierCatalog.LoadCache();
         Assert.Equal("/ara", SharedSupplierCatalog.Find(account)?.Search.Route);
     }

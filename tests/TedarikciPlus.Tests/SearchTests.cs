@@ -161,10 +161,12 @@ public sealed class SearchTests
         Assert.Null(LearnedPortalSearch.ReadSnapshot("null"));
     }
 
+    // A brand that only one supplier sells routes its codes to that supplier alone; a compact code is searched flexibly.
     [Fact]
-    public void BrandRouteSearchesItsSupplierFirstAndCompactCodesAreFlexible()
+    public void ExclusiveBrandRouteKeepsOnlyItsSupplierAndCompactCodesAreFlexible()
     {
-        var route = new BrandSupplierRoute("KRAFTVOLL", "dinamik", true);
+        var route = new BrandSupplierMemory(TestData.Folder()).FindRoute("KRAFTVOLL 12345", OfferSearchMode.Automatic)!;
+        Assert.True(route.Exclusive);
         var dinamik = new SupplierAccount(Guid.NewGuid(), "Dinamik Oto", "", "", "", "https://bayi.adaoto.com.tr/web/login");
         Assert.False(route.Skips(dinamik));
         Assert.True(route.Skips(Account("Birinci Oto", "b2b.birinci.example")));

@@ -35,6 +35,20 @@ public sealed class SignInTests
         Assert.False(client.IsLeaseValid);
     }
 
+    // A purchase request without the company address is stopped with the form's own message before anything is sent;
+    // a complete one goes out to the licence server, which refuses it.
+    [Fact]
+    public async Task LicenceRequestWithoutAnAddressNamesTheFieldAndACompleteOneReachesTheServer()
+    {
+        await using var server = await RefusingLicenseServer.StartAsync(0);
+        using var client = Client(server.Url.AbsoluteUri, server.CertificateSha256);
+        var form = new LicenseRequestSubmission("Oto Parça Ltd", "Ayşe Yılmaz", "a@example.com", "0212 555 01 01", null, null, null, null);
+
+        var missing = Assert.Throws<HttpRequestException>(() => { _ = client.SubmitRequestAsync(form); });
+        Assert.Equal((HttpStatusCode.BadRequest, "Firma adresini girin (en fazla 1000 karakter)."), (missing.StatusCode, missing.Message));
+        await Assert.ThrowsAsync<LicenseApiException>(() => client.SubmitRequestAsync(form with { Address = "Merkez Mah. 1" }));
+    }
+
     [Theory]
     [InlineData("http://localhost:8443/", "")]
     [InlineData("https://localhost:8443/v1/", "")]

@@ -68,7 +68,7 @@ public partial class LicenseRequestWindow : Window
         catch (HttpRequestException hex)
         {
             ShowMessage(hex.StatusCode is System.Net.HttpStatusCode.BadRequest or System.Net.HttpStatusCode.UnprocessableEntity
-                ? "Talep bilgileri kabul edilmedi; alanları kontrol edip yeniden deneyin."
+                ? hex.Message
                 : "Talep şu anda gönderilemedi. Programın internet erişimini veya antivirüs engelini kontrol edin.");
         }
         catch
