@@ -109,7 +109,8 @@ public partial class MainWindow : Window
             var measurements = new List<SearchMeasurement>();
             var progress = new List<string>();
             var liveResolver = continuousLearning?.Current ?? resolver;
-            var successful = results.ToDictionary(item => item.Account.Id, static item => item.Result.Offers.ToHashSet(ReferenceEqualityComparer.Instance));
+            var successful = results.ToDictionary(item => item.Account.Id, static item => item.Result.Offers
+                .Where(offer => item.Stock?.Suggestions.Contains(offer) != true).ToHashSet(ReferenceEqualityComparer.Instance));
             var stockEvidence = new Dictionary<(ProductIdentity Product, Guid AccountId), HashSet<string>>();
             foreach (var item in results)
             {

@@ -73,6 +73,18 @@ public sealed class SearchTests
         Assert.False(outcomes[2].Result.Completed);
     }
 
+    // A portal's own search answer becomes the supplier's result with the stock code report read from it; a refused
+    // answer asks for the portal's sign-in.
+    [Fact]
+    public void PortalAnswerCarriesItsStockCodeReportAndARefusalAsksForSignIn()
+    {
+        var report = new StockCodeReport(1, 0, 0, 0, ["/Items"], ["/Code"], false);
+        var answer = B2bPortalSearch.Describe(new(200, [Offer("Mepa", "BOSCH", "BOSCH 0986452041", 410m)], report), "BOSCH 0986452041");
+        Assert.Equal(("BOSCH 0986452041 için 1 sonuç", true), (answer.Status, answer.Completed));
+        Assert.Same(report, answer.CodeReport);
+        Assert.Equal(PortalTrainingStep.SignIn, B2bPortalSearch.Describe(new(401, null), "BOSCH 0986452041").Training);
+    }
+
     private sealed class Clock : TimeProvider
     {
         internal DateTimeOffset Now = DateTimeOffset.UnixEpoch;

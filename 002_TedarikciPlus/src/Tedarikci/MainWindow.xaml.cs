@@ -225,7 +225,6 @@ public partial class MainWindow : Window
             if (!await SaveStockApprovalAsync(learning, approval, false)) return;
             CopyFeedback.Text = "Eşleştirme tercihiniz yönetici onayına gönderilmek üzere kaydedildi.";
             CopyFeedback.Visibility = Visibility.Visible;
-            if (generation == resultGeneration) refreshStockSearch?.Invoke();
         }
         finally
         {
@@ -234,6 +233,7 @@ public partial class MainWindow : Window
             UpdateAccountButtons();
             UpdateBulkApprovalButton();
         }
+        if (generation == resultGeneration) refreshStockSearch?.Invoke();
     }
 
     private async Task<bool> SaveStockApprovalAsync(ContinuousSearchLearning learning,
@@ -309,8 +309,9 @@ public partial class MainWindow : Window
             searchPending = true;
             UpdateAccountButtons();
             UpdateBulkApprovalButton();
-            try { if (await SaveStockApprovalAsync(learning, approval.Value, true)) refreshStockSearch?.Invoke(); }
+            try { if (!await SaveStockApprovalAsync(learning, approval.Value, true)) return; }
             finally { searchPending = false; load(); list.IsEnabled = undo.IsEnabled = true; UpdateAccountButtons(); UpdateBulkApprovalButton(); }
+            refreshStockSearch?.Invoke();
         };
         var panel = new DockPanel { Margin = new Thickness(16) };
         DockPanel.SetDock(count, Dock.Top);

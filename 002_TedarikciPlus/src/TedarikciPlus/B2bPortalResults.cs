@@ -8,7 +8,7 @@ namespace TedarikciPlus;
 /// <summary>
 /// Reads a supplier's ProductSearch responses inside the portal's WebView2 browser.
 /// </summary>
-internal sealed class B2bPortalResults : IDisposable
+internal sealed partial class B2bPortalResults : IDisposable
 {
     private static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
     private readonly CoreWebView2 browser;
@@ -316,8 +316,4 @@ internal sealed class B2bPortalResults : IDisposable
         browser.WebResourceResponseReceived -= OnResponse;
         browser.RemoveWebResourceRequestedFilter(searchFilter, CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
     }
-
-    internal sealed record Response(int Status, IReadOnlyList<PartOffer>? Offers,
-                                    StockCodeReport? CodeReport = null, string? Path = null,
-                                    DateTimeOffset? Requested = null);
 }

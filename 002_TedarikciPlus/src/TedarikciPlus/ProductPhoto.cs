@@ -10,7 +10,7 @@ public sealed class ProductPhoto : INotifyPropertyChanged
     internal ProductPhoto(BitmapSource image, Uri? address) { Image = image; Address = address; }
     public BitmapSource Image { get; private set; }
     // Shown where a product has no photo: missing art is a blank image.
-    internal static BitmapSource Placeholder { get; } = BlankImage();
+    public static BitmapSource Placeholder { get; } = BlankImage();
     private static BitmapSource BlankImage()
     {
         var image = BitmapSource.Create(1, 1, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, new byte[4], 4);

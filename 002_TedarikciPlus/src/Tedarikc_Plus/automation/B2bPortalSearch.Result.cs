@@ -15,4 +15,17 @@ static partial class B2bPortalSearch
 
         internal PortalTrainingStep? Training { get; init; }
     }
+
+    static Result LoginRequired() => new(
+        "Portal oturumu kapalı. Bayi portalını açıp giriş yapın.", [])
+    { Training = PortalTrainingStep.SignIn };
+
+    internal static Result Describe(B2bPortalResults.Response response, string reference) => (response switch
+    {
+        { Status: 401 or 403 } => LoginRequired(),
+        { Status: < 200 or >= 300 } => new Result($"Portal sorguyu tamamlayamadı (HTTP {response.Status}).", []),
+        { Offers: null } => new Result("Portal yanıt verdi, ancak ürün verisi okunamadı.", []),
+        { Offers.Count: 0 } => new Result($"{reference} için sonuç bulunamadı.", []) { Completed = true },
+        { Offers: { } offers } => new Result($"{reference} için {offers.Count} sonuç", offers) { Completed = true }
+    }) with { CodeReport = response.CodeReport };
 }

@@ -658,19 +658,6 @@ const findProductCommand = field => {
             return SearchTrainingRequired(status + " Paneli Eğit’te Ürün arama adımını yenileyin.");
         }
     }
-    static Result LoginRequired() => new(
-        "Portal oturumu kapalı. Bayi portalını açıp giriş yapın.", [])
-    { Training = PortalTrainingStep.SignIn };
-
-    static Result Describe(B2bPortalResults.Response response, string reference) => response switch
-    {
-        { Status: 401 or 403 } => LoginRequired(),
-        { Status: < 200 or >= 300 } => new Result($"Portal sorguyu tamamlayamadı (HTTP {response.Status}).", []),
-        { Offers: null } => new Result("Portal yanıt verdi, ancak ürün verisi okunamadı.", []),
-        { Offers.Count: 0 } => new Result($"{reference} için sonuç bulunamadı.", []) { Completed = true },
-        { Offers: { } offers } => new Result($"{reference} için {offers.Count} sonuç", offers) { Completed = true }
-    };
-
     internal static async Task<string?> SubmitSearchAsync(
         CoreWebView2 browser, string origin, string reference, CancellationToken cancellation) =>
         JsonSerializer.Deserialize<string>(

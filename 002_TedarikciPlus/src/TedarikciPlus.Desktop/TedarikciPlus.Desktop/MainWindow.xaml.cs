@@ -259,8 +259,7 @@ public partial class MainWindow : Window
         var tried = new HashSet<Uri>();
         async Task<bool> TryAsync(string? value)
         {
-            if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? candidate) ||
-                candidate == offer.ProductImageAddress || !tried.Add(candidate))
+            if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? candidate) || !tried.Add(candidate))
                 return false;
             BitmapSource? image = await ProductThumbnails.DownloadAsync(browser, address, candidate, token);
             if (image is null) return false;
@@ -378,11 +377,13 @@ public partial class MainWindow : Window
             {
                 await LoadSelectedPhotoAsync(offer, photo, account!, load.Token);
                 if (load.IsCancellationRequested) return;
+                offer.SyncPhoto();
                 image.Source = photo.Image ?? ProductPhoto.Placeholder;
                 status.Visibility = Visibility.Collapsed;
                 image.Visibility = photo.Image == null ? Visibility.Collapsed : Visibility.Visible;
                 placeholder.Visibility = photo.Image == null ? Visibility.Visible : Visibility.Collapsed;
-                offer.SyncPhoto();
+                download.IsEnabled = photo.Image != null;
+                original.Visibility = photo.Address == null ? Visibility.Collapsed : Visibility.Visible;
                 offerAccounts.TryGetValue(offer, out SupplierAccount? owner);
                 portalLink.Visibility = photo.Image == null && owner != null
                     ? Visibility.Visible : Visibility.Collapsed;
@@ -391,10 +392,12 @@ public partial class MainWindow : Window
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 status.Visibility = Visibility.Collapsed;
+                offer.SyncPhoto();
                 image.Source = photo.Image ?? ProductPhoto.Placeholder;
                 image.Visibility = photo.Image == null ? Visibility.Collapsed : Visibility.Visible;
                 placeholder.Visibility = photo.Image == null ? Visibility.Visible : Visibility.Collapsed;
-                offer.SyncPhoto();
+                download.IsEnabled = photo.Image != null;
+                original.Visibility = photo.Address == null ? Visibility.Collapsed : Visibility.Visible;
                 offerAccounts.TryGetValue(offer, out SupplierAccount? owner);
                 portalLink.Visibility = photo.Image == null && owner != null
                     ? Visibility.Visible : Visibility.Collapsed;
