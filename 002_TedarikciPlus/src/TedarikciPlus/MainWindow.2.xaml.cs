@@ -351,7 +351,7 @@ public partial class MainWindow : Window
     {
         if (searchPending || batchSignInPending || cartAddPending || Accounts.SelectedItem is not SupplierAccount account ||
             !SupplierAccount.TryPortalUri(account.PortalUrl, out _)) return;
-        GetSupplierPortal(account).ShowUsageCapture();
+        GetSupplierPortal(account).ShowTraining();
     }
 
     private void ResetAccountTraining(object sender, RoutedEventArgs e)
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
             if (session is not null)
             {
                 portal.ConfigureCapture(session.User.Id);
-                portal.CanStartCapture = () => !activeCaptureAccounts.Contains(account.Id) || activeCaptureAccounts.Count < licenseClient?.Current?.CaptureQuota;
+                portal.CanStartCapture = () => activeCaptureAccounts.Contains(account.Id) || activeCaptureAccounts.Count < licenseClient?.Current?.CaptureQuota;
                 portal.CaptureRecordingChanged += recording =>
                 {
                     if (recording) activeCaptureAccounts.Add(account.Id);
@@ -425,6 +425,7 @@ public partial class MainWindow : Window
                 portal.SendCapture = SendCaptureAsync;
             }
             portal.TrainingResetRequested += () => ResetSupplierTraining(account, portal);
+            portal.TrainingCompleted += () => SaveSupplierTrainingSession(account, portal);
             portal.SupportRequested += () => _ = RequestSupplierSupport(account);
             portal.PageChanged += page => Dispatcher.BeginInvoke(() =>
             {

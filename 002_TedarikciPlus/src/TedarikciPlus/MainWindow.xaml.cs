@@ -41,7 +41,7 @@ public partial class MainWindow
         }
 
         var issue = CartOfferIssue(offer, out var account, out var profile);
-        if (issue is not null || account is null)
+        if (issue is not null || profile is null)
         {
             CartSubmitStatus.Text = issue ?? "Sepet profili okunamadı.";
             return;

@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         }
         else
             CloseCartButton.Focus();
-        if (offer is not null && issue is null
+        if (offer is not null && issue is null && profile?.Rows is not null
                               && (offer.SaleQuantity is null || RequestPortal.Supports(account?.PortalUrl))
                               && account is not null
                               && resultPages.TryGetValue(account.Id, out var resultPage)

@@ -24,7 +24,7 @@ public partial class SupplierPortal
     StopSearchSetup();
     CapturePanel.Visibility = Visibility.Collapsed;
     setupLifetime = CancellationTokenSource.CreateLinkedTokenSource(browserLifetime.Token);
-    trainingRepair = repair;
+    trainingRepair = repair is PortalTrainingStep.SignIn ? null : repair; // every training starts at the sign-in step
     retrainAll = fromStart || endSession;
     if (endSession) {
       suppressAutomaticRestore = true;
@@ -43,14 +43,15 @@ public partial class SupplierPortal
     backgroundSignInActive = true;
     try {
       SetSignInProgress(new SupplierSignInProgress(SupplierSignInPhase.SigningIn, "Giriş yapılıyor…"));
-      await StartAsync();
+      using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation, browserLifetime.Token);
+      timeout.CancelAfter(TimeSpan.FromSeconds(45));
+      new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle(); // WebView2 starts only in a window with a handle
+      await StartAsync().WaitAsync(timeout.Token);
       if (Session is not { } browser || !SupplierAccount.TryPortalUri(account.PortalUrl, out var login)) {
         ReportSignInIssue("Portal başlatılamadı.");
         return;
       }
       var address = new B2bPortalAddress(login);
-      using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation, browserLifetime.Token);
-      timeout.CancelAfter(TimeSpan.FromSeconds(45));
       var submitted = false;
       while (!IsReady) {
         if (page == PortalPage.Credentials && documentAvailable && PortalSignIn.CanUseLearnedForm(account, address, browser.Source)) {
@@ -71,6 +72,7 @@ public partial class SupplierPortal
         await Task.Delay(350, timeout.Token);
       }
       CredentialsMatchCapture = submitted;
+      SetSignInProgress(new SupplierSignInProgress(SupplierSignInPhase.Ready, "Oturum açık"));
     } catch (OperationCanceledException) when (!cancellation.IsCancellationRequested && !browserLifetime.IsCancellationRequested) {
       ReportSignInIssue("Portal girişi zamanında tamamlanamadı. Portalı açıp girişi tamamlayın.");
     } catch (OperationCanceledException) {
