@@ -371,36 +371,32 @@ public partial class MainWindow : Window
             imagePreviewOpening = false;
             load.Cancel();
         };
+        // The loaded photo, or the placeholder, with the buttons that depend on it.
+        void ShowLoadedPhoto()
+        {
+            status.Visibility = Visibility.Collapsed;
+            offer.SyncPhoto();
+            image.Source = photo.Image ?? ProductPhoto.Placeholder;
+            image.Visibility = photo.Image == null ? Visibility.Collapsed : Visibility.Visible;
+            placeholder.Visibility = photo.Image == null ? Visibility.Visible : Visibility.Collapsed;
+            download.IsEnabled = photo.Image != null;
+            original.Visibility = photo.Address == null ? Visibility.Collapsed : Visibility.Visible;
+            offerAccounts.TryGetValue(offer, out SupplierAccount? owner);
+            portalLink.Visibility = photo.Image == null && owner != null
+                ? Visibility.Visible : Visibility.Collapsed;
+        }
         dialog.ContentRendered += async (_, _) =>
         {
             try
             {
                 await LoadSelectedPhotoAsync(offer, photo, account!, load.Token);
                 if (load.IsCancellationRequested) return;
-                offer.SyncPhoto();
-                image.Source = photo.Image ?? ProductPhoto.Placeholder;
-                status.Visibility = Visibility.Collapsed;
-                image.Visibility = photo.Image == null ? Visibility.Collapsed : Visibility.Visible;
-                placeholder.Visibility = photo.Image == null ? Visibility.Visible : Visibility.Collapsed;
-                download.IsEnabled = photo.Image != null;
-                original.Visibility = photo.Address == null ? Visibility.Collapsed : Visibility.Visible;
-                offerAccounts.TryGetValue(offer, out SupplierAccount? owner);
-                portalLink.Visibility = photo.Image == null && owner != null
-                    ? Visibility.Visible : Visibility.Collapsed;
+                ShowLoadedPhoto();
                 if (dialog.IsLoaded) dialog.Activate();
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                status.Visibility = Visibility.Collapsed;
-                offer.SyncPhoto();
-                image.Source = photo.Image ?? ProductPhoto.Placeholder;
-                image.Visibility = photo.Image == null ? Visibility.Collapsed : Visibility.Visible;
-                placeholder.Visibility = photo.Image == null ? Visibility.Visible : Visibility.Collapsed;
-                download.IsEnabled = photo.Image != null;
-                original.Visibility = photo.Address == null ? Visibility.Collapsed : Visibility.Visible;
-                offerAccounts.TryGetValue(offer, out SupplierAccount? owner);
-                portalLink.Visibility = photo.Image == null && owner != null
-                    ? Visibility.Visible : Visibility.Collapsed;
+                ShowLoadedPhoto();
             }
         };
         dialog.ShowDialog();
