@@ -393,7 +393,7 @@ public partial class MainWindow : Window
                 if (searchCancellation != null || searchPending) return;
                 searchPending = true;
                 try { results = await Query(openAccounts, lifetime.Token); RenderFinalResults(results, true); }
-                finally { searchPending = false; }
+                finally { searchPending = false; UpdateAccountButtons(); }
             };
             resumeStockSearch = ExpandSupplierAsync;
             SetSearchStatus(useManualSearch ? "Arama tamamlandı. Bilinen kodlar deneniyor; bilinmeyenler olduğu gibi bırakılıyor."

@@ -74,6 +74,9 @@ public sealed class CartTests
         Assert.False(profiles.TrySave(new PortalCartProfile("k", product, null, "/sepet", Rows, false, new PortalCartRemove(Control))));
         Assert.True(profiles.TrySave(new PortalCartProfile("k", product, null, "/sepet", Rows)));
         Assert.Equal("/sepet", Assert.Single(profiles.Read()).ViewRoute);
+        // A training that stopped after the add step is kept, but its missing rows can't carry a cart add.
+        Assert.True(profiles.TrySave(new PortalCartProfile("k", product)));
+        Assert.False(PortalCartProfiles.IsValid(Assert.Single(profiles.Read()).Rows));
     }
 
     // The cart window's source: who can show a cart, and what stops it before any portal is touched.

@@ -159,7 +159,7 @@ internal sealed partial class B2bPortalResults : IDisposable
         var pathsTried = rowPaths.Concat(mappedRowsPaths).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).Take(32).ToArray();
         if (products.ValueKind != JsonValueKind.Array)
         {
-            return (null, new StockCodeReport(0, 0, 0, 0, pathsTried, [], profile is not null));
+            return (null, new StockCodeReport(0, 0, 0, 0, pathsTried, [], profile is not null, false));
         }
 
         var warehouses = new Dictionary<int, string>();

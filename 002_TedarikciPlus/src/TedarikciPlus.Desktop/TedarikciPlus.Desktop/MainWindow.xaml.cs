@@ -398,6 +398,7 @@ public partial class MainWindow : Window
             {
                 ShowLoadedPhoto();
             }
+            catch (OperationCanceledException) when (load.IsCancellationRequested) { }
         };
         dialog.ShowDialog();
         }

@@ -71,7 +71,7 @@ internal sealed class PortalCartProfiles
 
     internal static bool IsValid(PortalCartOpen open) => IsCartRoute(open.Route) && IsControl(open.Control) && open.Control.Attribute is not ("tag" or "presence" or "position");
 
-    internal static bool IsValid(PortalCartRows rows) => IsCartRoute(rows.Route) && rows.Container is { Length: <= 600 } && Regex.IsMatch(rows.Container, "^(?:#[a-zA-Z][a-zA-Z0-9_-]*|[a-z][a-z0-9-]*)(?:>[a-z][a-z0-9-]*:nth-of-type\\([1-9][0-9]?\\)){0,16}$") && rows.RowTag is not null && Regex.IsMatch(rows.RowTag, "^[a-z][a-z0-9-]{0,29}$") && rows.Shape is { Length: <= 600 } && Regex.IsMatch(rows.Shape, "^[a-z][a-z0-9-]*(?:,[a-z][a-z0-9-]*)+$") && rows.Code >= 0 && rows.Quantity >= 0 && rows.Code != rows.Quantity && Math.Max(rows.Code, rows.Quantity) < rows.Shape.Split(',').Length;
+    internal static bool IsValid(PortalCartRows rows) => rows is not null && IsCartRoute(rows.Route) && rows.Container is { Length: <= 600 } && Regex.IsMatch(rows.Container, "^(?:#[a-zA-Z][a-zA-Z0-9_-]*|[a-z][a-z0-9-]*)(?:>[a-z][a-z0-9-]*:nth-of-type\\([1-9][0-9]?\\)){0,16}$") && rows.RowTag is not null && Regex.IsMatch(rows.RowTag, "^[a-z][a-z0-9-]{0,29}$") && rows.Shape is { Length: <= 600 } && Regex.IsMatch(rows.Shape, "^[a-z][a-z0-9-]*(?:,[a-z][a-z0-9-]*)+$") && rows.Code >= 0 && rows.Quantity >= 0 && rows.Code != rows.Quantity && Math.Max(rows.Code, rows.Quantity) < rows.Shape.Split(',').Length;
 
     internal static bool IsQuantity(PortalCartControl? control) => control is { Tag: "input" or "select" } && IsControl(control) && control.Attribute is not ("tag" or "presence");
 
