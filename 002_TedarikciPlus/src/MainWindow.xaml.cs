@@ -100,8 +100,7 @@ public partial class MainWindow : Window
             if (preview.Count > 25_000) for (var i = preview.Count - 1; i >= 25_000; i--) preview.RemoveAt(i);
         };
         SetSearchStatus($"{reference} · {openAccounts.Length} açık oturumda aranıyor…{skippedStatus}", false);
-        var engine = await Task.Run(() => smartSearchStore.LoadEngine(resolver, useManualSearch));
-        if (useManualSearch || resolver != null) query = engine.Analyze(reference);
+        SmartSearchEngine engine = null!;
         void RenderFinalResults(SupplierSearch.Outcome[] results, bool recordMeasurements = false)
         {
             var confirmedProcesses = new HashSet<PartOffer>(ReferenceEqualityComparer.Instance);
@@ -271,6 +270,8 @@ public partial class MainWindow : Window
         SupplierSearch.Outcome[] results = [];
         try
         {
+            engine = await Task.Run(() => smartSearchStore.LoadEngine(resolver, useManualSearch));
+            if (useManualSearch || resolver != null) query = engine.Analyze(reference);
             int completedSuppliers = 0;
             // Each supplier's own search: its rows enter the preview as they are read.
             Task<B2bPortalSearch.Result> searchAccount(SupplierAccount accountToQuery, string code, CancellationToken token) =>
@@ -392,8 +393,8 @@ public partial class MainWindow : Window
             {
                 if (searchCancellation != null || searchPending) return;
                 searchPending = true;
-                try { results = await Query(openAccounts, lifetime.Token); RenderFinalResults(results, true); }
-                finally { searchPending = false; UpdateAccountButtons(); }
+                try { completedSuppliers = 0; results = await Query(openAccounts, lifetime.Token); RenderFinalResults(results, true); }
+                finally { previewTimer.Stop(); searchPending = false; UpdateAccountButtons(); }
             };
             resumeStockSearch = ExpandSupplierAsync;
             SetSearchStatus(useManualSearch ? "Arama tamamlandı. Bilinen kodlar deneniyor; bilinmeyenler olduğu gibi bırakılıyor."

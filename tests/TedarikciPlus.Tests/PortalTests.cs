@@ -1,6 +1,7 @@
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using TedarikciPlus.Security;
 using Xunit;
@@ -101,6 +102,7 @@ public sealed class PortalTests
     public void UsageCaptureKeepsTheCallsAndDropsSecretsCookiesAndForeignSites()
     {
         var sanitizer = new HarSanitizer(["parola-123", "kullanici", "C1"]);
+        var encodedScript = Convert.ToBase64String(Encoding.UTF8.GetBytes("var key='parola-123';"));
         var har = JsonSerializer.SerializeToElement(new
         {
             log = new
@@ -112,17 +114,25 @@ public sealed class PortalTests
                         _task = "login", startedDateTime = "2026-12-10T10:00:00Z",
                         request = new
                         {
-                            method = "POST", url = "https://mepayedekparca.com/Account/Login?user=kullanici",
+                            method = "POST", url = "https://mepayedekparca.com/Account/Login?user=kullanici&%C5%9Fifre=gizli-7",
                             headers = new[] { new { name = "Cookie", value = "session=abc" } },
                             postData = new { mimeType = "application/json", text = """{"userName":"kullanici","password":"parola-123","code":"BOSCH 1"}""" }
                         },
                         response = new { status = 200, headers = Array.Empty<object>(), content = new { mimeType = "application/javascript", text = "var key='parola-123';" } }
+                    },
+                    new
+                    {
+                        _task = "login", startedDateTime = "2026-12-10T10:00:01Z",
+                        request = new { method = "GET", url = "https://mepayedekparca.com/app.js" },
+                        response = new { status = 200, content = new { mimeType = "text/javascript", encoding = "base64", text = encodedScript } }
                     }
                 }
             }
         });
         var archive = sanitizer.Archive(har, Account.PortalUrl, []).GetRawText();
         Assert.DoesNotContain("parola-123", archive);
+        Assert.DoesNotContain("gizli-7", archive);
+        Assert.DoesNotContain(encodedScript, archive);
         Assert.DoesNotContain("session=abc", archive);
         Assert.Contains("https://mepayedekparca.com/Account/", archive);
         Assert.Contains("BOSCH 1", archive);

@@ -207,15 +207,19 @@ internal sealed class SupplierCartSource(Func<SupplierAccount[]> accounts, Func<
         trace?.Invoke("cart removal submitted");
         if (result != "\"submitted\"") return false;
         using var verification = new CancellationTokenSource(TimeSpan.FromSeconds(12));
-        for (var attempt = 0; attempt < 25; attempt++)
+        try
         {
-            await Task.Delay(120, verification.Token);
-            var after = await LearnedRowsAsync(choice, verification.Token);
-            trace?.Invoke($"cart verification rows={after.Length}");
-            if (after.All(row => row.Code != selected.Code))
-                return before.Where(row => row.Code != selected.Code).OrderBy(row => row.Code)
-                    .SequenceEqual(after.OrderBy(row => row.Code));
+            for (var attempt = 0; attempt < 25; attempt++)
+            {
+                await Task.Delay(120, verification.Token);
+                var after = await LearnedRowsAsync(choice, verification.Token);
+                trace?.Invoke($"cart verification rows={after.Length}");
+                if (after.All(row => row.Code != selected.Code))
+                    return before.Where(row => row.Code != selected.Code).OrderBy(row => row.Code)
+                        .SequenceEqual(after.OrderBy(row => row.Code));
+            }
         }
+        catch (OperationCanceledException) when (verification.IsCancellationRequested) { }
         return false;
     }
 }

@@ -151,8 +151,8 @@ internal sealed partial class B2bPortalResults : IDisposable
         var mappedRowsPath = profile?.ProductsPath;
         if (mappedRowsPath is not null && mappedRowsPath != productsPath)
         {
-            products = PortalStockCodes.ExpandJson(PortalStockCodes.AtPath(response, mappedRowsPath));
-            if (products.ValueKind == JsonValueKind.Array) productsPath = mappedRowsPath;
+            var mappedProducts = PortalStockCodes.ExpandJson(PortalStockCodes.AtPath(response, mappedRowsPath));
+            if (mappedProducts.ValueKind == JsonValueKind.Array) (products, productsPath) = (mappedProducts, mappedRowsPath);
         }
         var rowPaths = containers.SelectMany(candidate => PortalStockCodes.DiscoverPaths([candidate.Item1], true, candidate.Item2));
         var mappedRowsPaths = productsPath is not null ? new[] { productsPath } : [];

@@ -102,9 +102,9 @@ internal sealed class HarSanitizer
         foreach (var pair in raw.Split('&', StringSplitOptions.RemoveEmptyEntries).Take(100))
         {
             var parts = pair.Split('=', 2);
-            var name = Name(Uri.UnescapeDataString(parts[0].Replace('+', ' ')));
+            var name = Uri.UnescapeDataString(parts[0].Replace('+', ' '));
             var value = parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "";
-            result.Add(new JsonObject { ["name"] = name, ["value"] = Parameter(name, value) });
+            result.Add(new JsonObject { ["name"] = Name(name), ["value"] = Parameter(name, value) });
         }
         return result;
     }
@@ -282,7 +282,7 @@ internal sealed class HarSanitizer
             var responseMime = Mime(Text(responseBody, "mimeType"));
             var bodyContent = (responseMime.Contains("json") || responseMime == "text/html" || responseMime.Contains("javascript")) &&
                               Text(responseBody, "encoding") == "" ? Body(Text(responseBody, "text"), false) : "";
-            if (responseMime.Contains("javascript") && Text(responseBody, "text").Length <= 524288)
+            if (responseMime.Contains("javascript") && Text(responseBody, "encoding") == "" && Text(responseBody, "text").Length <= 524288)
                 bodyContent = new HarTextSanitizer(Scrub, ResourceUrl)
                     .Clean(Text(responseBody, "text"), false);
             var status = Math.Clamp(Integer(response, "status"), 0, 599);

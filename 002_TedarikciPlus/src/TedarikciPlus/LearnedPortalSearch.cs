@@ -61,7 +61,7 @@ static partial class LearnedPortalSearch
     const labels = element => [element.id, element.className, element.getAttribute('name'), element.title,
         element.getAttribute('aria-label'), element.getAttribute('placeholder'), element.getAttribute('data-testid'),
         ...Array.from(element.labels ?? [], label => label.textContent)].map(normalize);
-    const blocked = /password|sifre|login|signin|logout|giris|captcha|guvenlik|verification|username|user name|kullanici|musteri kod|otp|checkout|siparis|order|basket|cart|sepet|satinal|buy|silme|delete|remove|save|kaydet|export|cikis|odeme|payment|temizle|\b(?:clear|reset)\b/;
+    const blocked = /password|sifre|login|signin|logout|giris|captcha|guvenlik|verification|username|user name|kullanici|musteri kod|otp|checkout|siparis|\border|basket|cart|sepet|satinal|buy|silme|delete|remove|save|kaydet|export|cikis|odeme|payment|temizle|\b(?:clear|reset)\b/;
     const fieldOk = element => element && visible(element) && !element.readOnly && !element.disabled
         && (element instanceof HTMLTextAreaElement || (element instanceof HTMLInputElement && ['text', 'search'].includes(element.type)))
         && !labels(element).some(value => blocked.test(value));

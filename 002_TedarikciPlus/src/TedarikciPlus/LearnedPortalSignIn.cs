@@ -138,7 +138,7 @@ const find = control => {
         if (target && target !== '_self') return 'external-target';
         const action = button.getAttribute('formaction') || form?.action;
         if (action && new URL(action, location.href).origin !== origin) return 'cross-origin-action';
-        if (button.tagName === 'A' && button.getAttribute('href') && new URL(button.href, location.href).origin !== origin) return 'cross-origin-action';
+        if (button.tagName === 'A' && button.getAttribute('href') && !button.href.startsWith('javascript:') && new URL(button.href, location.href).origin !== origin) return 'cross-origin-action';
         return null;
     };
     // Invisible reCAPTCHA is started by the portal's login handler. Its visible

@@ -431,7 +431,7 @@ public partial class MainWindow : Window
             {
                 // A tab may close while its final event is already queued.
                 if (!ReferenceEquals(portals.GetValueOrDefault(account.Id), portal)) return;
-                if (account.LastPreparation == SupplierPreparation.Ready) resultPages.Remove(account.Id);
+                if (account.LastPreparation == SupplierPreparation.Ready && resultPages.Remove(account.Id, out var stalePage)) stalePage.Dispose();
                 bool highlighted = account.UpdatePreparation(page.State, page.Step);
                 bool wasSearchable = account.LastPreparation == SupplierPreparation.Searchable;
                 bool searchable = portal.IsTrainingCaptureActive || wasSearchable || account.UpdateSearchOptions(page.HasSearchOptions);

@@ -18,10 +18,11 @@ public partial class MainWindow
         if (cartSubmitting || cartQuantityLookup is not null || searchPending || batchSignInPending ||
             CartOfferPreview.DataContext is not PartOffer offer)
             return;
+        var view = cartViewVersion;
         if (!await VerifyLicenseOnline())
             return;
         if (cartSubmitting || cartQuantityLookup is not null || searchPending || batchSignInPending ||
-            lifetime.IsCancellationRequested)
+            lifetime.IsCancellationRequested || view != cartViewVersion || CartOverlay.Visibility != Visibility.Visible)
             return;
 
         if (!int.TryParse(CartQuantityInput.Text.Trim(), System.Globalization.NumberStyles.None,
@@ -54,7 +55,6 @@ public partial class MainWindow
         }
 
         var page = resultPages[account.Id];
-        var view = cartViewVersion;
         cartSubmitting = true;
         ShowCartTraining(null);
         CartQuantityInput.IsEnabled = SubmitCartButton.IsEnabled = CloseCartButton.IsEnabled = false;

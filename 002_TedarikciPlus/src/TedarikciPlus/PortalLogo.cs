@@ -66,8 +66,8 @@ internal static class PortalLogo
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(logo));
-            using var stream = File.Create(temporary);
-            encoder.Save(stream);
+            using (var stream = File.Create(temporary))
+                encoder.Save(stream);
             File.Move(temporary, destination, overwrite: true);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)

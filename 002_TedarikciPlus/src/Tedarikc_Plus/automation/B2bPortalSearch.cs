@@ -131,7 +131,7 @@ const findProductCommand = field => {
     const branded = normalize(`${brand} ${code}`), body = row ? normalize(row.innerText || row.textContent) : branded;
     return {
       exact: codeToken(code) === wantedCode && (!wantedBrand || normalize(brand) === wantedBrand),
-      identifier: codeToken(code) === wantedCode && (!wantedBrand || branded === wantedCode),
+      identifier: codeToken(code) === wantedCode && (!wantedBrand || codeToken(brand) === codeToken(wantedBrand)),
       pack: normalize(item.displayKey ?? item.DisplayKey),
       maker: body.endsWith('x satin al') ? null : 'excluded-column'
     };
@@ -385,7 +385,7 @@ const findProductCommand = field => {
         {
             // Leave the original results visible when navigation support changes.
         }
-        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
         {
         }
         return false;

@@ -76,7 +76,7 @@ public partial class SupplierPortal
     } catch (OperationCanceledException) when (!cancellation.IsCancellationRequested && !browserLifetime.IsCancellationRequested) {
       ReportSignInIssue("Portal girişi zamanında tamamlanamadı. Portalı açıp girişi tamamlayın.");
     } catch (OperationCanceledException) {
-    } catch (Exception error) when (error is COMException or InvalidOperationException or JsonException) {
+    } catch (Exception error) when (error is COMException or InvalidOperationException or JsonException or HttpRequestException) {
       ReportSignInIssue(error is RequestPortal.PortalException ? error.Message : "Giriş formu okunamadı. Portalı açıp girişi tamamlayın.");
     } finally {
       backgroundSignInActive = false;

@@ -1568,7 +1568,7 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
         ? "Kayıtlı bilgiler dolduruldu. Portalın Giriş düğmesini kullanın."
         : LearnedPortalSignIn.FailureMessage(result);
     } catch (OperationCanceledException) when (browserLifetime.IsCancellationRequested) {
-    } catch (Exception error) when (error is COMException or InvalidOperationException or JsonException) {
+    } catch (Exception error) when (error is COMException or InvalidOperationException or JsonException or HttpRequestException) {
       Status.Text = error is RequestPortal.PortalException ? error.Message : "Giriş formu okunamadı. Portalın giriş sayfasını yeniden açın.";
     }
   }

@@ -321,7 +321,8 @@ internal static class DynamicConcurrency
         var running = new List<Task>(count);
         for (var position = 0; position < count; position++)
         {
-            await slots.WaitAsync(cancellation);
+            try { await slots.WaitAsync(cancellation); }
+            catch (OperationCanceledException) { await Task.WhenAll(running); throw; }
             var current = position;
             running.Add(Run());
             async Task Run()
