@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace TedarikciPlus.Security;
 
@@ -76,8 +75,7 @@ internal static class SignedPackages
         {
             if (File.Exists(current) || Directory.Exists(current))
             {
-                var attributes = File.GetAttributes(current);
-                if ((attributes & FileAttributes.ReparsePoint) != 0)
+                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
                     throw new InvalidDataException("Güncelleme yolu bağlantı içeremez.");
             }
         }
@@ -98,8 +96,7 @@ internal static class SignedPackages
     {
         Validate(m);
         PlainPath(destination);
-        var info = new FileInfo(zip);
-        if (info.Length != m.Bytes || Hash(zip) != m.Sha256)
+        if (new FileInfo(zip).Length != m.Bytes || Hash(zip) != m.Sha256)
             throw new InvalidDataException("İndirilen paket bütünlüğü doğrulanamadı.");
         if (Directory.Exists(destination)) throw new IOException("Güncelleme hazırlama dizini zaten var.");
 

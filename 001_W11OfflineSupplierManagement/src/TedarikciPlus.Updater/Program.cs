@@ -32,8 +32,8 @@ internal static class Program
                        SignedPackages.Json)
                    ?? throw new InvalidDataException("Güncelleme planı eksik.");
         if (plan.Id != args[0]) throw new InvalidDataException("Güncelleme planı uyuşmuyor.");
-        var m = SignedPackages.Verify<ReleaseManifest>(plan.Release, ReleaseTrust.PublicKey);
-        if (Version.Parse(m.Version) <= System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(plan.Target, "TedarikciPlus.dll")).Version)
+        var manifest = SignedPackages.Verify<ReleaseManifest>(plan.Release, ReleaseTrust.PublicKey);
+        if (Version.Parse(manifest.Version) <= System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(plan.Target, "TedarikciPlus.dll")).Version)
             throw new InvalidDataException("Eski veya aynı sürüm kurulamaz.");
         Process? parent = null;
         try { parent = Process.GetProcessById(plan.ParentPid); } catch (ArgumentException) { }
@@ -62,7 +62,7 @@ internal static class Program
                     {
                         using var marker = JsonDocument.Parse(File.ReadAllText(ack));
                         if (marker.RootElement.GetProperty("id").GetString() == plan.Id
-                            && marker.RootElement.GetProperty("version").GetString() == m.Version) return true;
+                            && marker.RootElement.GetProperty("version").GetString() == manifest.Version) return true;
                     }
                     catch (Exception exception) when (exception is IOException or JsonException)
                     {
