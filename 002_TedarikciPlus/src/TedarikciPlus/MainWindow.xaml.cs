@@ -1,448 +1,533 @@
-using System.Diagnostics;
-using System.IO;
-using System.Security.Cryptography;
+using System.Collections.ObjectModel;
 using System.Text.Json;
+using System.IO;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
 using TedarikciPlus.Licensing;
+using TedarikciPlus.Security;
 
 namespace TedarikciPlus;
 
-public partial class MainWindow
+public partial class MainWindow : Window
 {
-    internal event Action<string> LicenseSessionEnded;
-
-    private async void SubmitCartOffer(object sender, RoutedEventArgs e)
+    private readonly List<string> recentSearches = [];
+    private RequestCartWindow? cartWindow;
+    private readonly Dictionary<object, object?> lightResources = [];
+    private readonly DispatcherTimer copyFeedbackTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    private readonly HashSet<Guid> restoringCartAccounts = [];
+    private LicenseApiClient? licenseClient;
+    private readonly DispatcherTimer licenseTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private Window? resultsWindow;
+    private string onlineSearchEngine = "Google";
+    private readonly ConditionalWeakTable<PartOffer, SupplierAccount> offerAccounts = [];
+    private readonly Dictionary<Guid, B2bPortalSearch.ResultPage> resultPages = [];
+    private PartOffer[] searchOffers = [];
+    private PartOffer[] matchingOffers = [];
+    private string matchDescription = "";
+    private (SupplierAccount Account, StockCodeReport Report)[] stockCodeReports = [];
+    private readonly ConditionalWeakTable<PartOffer, ProductPhoto> productPhotos = [];
+    private readonly ProductPhotoCache photoCache = new(64);
+    private PartOffer[] unfilteredResultRows = [];
+    private readonly HashSet<string> excludedSearchSuppliers = new(StringComparer.Ordinal);
+    private SearchSupplierChoice[] searchSupplierChoices = [];
+    private bool batchSignInPending;
+    private readonly HashSet<Guid> activeCaptureAccounts = [];
+    private readonly Dictionary<string, Task<BitmapSource?>> requestedLogos = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, BitmapSource> portalLogos = new(StringComparer.Ordinal);
+    private string? routedReference;
+    private DispatcherTimer? supplierScrollTimer;
+    private double supplierHoverSpeed;
+    private double? supplierScrollTarget;
+    private readonly StockSuggestionFeedback rejectedStockSuggestions = new();
+    private readonly SemaphoreSlim feedbackWrites = new(1, 1);
+    private SignedEnvelope? availableUpdate;
+    private DateTimeOffset lastUpdateCheck = DateTimeOffset.MinValue;
+    private string? updateCheckError;
+    private readonly BrandSupplierMemory brandSupplierMemory = new(AccountStore.DirectoryPath);
+    private Dictionary<string, decimal> supplierDiscounts = new(StringComparer.Ordinal);
+    private static string SupplierDiscountPath => Path.Combine(AccountStore.DirectoryPath, "supplier-discounts.json");
+    private bool supplierDiscountsAvailable = true;
+    private bool TrySaveSupplierDiscounts(Dictionary<string, decimal> updated)
     {
-        if (cartSubmitting || cartQuantityLookup is not null || searchPending || batchSignInPending ||
-            CartOfferPreview.DataContext is not PartOffer offer)
-            return;
-        var view = cartViewVersion;
-        if (!await VerifyLicenseOnline())
-            return;
-        if (cartSubmitting || cartQuantityLookup is not null || searchPending || batchSignInPending ||
-            lifetime.IsCancellationRequested || view != cartViewVersion || CartOverlay.Visibility != Visibility.Visible)
-            return;
+        try { SupplierRuleFiles.Save(SupplierDiscountPath, updated); }
+        catch (Exception error) when (IsStorageError(error)) { return false; }
+        supplierDiscounts = updated;
+        return true;
+    }
+    private void SetBrandRouteStatus(string? reference, string? message = null)
+    {
+        routedReference = reference;
+        BrandRouteStatus.Text = message ?? "";
+        BrandRoutePanel.Visibility = message is null ? Visibility.Collapsed : Visibility.Visible;
+    }
+    private void ReferenceChanged(object sender, TextChangedEventArgs e)
+    {
+        if (routedReference is not null && ReferenceInput.Text.Trim() != routedReference) SetBrandRouteStatus(null);
+    }
+    private SmartSearchStore smartSearchStore = new(AccountStore.DirectoryPath);
+    private readonly SupplierSearchGate supplierSearchGate = new();
+    private readonly SupplierQueryPacer supplierQueryPacer = new();
+    private ContinuousSearchLearning? continuousLearning;
+    private void RecordSupplierSearch(SupplierSearch.Outcome item)
+    {
+        brandSupplierMemory.Observe(item);
+        continuousLearning?.Enqueue([item]);
+        // A stock search that found the product shows how this supplier writes the brand's codes.
+        if (item.Stock is { Match: { } match, Plan: { } plan } && SearchResolver.IntegrationKey(item.Account.PortalUrl) is { } integration
+            && StockCodeShape.ForBase(match.Reference, plan.Input.BaseCode, plan.Input.Prefix) is { } shape)
+            continuousLearning?.EnqueueEvidence([new(integration, plan.Input.Prefix, plan.Input.BaseCode, shape.Prefix, shape.Separator, true)]);
+        SmartSearchStore store = smartSearchStore;
+        _ = Task.Run(() => store.RecordQueries(item));
+    }
+    private async void SearchWithoutBrandRouting(object sender, RoutedEventArgs e)
+    {
+        if (routedReference is not null && ReferenceInput.Text.Trim() == routedReference) await RunSupplierSearchAsync(ignoreBrandRouting: true);
+    }
 
-        if (!int.TryParse(CartQuantityInput.Text.Trim(), System.Globalization.NumberStyles.None,
-                System.Globalization.CultureInfo.InvariantCulture, out var quantity) || quantity <= 0)
+    private void SupplierStripChanged(object sender, ScrollChangedEventArgs e) => UpdateSupplierScrollButtons();
+    private void SupplierStripLayoutChanged(object sender, SizeChangedEventArgs e) => UpdateSupplierScrollButtons();
+    private void UpdateSupplierScrollButtons()
+    {
+        if (SupplierStrip is null || SupplierStripLayout is null) return;
+
+        bool overflowing = SupplierStrip.ExtentWidth > SupplierStripLayout.ActualWidth + 1;
+        SupplierScrollLeft.Visibility = SupplierScrollRight.Visibility = overflowing ? Visibility.Visible : Visibility.Collapsed;
+        SupplierScrollLeft.IsEnabled = overflowing && SupplierStrip.HorizontalOffset > .5;
+        SupplierScrollRight.IsEnabled = overflowing && SupplierStrip.HorizontalOffset < SupplierStrip.ScrollableWidth - .5;
+    }
+    private void SupplierStripMouseMove(object sender, MouseEventArgs e)
+    {
+        double x = e.GetPosition(SupplierStrip).X;
+        double edgeDistance = Math.Min(x, SupplierStrip.ViewportWidth - x);
+        int direction = x < SupplierStrip.ViewportWidth / 2 ? -1 : 1;
+        supplierHoverSpeed = e.LeftButton == MouseButtonState.Released && edgeDistance < 28
+            ? direction * (2 + 6 * (1 - Math.Clamp(edgeDistance / 28, 0, 1)))
+            : 0;
+        if (supplierHoverSpeed != 0 && SupplierStrip.ScrollableWidth > 0)
         {
-            CartSubmitStatus.Text = "Pozitif bir tam sayı girin.";
-            CartQuantityInput.Focus();
+            supplierScrollTarget = null;
+            StartSupplierScroll();
+        }
+    }
+    private void SupplierStripMouseLeave(object sender, MouseEventArgs e)
+    {
+        supplierHoverSpeed = 0;
+        if (supplierScrollTarget is null) supplierScrollTimer?.Stop();
+    }
+
+    private void ScrollSuppliersLeft(object sender, RoutedEventArgs e) => ScrollSuppliers(-1);
+    private void ScrollSuppliersRight(object sender, RoutedEventArgs e) => ScrollSuppliers(1);
+    private void ScrollSuppliers(int direction)
+    {
+        supplierHoverSpeed = 0;
+        double step = Math.Max(50, SupplierStrip.ViewportWidth * .65);
+        supplierScrollTarget = Math.Clamp((supplierScrollTarget ?? SupplierStrip.HorizontalOffset) + direction * step, 0, SupplierStrip.ScrollableWidth);
+        StartSupplierScroll();
+    }
+    private void StartSupplierScroll()
+    {
+        if (supplierScrollTimer is null)
+        {
+            supplierScrollTimer = new(DispatcherPriority.Input) { Interval = TimeSpan.FromMilliseconds(16) };
+            supplierScrollTimer.Tick += AdvanceSupplierScroll;
+            Closed += (_, _) => supplierScrollTimer.Stop();
+        }
+        supplierScrollTimer.Start();
+    }
+    private void AdvanceSupplierScroll(object? sender, EventArgs e)
+    {
+        double current = SupplierStrip.HorizontalOffset, maximum = SupplierStrip.ScrollableWidth;
+        if (!SupplierStrip.IsVisible || maximum <= 0)
+        {
+            supplierScrollTarget = null;
+            supplierHoverSpeed = 0;
+            supplierScrollTimer?.Stop();
             return;
         }
 
-        var saleQuantity = cartSaleQuantity;
-        if (saleQuantity != null && !saleQuantity.Accepts(quantity))
+        if (supplierScrollTarget is { } target)
         {
-            CartSubmitStatus.Text = saleQuantity.Message;
-            CartQuantityInput.Focus();
-            return;
+            double clamped = Math.Clamp(target, 0, maximum);
+            double distance = clamped - current;
+            bool finish = Math.Abs(distance) <= 1 || !SystemParameters.ClientAreaAnimation;
+            SupplierStrip.ScrollToHorizontalOffset(finish ? clamped : current + distance * .23);
+            if (!finish) return;
+            supplierScrollTarget = null;
         }
-
-        var issue = CartOfferIssue(offer, out var account, out var profile);
-        if (issue is not null || profile is null)
+        else if (supplierHoverSpeed != 0 && SupplierStrip.IsMouseOver && Mouse.LeftButton == MouseButtonState.Released)
         {
-            CartSubmitStatus.Text = issue ?? "Sepet profili okunamadı.";
-            return;
-        }
-        portals.TryGetValue(account.Id, out var portal);
-        if (portal?.IsVisible == true)
-        {
-            CartSubmitStatus.Text = "İşleme başlamak için açık toptancı penceresinden Panele dön’ü seçin.";
-            return;
-        }
-
-        var page = resultPages[account.Id];
-        cartSubmitting = true;
-        ShowCartTraining(null);
-        CartQuantityInput.IsEnabled = SubmitCartButton.IsEnabled = CloseCartButton.IsEnabled = false;
-        CartSubmitStatus.Text = account.Supplier + " portalındaki mevcut sonuç kullanılıyor…";
-        UpdateAccountButtons();
-        var recommendation = CartRecommendation(offer);
-        B2bPortalSearch.CartResult result;
-        try
-        {
-            result = await B2bPortalSearch.AddToCartAsync(account, offer, quantity, profile, page, lifetime.Token);
-            if (result.RestoreResults is not null)
-                restoringCartAccounts.Add(account.Id);
-
-            CartSubmitStatus.Text = result.RestoreResults is null
-                ? result.Message
-                : result.Message + Environment.NewLine + "Arama sonuçları hazırlanıyor…";
-            if (result.AdditionConfirmed)
-                SetCartSavingsStatus(result.SavingsStatus(recommendation, quantity));
-            ShowCartTraining(result.Training);
-            CartQuantityInput.IsEnabled = SubmitCartButton.IsEnabled = !result.BlockResubmission && result.Training is null;
-        }
-        finally
-        {
-            cartSubmitting = false;
-            CloseCartButton.IsEnabled = true;
-            UpdateAccountButtons();
-        }
-        if (result.RestoreResults is not { } restore)
-            return;
-        var restored = false;
-        try
-        {
-            restored = await restore();
-        }
-        finally
-        {
-            restoringCartAccounts.Remove(account.Id);
-            if (!restored && resultPages.TryGetValue(account.Id, out var currentPage) && ReferenceEquals(currentPage, page))
+            double next = Math.Clamp(current + supplierHoverSpeed, 0, maximum);
+            if (next != current)
             {
-                resultPages.Remove(account.Id);
-                page.Dispose();
-            }
-            if (view == cartViewVersion && CartOverlay.Visibility == Visibility.Visible)
-                CartSubmitStatus.Text = restored
-                    ? result.Message
-                    : result.Message + Environment.NewLine + "Sonraki ekleme için aramayı yenileyin.";
-            UpdateAccountButtons();
-        }
-    }
-
-    private void ShowCartTraining(PortalTrainingStep? step)
-    {
-        RepairCartTrainingButton.Tag = step;
-        RepairCartTrainingButton.Visibility = step.HasValue ? Visibility.Visible : Visibility.Collapsed;
-    }
-
-    private void RepairCartTraining(object sender, RoutedEventArgs e)
-    {
-        if (cartAddPending || searchPending || batchSignInPending ||
-            RepairCartTrainingButton.Tag is not PortalTrainingStep step ||
-            CartOfferPreview.DataContext is not PartOffer offer)
-            return;
-        CartOfferIssue(offer, out var account, out _);
-        if (account is not null)
-            GetSupplierPortal(account).ShowTraining(step, false);
-    }
-
-    private void CloseCartPreview(object sender, RoutedEventArgs e) => CloseCart();
-    private void DismissCartPreview(object sender, MouseButtonEventArgs e) => CloseCart();
-    private void HandleDesignKeys(object sender, KeyEventArgs e)
-    {
-        if (e.Key != Key.Escape || CartOverlay.Visibility != Visibility.Visible)
-            return;
-        CloseCart();
-        e.Handled = true;
-    }
-
-    private void CloseCart(bool restoreFocus = true)
-    {
-        if (cartSubmitting || CartOverlay.Visibility != Visibility.Visible)
-            return;
-        cartQuantityLookup?.Cancel();
-        cartQuantityLookup = null;
-        CartOverlay.Visibility = Visibility.Collapsed;
-        CartOfferPreview.ClearValue(FrameworkElement.DataContextProperty);
-        CartNavigation.ClearValue(Button.TagProperty);
-        if (activeNavigation is not null) activeNavigation.Tag = "Active";
-        if (restoreFocus && cartTrigger?.Focus() != true) activeNavigation?.Focus();
-        cartTrigger = null;
-    }
-
-    internal void InitializeLicense(LicenseApiClient client)
-    {
-        licenseClient = client;
-        if (client.Current is SessionLease session)
-            smartSearchStore = new SmartSearchStore(
-                Path.Combine(AccountStore.DirectoryPath, "Users", session.User.Id.ToString("N")), AccountStore.DirectoryPath);
-        continuousLearning = ContinuousSearchLearning.Connect(AccountStore.DirectoryPath)
-            ?? ContinuousSearchLearning.Connect(AccountStore.DirectoryPath, client);
-        SharedSupplierCatalog.UseDrafts = client.Current?.User.Role == "owner";
-        UpdateSupplierManagement();
-        RefreshSharedSuppliers();
-        UpdateLicenseDisplay();
-        lastLicenseCheck = Stopwatch.GetTimestamp();
-        licenseTimer.Tick += async (_, _) =>
-        {
-            if (licenseEnded) return;
-            if (!client.IsLeaseValid)
-            {
-                EndLicensedSession("Lisans doğrulamasının süresi doldu. Devam etmek için tekrar giriş yapın.");
+                SupplierStrip.ScrollToHorizontalOffset(next);
                 return;
             }
-            if (licenseCheckPending || Stopwatch.GetElapsedTime(lastLicenseCheck) < TimeSpan.FromSeconds(20))
-                return;
-            await VerifyLicenseOnline();
+        }
+        supplierScrollTimer?.Stop();
+    }
+
+    private async void CheckForUpdate(object sender, RoutedEventArgs e)
+    {
+        lastUpdateCheck = DateTimeOffset.MinValue;
+        await CheckForUpdateAsync();
+        if (updateCheckError is not null)
+            AppMessageBox.Show(this, "Güncelleme kontrolü tamamlanamadı. " + updateCheckError, "Güncelleme", icon: MessageBoxImage.Warning);
+        else if (availableUpdate is null)
+            AppMessageBox.Show(this, $"Yeni bir sürüm bulunamadı. Mevcut sürüm: {typeof(MainWindow).Assembly.GetName().Version!.ToString(3)}", "Güncelleme", icon: MessageBoxImage.Information);
+    }
+
+    private bool exiting;
+    private readonly AccountStore store;
+    private List<SupplierAccount> accounts = [];
+    private bool storageAvailable = true;
+    private readonly CancellationTokenSource lifetime = new();
+    private readonly Dictionary<Guid, SupplierPortal> portals = [];
+    private System.Windows.Forms.NotifyIcon? trayIcon;
+    private System.Drawing.Icon? trayBrandIcon;
+    private bool searchPending;
+    private CancellationTokenSource? searchCancellation;
+
+    public MainWindow()
+        : this(new AccountStore()) { }
+
+    internal MainWindow(AccountStore store)
+    {
+        this.store = store;
+        InitializeComponent();
+        ModalThemeBridge.Toggle = ThemeToggleButton;
+        RefreshSearchBrands([]);
+        InitializeDesign();
+        InitializeOnlineSearch();
+        LoadSupplierDiscounts();
+        try
+        {
+            accounts = store.Read();
+        }
+        catch (Exception error) when (IsStorageError(error))
+        {
+            storageAvailable = false;
+            SetAccountStatus("Hesap dosyası açılamadı. Kayıtlı veriler korunuyor.", isError: true);
+        }
+        RefreshAccounts();
+        SetPage(SearchPage, SearchNavigation);
+        Loaded += (_, _) => { InitializeResultsWindow(); ReferenceInput.Focus(); ShowNextSignInNotice(); };
+        IsVisibleChanged += (_, _) =>
+        {
+            if (IsVisible) Dispatcher.BeginInvoke(ShowNextSignInNotice);
+            else foreach (SupplierShortcut child in SupplierShortcuts.Items.OfType<SupplierShortcut>()) child.NotificationOpen = false;
         };
-        licenseTimer.Start();
-        InputManager.Current.PreProcessInput += CheckLicenseBeforeInput;
+        Closing += (_, args) =>
+        {
+            if (!exiting && portals.Count > 0)
+            {
+                args.Cancel = true;
+                foreach (SupplierPortal portal in portals.Values) portal.Hide();
+                resultsWindow?.Hide();
+                Hide();
+                ShowTrayIcon();
+            }
+        };
         Closed += (_, _) =>
         {
-            InputManager.Current.PreProcessInput -= CheckLicenseBeforeInput;
-            licenseTimer.Stop();
-            client.Dispose();
+            lifetime.Cancel();
+            cartWindow?.Close();
+            resultsWindow?.Close();
+            ReleaseResultPages();
+            continuousLearning?.Close();
+            foreach (Guid id in portals.Keys.ToArray()) ClosePortal(id);
+            System.Windows.Forms.NotifyIcon? trayIcon = this.trayIcon;
+            if (trayIcon is not null)
+            {
+                trayIcon.Visible = false;
+                trayIcon.ContextMenuStrip?.Dispose();
+                trayIcon.Dispose();
+                trayBrandIcon?.Dispose();
+            }
         };
     }
-
-    private void CheckLicenseBeforeInput(object sender, PreProcessInputEventArgs args)
+    private void ShowTrayIcon()
     {
-        if (licenseEnded || licenseClient?.IsLeaseValid == true)
-            return;
-        args.Cancel();
-        Dispatcher.BeginInvoke(() => EndLicensedSession("Lisans doğrulamasının süresi doldu. Tekrar giriş yapın."));
-    }
-
-    private void UpdateLicenseDisplay()
-    {
-        var session = licenseClient?.Current;
-        if (session is null)
-            return;
-        LicenseSummary.Text = session.User.Role == "owner"
-            ? "Uygulama sahibi · Süre sınırı yok"
-            : $"{session.License?.Company} · Bitiş: {session.License?.ExpiresAt.ToLocalTime():dd.MM.yyyy HH:mm}";
-        ManageLicensesButton.Visibility = session.User.Role == "owner" || session.User.CompanyManager
-            ? Visibility.Visible : Visibility.Collapsed;
-        ManageLicensesButton.Content = session.User.Role == "owner"
-            ? "Web yönetim paneli" : "Firma kullanıcıları";
-    }
-
-    private async Task<bool> VerifyLicenseOnline()
-    {
-        if (licenseEnded || licenseClient is null)
-            return false;
-        licenseCheckPending = true;
-        try
+        if (trayIcon is null)
         {
-            await licenseClient.ValidateAsync(lifetime.Token);
-            lastLicenseCheck = Stopwatch.GetTimestamp();
-            UpdateLicenseDisplay();
-            if (DateTimeOffset.UtcNow - lastUpdateCheck > TimeSpan.FromMinutes(5))
-                _ = CheckForUpdateAsync();
-            if (DateTimeOffset.UtcNow - lastSupplierSync > TimeSpan.FromMinutes(1) &&
-                !searchPending && !batchSignInPending && !cartAddPending)
-                RefreshSharedSuppliers();
-            return !licenseEnded;
-        }
-        catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
-        {
-            return false;
-        }
-        catch (Exception error) when (IsLicenseError(error))
-        {
-            EndLicensedSession(error is LicenseApiException
-                ? error.Message
-                : "Lisans sunucusuyla bağlantı kesildi. Bağlantınızı kontrol edip tekrar giriş yapın.");
-            return false;
-        }
-        finally
-        {
-            licenseCheckPending = false;
-        }
-    }
-
-    private static bool IsLicenseError(Exception error) =>
-        error is LicenseApiException or HttpRequestException or OperationCanceledException
-        or ObjectDisposedException or IOException or JsonException or CryptographicException;
-
-    private void EndLicensedSession(string message)
-    {
-        AdapterRuntime.Clear();
-        if (licenseEnded) return;
-        licenseEnded = true;
-        licenseTimer.Stop();
-        lifetime.Cancel();
-        exiting = true;
-        IsEnabled = false;
-        foreach (var window in Application.Current.Windows.Cast<Window>().ToArray())
-            if (window != this)
+            System.Windows.Resources.StreamResourceInfo? iconResource = Application.GetResourceStream(new Uri("pack://application:,,,/TedarikciPlus;component/Assets/Raldatra.ico"));
+            if (iconResource is not null)
             {
-                window.IsEnabled = false;
-                window.Hide();
+                using Stream iconStream = iconResource.Stream;
+                using var icon = new System.Drawing.Icon(iconStream);
+                trayBrandIcon = (System.Drawing.Icon)icon.Clone();
             }
-        Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        Close();
-        Dispatcher.BeginInvoke(() => LicenseSessionEnded?.Invoke(message));
-    }
-
-    private void ManageLicenses(object sender, RoutedEventArgs e)
-    {
-        var session = licenseClient?.Current;
-        if (session is null || !licenseClient!.IsLeaseValid) return;
-        if (session.User.Role == "owner")
-            Process.Start(new ProcessStartInfo(licenseClient.AdminPanelUri.AbsoluteUri) { UseShellExecute = true });
-        else if (session.User.CompanyManager)
-            new CompanyUsersWindow(licenseClient) { Owner = this }.ShowDialog();
-    }
-
-    private async void SignOutApplication(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            if (licenseClient is not null)
-                await licenseClient.LogoutAsync(lifetime.Token);
+            var menu = new System.Windows.Forms.ContextMenuStrip();
+            menu.Items.Add("TedarikçiPlus'ı aç", null, (_, _) => RestoreFromTray());
+            menu.Items.Add("Tamamen çık", null, (_, _) => { exiting = true; Close(); });
+            trayIcon = new System.Windows.Forms.NotifyIcon { Icon = trayBrandIcon ?? System.Drawing.SystemIcons.Application, Text = "TedarikçiPlus · Toptancı oturumları", ContextMenuStrip = menu };
+            trayIcon.DoubleClick += (_, _) => RestoreFromTray();
         }
-        catch (Exception error) when (IsLicenseError(error)) { }
-        EndLicensedSession("Oturumunuz kapatıldı.");
+        trayIcon.Visible = true;
+    }
+    internal void RestoreFromTray()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
+        if (trayIcon is not null) trayIcon.Visible = false;
     }
 
-    private static string SearchEngineSettingsPath =>
-        Path.Combine(AccountStore.DirectoryPath, "search-engine.txt");
-
-    private void InitializeOnlineSearch()
+    private void ShowSearch(object sender, RoutedEventArgs e)
     {
-        initializingOnlineSearch = true;
-        try
-        {
-            if (File.Exists(SearchEngineSettingsPath))
+        SetPage(SearchPage, SearchNavigation);
+        ReferenceInput.Focus();
+    }
+
+    private void ShowAccounts(object sender, RoutedEventArgs e)
+    {
+        SetPage(AccountsPage, SettingsNavigation);
+        NewAccountButton.Focus();
+    }
+
+
+    private static void Animate(UIElement element)
+    {
+        if (!SystemParameters.ClientAreaAnimation) return;
+        var offset = new TranslateTransform();
+        element.RenderTransform = offset;
+        TimeSpan duration = TimeSpan.FromMilliseconds(220);
+        element.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(.4, 1, duration));
+        offset.BeginAnimation(TranslateTransform.YProperty,
+            new DoubleAnimation(8, 0, duration) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } });
+    }
+
+    private async void SearchSuppliers(object sender, RoutedEventArgs e) => await RunSupplierSearchAsync();
+
+    private void StopSupplierSearch(object sender, RoutedEventArgs e)
+    {
+        CancellationTokenSource? cancellation = searchCancellation;
+        if (cancellation is null || cancellation.IsCancellationRequested) return;
+        cancellation.Cancel();
+        UpdateAccountButtons();
+        SetSearchStatus("Arama durduruluyor… Gelen sonuçlar korunuyor.", false);
+    }
+    private async void TestSupplierSearch(object sender, RoutedEventArgs e)
+    {
+        if (Accounts.SelectedItem is not SupplierAccount account) return;
+
+        SetPage(SearchPage, SearchNavigation);
+        await RunSupplierSearchAsync(account);
+    }
+    private void AnimateIncomingResult(object sender, DataGridRowEventArgs e)
+    {
+        if (Results.ItemsSource is not ObservableCollection<PartOffer> || !SystemParameters.ClientAreaAnimation) return;
+
+        var offset = new TranslateTransform();
+        e.Row.RenderTransform = offset;
+        TimeSpan duration = TimeSpan.FromMilliseconds(180);
+        offset.BeginAnimation(TranslateTransform.YProperty,
+            new DoubleAnimation(-7, 0, duration)
             {
-                var engine = File.ReadAllText(SearchEngineSettingsPath).Trim();
-                if (OnlineSearchEngines.Contains(engine))
-                    onlineSearchEngine = engine;
-            }
-        }
-        catch (Exception error) when (IsStorageError(error))
-        {
-            AppMessageBox.Show(this, "Arama motoru ayarı okunamadı. Bu oturumda Google kullanılacak.", "Arama motoru",
-                MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None);
-        }
-        DefaultSearchEngine.ItemsSource = OnlineSearchEngines;
-        DefaultSearchEngine.SelectedItem = onlineSearchEngine;
-        initializingOnlineSearch = false;
+                FillBehavior = FillBehavior.Stop,
+                EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
+            });
+        e.Row.BeginAnimation(UIElement.OpacityProperty,
+            new DoubleAnimation(.2, 1, duration) { FillBehavior = FillBehavior.Stop });
     }
 
-    private void ChangeDefaultSearchEngine(object sender, SelectionChangedEventArgs e)
+    private void ConnectAccount(object sender, RoutedEventArgs e)
     {
-        if (initializingOnlineSearch || DefaultSearchEngine.SelectedItem is not string engine || engine == onlineSearchEngine)
-            return;
-        var temporaryFile = SearchEngineSettingsPath + ".tmp";
+        if (Accounts.SelectedItem is not SupplierAccount account) return;
+        OpenSupplierPortal(account);
+    }
+
+    private void SetupAccountSearch(object sender, RoutedEventArgs e)
+    {
+        if (searchPending || batchSignInPending || cartAddPending || Accounts.SelectedItem is not SupplierAccount account ||
+            !SupplierAccount.TryPortalUri(account.PortalUrl, out _)) return;
+        GetSupplierPortal(account).ShowTraining();
+    }
+
+    private void ResetAccountTraining(object sender, RoutedEventArgs e)
+    {
+        if (Accounts.SelectedItem is SupplierAccount account) ResetSupplierTraining(account, this);
+    }
+
+    private void ResetSupplierTraining(SupplierAccount account, Window owner)
+    {
+        if (!SharedSupplierCatalog.IsTraining(account)) return;
+        if (searchPending || batchSignInPending || cartAddPending ||
+            !SupplierAccount.TryPortalUri(account.PortalUrl, out _)) return;
+        string key = PortalSearchProfiles.Key(account);
+        SupplierAccount[] related = accounts.Where(item => PortalSearchProfiles.Key(item) == key).ToArray();
+        string relatedNote = related.Length > 1
+            ? "\n\nAynı portal adresini kullanan diğer hesapların eğitimleri de sıfırlanacak."
+            : "";
+        if (AppMessageBox.Show(owner,
+            account.Supplier + " için tüm eğitimleri sıfırlamak istediğinize emin misiniz?\n\n" +
+            "Giriş alanları ve login düğmesi, arama, sepete ekleme, sepet okuma ve görsel eğitimleri silinecek. Eğitimi en baştan verebileceksiniz. Hesap bilgileriniz korunacak." + relatedNote,
+            "Eğitimleri sıfırla", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+
+        foreach (SupplierAccount item in related) ClosePortal(item.Id);
         try
         {
-            Directory.CreateDirectory(AccountStore.DirectoryPath);
-            File.WriteAllText(temporaryFile, engine);
-            File.Move(temporaryFile, SearchEngineSettingsPath, true);
-            onlineSearchEngine = engine;
+            PortalTrainingProfiles.Reset(account);
         }
-        catch (Exception error) when (IsStorageError(error))
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
-            DefaultSearchEngine.SelectedItem = onlineSearchEngine;
-            AppMessageBox.Show(this, "Arama motoru ayarı kaydedilemedi. Önceki seçiminiz korunuyor.", "Arama motoru",
-                MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None);
-        }
-    }
-
-    private void SearchProductOnline(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: PartOffer offer })
+            SetAccountStatus("Eğitimler sıfırlanamadı. Yerel eğitim dosyalarına erişimi kontrol edin.", isError: true);
+            AppMessageBox.Show(this, "Eğitimler sıfırlanamadı. Yerel eğitim dosyalarını ve erişim izinlerini kontrol edin.", "Eğitimleri sıfırla", icon: MessageBoxImage.Warning);
             return;
-        try
-        {
-            using var _ = Process.Start(new ProcessStartInfo(
-                BuildOnlineSearchAddress(onlineSearchEngine, offer).AbsoluteUri) { UseShellExecute = true });
         }
-        catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
-        {
-            AppMessageBox.Show(ResultDialogOwner, "İnternet araması açılamadı. Varsayılan tarayıcınızı kontrol edin.",
-                "İnternette ara", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None);
-        }
+        SetAccountStatus(account.Supplier + " eğitimleri sıfırlandı. Eğitimi adım adım yeniden verebilirsiniz.");
+        GetSupplierPortal(account).ShowTraining(endSession: true);
     }
 
-    private void ReleaseResultPages()
+    private async void RepairSearchTraining(object sender, RoutedEventArgs e)
     {
-        resultGeneration++;
-        foreach (var page in resultPages.Values)
-            page.Dispose();
-        resultPages.Clear();
-        productPhotos.Clear();
+        if (searchPending || batchSignInPending || cartAddPending ||
+            sender is not FrameworkElement { DataContext: SearchTrainingAction action }) return;
+        SupplierAccount? account = accounts.Find(account => account.Id == action.Account.Id && account.SignInRevision == action.Account.SignInRevision);
+        if (account is null) return;
+        if (SharedSupplierCatalog.IsTraining(account)) GetSupplierPortal(account).ShowTraining(action.Step);
+        else await RequestSupplierSupport(account);
+    }
+    private void OpenSupplierPortal(SupplierAccount account)
+    {
+        if (cartAddPending ||
+            !SupplierAccount.TryPortalUri(account.PortalUrl, out _)) return;
+        if (!RequestPortal.Supports(account) && SharedSupplierCatalog.Find(account) is null) { GetSupplierPortal(account).ShowUsageCapture(); return; }
+        GetSupplierPortal(account).ShowPortal();
     }
 
-    private PartOffer PresentOffer(PartOffer offer, string supplierLabel, SupplierAccount account,
-        AssessedOffer assessment = null, StockSuggestionKey suggestion = null, bool shareSuggestionReport = false,
-        string approvedProductQuery = null, ProductIdentity matchedProduct = null,
-        bool suggestionMatchesSearch = false, bool? suggestionHighConfidence = null,
-        string matchReason = null, string suggestionReason = null)
+    private SupplierPortal GetSupplierPortal(SupplierAccount account)
     {
-        var portalPrice = assessment?.PriceBasis is var basis && basis is not null && offer.Price is { } basisPrice
-            ? $"{basisPrice.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"))} {(basis.Currency == "TRY" ? "₺" : basis.Currency)}"
-            : offer.PortalPrice;
-        var presentedOffer = OfferPricing.ApplySupplierDiscount(offer,
-            supplierDiscounts.GetValueOrDefault(SupplierRuleFiles.SupplierKey(account)));
-        var priceBasis = assessment?.PriceBasis is { } priceBasisValue
-            ? $"{priceBasisValue.Quantity:G29} {priceBasisValue.Unit} · KDV {(priceBasisValue.IncludesVat ? "dahil" : "hariç")} · {priceBasisValue.Currency}"
-            : null;
-        var discountDetails = presentedOffer.OriginalPriceLabel is { } originalPrice
-            ? $"Portal fiyatı: {originalPrice} · {presentedOffer.SupplierDiscountLabel}"
-            : null;
-        var row = presentedOffer with
+        if (!portals.TryGetValue(account.Id, out var portal))
         {
-            Supplier = supplierLabel,
-            PortalPrice = discountDetails is null ? portalPrice : presentedOffer.PortalPrice,
-            Photo = offer.Photo ?? productPhotos.GetValue(offer, row =>
-                new ProductPhoto(null, row.RequestProduct is null ? row.ProductImageAddress : null)),
-            PriceBasisLabel = priceBasis is null ? discountDetails :
-                discountDetails is null ? priceBasis : $"{priceBasis}\n{discountDetails}",
-            StockSuggestion = suggestion,
-            StockSuggestionMatchesSearch = suggestionMatchesSearch,
-            StockSuggestionHighConfidence = suggestionHighConfidence,
-            StockSuggestionReason = suggestionReason,
-            ApprovedProductQuery = approvedProductQuery,
-            MatchedProduct = matchedProduct,
-            ShareStockSuggestionReport = shareSuggestionReport,
-            MatchLabel = approvedProductQuery is not null
-                ? "Onaylı ürün eşleşmesi" : matchReason ?? (suggestion is not null ? "Eşleştirme onayı bekleniyor" :
-                assessment?.Match switch
+            portal = new SupplierPortal(account) { Owner = this };
+            portals.Add(account.Id, portal);
+            SessionLease? session = licenseClient?.Current;
+            if (session is not null)
+            {
+                portal.ConfigureCapture(session.User.Id);
+                portal.CanStartCapture = () => activeCaptureAccounts.Contains(account.Id) || activeCaptureAccounts.Count < licenseClient?.Current?.CaptureQuota;
+                portal.CaptureRecordingChanged += recording =>
                 {
-                    ProductMatch.Verified => "Doğrulanmış eşleşme",
-                    ProductMatch.Possible => "Olası eşleşme",
-                    ProductMatch.Unverified => "Ürün eşleşmesi doğrulanamadı",
-                    _ => null
-                })
-        };
-        offerAccounts.Add(row, account);
-        return row;
+                    if (recording) activeCaptureAccounts.Add(account.Id);
+                    else { activeCaptureAccounts.Remove(account.Id); SaveSupplierTrainingSession(account, portal); }
+                };
+                portal.SendCapture = SendCaptureAsync;
+            }
+            portal.TrainingResetRequested += () => ResetSupplierTraining(account, portal);
+            portal.TrainingCompleted += () => SaveSupplierTrainingSession(account, portal);
+            portal.SupportRequested += () => _ = RequestSupplierSupport(account);
+            portal.PageChanged += page => Dispatcher.BeginInvoke(() =>
+            {
+                // A tab may close while its final event is already queued.
+                if (!ReferenceEquals(portals.GetValueOrDefault(account.Id), portal)) return;
+                if (account.LastPreparation == SupplierPreparation.Ready && resultPages.Remove(account.Id, out var stalePage)) stalePage.Dispose();
+                bool highlighted = account.UpdatePreparation(page.State, page.Step);
+                bool wasSearchable = account.LastPreparation == SupplierPreparation.Searchable;
+                bool searchable = portal.IsTrainingCaptureActive || wasSearchable || account.UpdateSearchOptions(page.HasSearchOptions);
+                RefreshSessionSummary();
+                if (highlighted) Animate(PreparationBanner);
+                bool preparationDiscovery = account.Training?.Phase == SessionTrainingPhase.SearchReady && !highlighted && !wasSearchable && searchable;
+                if (highlighted || preparationDiscovery || searchable != wasSearchable)
+                {
+                    (int signedIn, int preparing) = SignInProgress();
+                    int trainingCount = accounts.Count(account => account.Training?.Phase.InProgress() == true);
+                    SetStatus(page.Summary, preparationSignInReported: true, preparationSignedIn: signedIn, preparationPreparing: preparing, preparationTraining: trainingCount);
+                }
+                bool journeySignedIn = account.CredentialsMatchCapture && (page.State == SupplierPreparation.Submitted || page.State == SupplierPreparation.Ready ||
+                    page.State == SupplierPreparation.Searchable);
+                JourneyNotice.Update(journeySignedIn);
+                if (portal.ReportedPreparation == SupplierPreparation.NeedsAction) ShowNextSignInNotice();
+                if (portal.ReportedPreparation == SupplierPreparation.Searchable)
+                {
+                    if (signInIssues.Remove(account.Id)) RefreshSessionSummary();
+                    ShowNextSignInNotice();
+                }
+                UpdateSessionNotification(account);
+                RefreshAccounts();
+                SaveAccounts();
+                UpdatePreparationBanner();
+                UpdateBulkApprovalButton();
+            });
+            portal.SignInProgressChanged += progress => Dispatcher.BeginInvoke(() =>
+            {
+                if (!ReferenceEquals(portals.GetValueOrDefault(account.Id), portal) || progress == SupplierSignInProgress.Unknown) return;
+                account.UpdateProgress(progress);
+                account.CredentialsMatchCapture = portal.CredentialsMatchCapture;
+                UpdateSessionNotification(account);
+                RefreshAccounts();
+                SaveAccounts();
+                if (progress != SupplierSignInProgress.Completed) return;
+                bool freshAccount = FreshTraining(account);
+                (int signedIn, int preparing) = SignInProgress();
+                int trainingCount = accounts.Count(account => account.Training?.Phase.InProgress() == true);
+                SetStatus($"{account.Supplier} giriş tamamlandı. Bir sonraki oturumda otomatik işlem yapılacak.",
+                    preparationSignInReported: true, preparationSignedIn: signedIn, preparationPreparing: preparing, preparationTraining: trainingCount);
+                JourneyNotice.Update(account.CredentialsMatchCapture);
+                ShowSettingsTransitionNotice(freshAccount
+                    ? $"{account.Supplier} bağlantısı tamamlandı. Arama ayarları hazırlanıyor."
+                    : $"{account.Supplier} oturum bilgisi yenilendi. Arama sonuçları için yeniden giriş gerekiyorsa portalda gösterilecek.",
+                    freshAccount);
+            });
+            portal.LogoAvailable += logo => Dispatcher.BeginInvoke(() =>
+            {
+                if (!ReferenceEquals(portals.GetValueOrDefault(account.Id), portal)) return;
+                if (logo is not null) portalLogos[SupplierPortal.LogoKey(account)] = logo;
+                if (logo is not null) PortalLogo.Save(new Uri(account.PortalUrl), logo);
+                account.LogoAvailable = logo is not null;
+                RefreshAccounts();
+            });
+            portal.ResultsImported += response => Dispatcher.BeginInvoke(() =>
+            {
+                if (!ReferenceEquals(portals.GetValueOrDefault(account.Id), portal)) return;
+                if (!SupplierSearchGuard.ShouldRefreshResultDisplay(rowResultsInvalidatedByMatching, searchPending || batchSignInPending || cartAddPending, Results is
+                {
+                    ActualWidth: > 0,
+                    ActualHeight: > 0,
+                    IsVisible: true
+                })) return;
+                RefreshSearchResults(response, account);
+            });
+        }
+        return portal;
     }
 
-    private void ShowOffers(PartOffer[] offers, PartOffer[] priceMatches = null, string searchedReference = null)
+
+    private void ClosePortal(Guid id)
     {
-        var recommendations = OfferPricing.LocalRecommendations(priceMatches ?? offers, searchedReference);
-        var rows = offers
-            .Select(offer => (offer, price: OfferPricing.LocalPrice(offer)))
-            .OrderBy(item => item.offer.IsStockSuggestion)
-            .ThenByDescending(item => item.offer.Availability == StockAvailability.Available)
-            .ThenBy(item => item.price is null)
-            .ThenBy(item => item.price)
-            .ThenByDescending(item => recommendations.ContainsKey(item.offer))
-            .Select(item => item.offer)
-            .ToArray();
-        SetResultRows(rows, recommendations, canSortPrice: true);
+        if (resultPages.Remove(id, out B2bPortalSearch.ResultPage? detachedPage)) detachedPage.Dispose();
+        if (!portals.Remove(id, out SupplierPortal? portal)) return;
+
+        UpdateSupplierReadiness(id, false);
+        portal.EndSessionOnClose = true;
+        portal.Close();
+        portal.Dispose();
+        RefreshSessionSummary();
     }
 
-    private void SetResultRows(PartOffer[] rows,
-        IReadOnlyDictionary<PartOffer, PriceRecommendation> recommendations, bool canSortPrice)
+    private async void ReferenceKeyDown(object sender, KeyEventArgs e)
     {
-        unfilteredResultRows = rows;
-        resultRecommendations = recommendations;
-        resultCanSortPrice = canSortPrice;
-        RefreshSearchBrands(searchOffers.Concat(rows));
-        ApplyResultFilters();
+        if (e.Key != Key.Enter) return;
+
+        e.Handled = true;
+        await RunSupplierSearchAsync();
     }
 
-    private void ResetSearchResults()
+    private void AddAccount(object sender, RoutedEventArgs e) => OpenAccountEditor();
+
+    private void EditAccount(object sender, RoutedEventArgs e)
     {
-        ReleaseResultPages();
-        searchOffers = [];
-        matchingOffers = [];
-        verifiedRecommendations = null;
-        showingAlternatives = false;
-        priceSearchReference = null;
-        matchDescription = "";
-        SearchBrandQuery.Text = "";
-        RefreshSearchBrands([]);
-        AlternativesButton.Visibility = Visibility.Collapsed;
-        SearchMatchStatus.Visibility = Visibility.Collapsed;
-        SearchDetailsButton.Visibility = Visibility.Collapsed;
-        SearchTrainingActions.ItemsSource = null;
-        SetBrandRouteStatus(null, null);
-        refreshStockSearch = null;
-        resumeStockSearch = null;
-        BulkApproveStockSuggestions.Visibility = Visibility.Collapsed;
-        UndoStockRejection.Visibility = Visibility.Collapsed;
-        SetStockCodeReports([]);
+        if (Accounts.SelectedItem is not SupplierAccount account) return;
+        OpenAccountEditor(account);
     }
 }
