@@ -29,15 +29,7 @@ const find = control => {
         && !element.closest('[hidden],[inert],[aria-hidden=true]')
         && (element.checkVisibility?.({ opacityProperty: true, visibilityProperty: true, contentVisibilityAuto: true })
             ?? getComputedStyle(element).visibility === 'visible');
-    const find = control => {
-    if (!control) return null;
-    let matches;
-    try {
-        matches = control.Attribute === 'path' ? [...document.querySelectorAll(control.Name)]
-            : [...document.getElementsByTagName(control.Tag)].filter(element => element.getAttribute(control.Attribute) === control.Name);
-    } catch { return null; }
-    return matches.length === 1 && matches[0].tagName.toLowerCase() === control.Tag ? matches[0] : null;
-};
+""" + "\n    " + Locate + "\n" + """
     const describe = element => {
         const Tag = element.tagName.toLowerCase();
         for (const Attribute of ['id', 'name', 'data-testid']) {
@@ -104,15 +96,7 @@ const find = control => {
         && !element.closest('[hidden],[inert],[aria-hidden=true]')
         && (element.checkVisibility?.({ opacityProperty: true, visibilityProperty: true, contentVisibilityAuto: true })
             ?? getComputedStyle(element).visibility === 'visible');
-    const find = control => {
-    if (!control) return null;
-    let matches;
-    try {
-        matches = control.Attribute === 'path' ? [...document.querySelectorAll(control.Name)]
-            : [...document.getElementsByTagName(control.Tag)].filter(element => element.getAttribute(control.Attribute) === control.Name);
-    } catch { return null; }
-    return matches.length === 1 && matches[0].tagName.toLowerCase() === control.Tag ? matches[0] : null;
-};
+""" + "\n    " + Locate + "\n" + """
     const customer = find(profile.Customer), user = find(profile.User), password = find(profile.Password);
     let button = find(profile.Submit);
     const editable = field => field?.tagName === 'INPUT' && visible(field) && !field.disabled && !field.readOnly;
