@@ -71,7 +71,7 @@ sealed class B2bPortalAddress
     {
         if (IsSameOrigin(address))
         {
-            return Origin == "https://b2b.parcabul.com.tr" && new Uri(address).AbsolutePath.Equals("/Login.aspx", StringComparison.OrdinalIgnoreCase) || new Uri(address).AbsolutePath.TrimEnd('/').Equals(basePath + "/web/login", StringComparison.OrdinalIgnoreCase) || (RequestPortal.IsMepaFamily(Origin) && ((new Uri(address).AbsolutePath.TrimEnd('/').ToLowerInvariant() switch
+            return Origin == "https://b2b.parcabul.com.tr" && new Uri(address).AbsolutePath.Equals("/Login.aspx", StringComparison.OrdinalIgnoreCase) || new Uri(address).AbsolutePath.TrimEnd('/').Equals(basePath + LoginSuffix, StringComparison.OrdinalIgnoreCase) || (RequestPortal.IsMepaFamily(Origin) && ((new Uri(address).AbsolutePath.TrimEnd('/').ToLowerInvariant() switch
             {
                 "/account/index" => true,
                 "/account/login" => true,
@@ -117,8 +117,7 @@ sealed class B2bPortalAddress
             }
             if (method == "POST")
             {
-                Uri uri = new Uri(address);
-                return uri.Segments.LastOrDefault()?.TrimEnd(new char[1] { '/' }) switch
+                return new Uri(address).Segments.LastOrDefault()?.TrimEnd('/') switch
                 {
                     string segment when segment.Equals("ProductSearch", StringComparison.OrdinalIgnoreCase) => true,
                     string segment when segment.Equals("ProductSearchSpecial", StringComparison.OrdinalIgnoreCase) => true,
@@ -132,18 +131,17 @@ sealed class B2bPortalAddress
 
     private static string EntryBasePath(string path)
     {
-        int num = path.LastIndexOf("/web/", StringComparison.OrdinalIgnoreCase);
-        if (num >= 0)
+        int index = path.LastIndexOf("/web/", StringComparison.OrdinalIgnoreCase);
+        if (index >= 0)
         {
-            return path.Substring(0, num);
+            return path.Substring(0, index);
         }
         if (!path.EndsWith("/web", StringComparison.OrdinalIgnoreCase))
         {
             return "";
         }
-        string text = path;
-        return text.Substring(0, text.Length - 4);
+        return path.Substring(0, path.Length - 4);
     }
 
-    internal static Uri LegacyAdaOrigin { get; } = new Uri("https://bayi.adaoto.com.tr/web/login");
+    internal static Uri LegacyAdaOrigin { get; } = new Uri(LegacyAdaLoginUrl);
 }

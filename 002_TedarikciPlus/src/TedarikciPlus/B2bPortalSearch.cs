@@ -427,8 +427,7 @@ const findProductCommand = field => {
         return minimum is { } required && count >= required && count.HasValue ||
             minimum is null && snapshot.Unreadable == 0 ? count : null;
     }
-    private static Result SearchTrainingRequired(string status =
-        "Ürün araması tanınmadı. Paneli Eğit’i açıp Ürün arama adımını tamamlayın.") => new(
+    private static Result SearchTrainingRequired(string status = SetupRequired) => new(
         status, [])
     { Training = PortalTrainingStep.Search };
 

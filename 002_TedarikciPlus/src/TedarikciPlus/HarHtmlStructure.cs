@@ -53,7 +53,7 @@ internal sealed class HarHtmlStructure
             return value.Equals("post", StringComparison.OrdinalIgnoreCase) ? "post" : "get";
         if (key is "colspan" or "rowspan")
             return int.TryParse(value, out var i) && i is > 0 and < 100 ? i.ToString() : "1";
-        return "[REDACTED]";
+        return HarSanitizer.Redacted;
     }
 
     internal JsonObject Parse(string html)

@@ -122,7 +122,7 @@ internal sealed class HarSanitizer
 
     internal string Body(string text, bool request = false)
     {
-        if (Encoding.UTF8.GetByteCount(text) > 524288) return "";
+        if (Encoding.UTF8.GetByteCount(text) > SupplierCaptureLimits.MaxBodyBytes) return "";
         try
         {
             if (text.TrimStart().StartsWith('<'))
@@ -282,7 +282,7 @@ internal sealed class HarSanitizer
             var responseMime = Mime(Text(responseBody, "mimeType"));
             var bodyContent = (responseMime.Contains("json") || responseMime == "text/html" || responseMime.Contains("javascript")) &&
                               Text(responseBody, "encoding") == "" ? Body(Text(responseBody, "text"), false) : "";
-            if (responseMime.Contains("javascript") && Text(responseBody, "encoding") == "" && Text(responseBody, "text").Length <= 524288)
+            if (responseMime.Contains("javascript") && Text(responseBody, "encoding") == "" && Text(responseBody, "text").Length <= SupplierCaptureLimits.MaxBodyBytes)
                 bodyContent = new HarTextSanitizer(Scrub, ResourceUrl)
                     .Clean(Text(responseBody, "text"), false);
             var status = Math.Clamp(Integer(response, "status"), 0, 599);

@@ -199,7 +199,7 @@ internal sealed partial class RequestCartWindow : Window
  }
 
  void AskRemoveCartRow(object sender,RoutedEventArgs e)
- {if(sender is FrameworkElement{DataContext:CartItem item}){deleteTrigger=(FrameworkElement)sender;AskRemove(item);}}
+ {if(sender is FrameworkElement{DataContext:CartItem item} trigger){deleteTrigger=trigger;AskRemove(item);}}
 
  internal void AskRemove(CartItem item)
  {

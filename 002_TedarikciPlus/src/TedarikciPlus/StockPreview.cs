@@ -39,6 +39,6 @@ internal static class StockPreview
             }
             warehouses.Add(new WarehouseStock(warehouse, value));
         }
-        return ((StockAvailability)(any ? 1 : none ? 2 : 0), [.. warehouses]);
+        return (any ? StockAvailability.Available : none ? StockAvailability.Unavailable : StockAvailability.Unknown, [.. warehouses]);
     }
 }

@@ -13,7 +13,7 @@ internal sealed partial record SupplierAccount(
     string? LoginUrl = null, Guid SignInRevision = default)
 {
     public string PortalUrl => LoginUrl ?? (SupplierPortal.IsLegacyAdaOto(Supplier)
-        ? "https://bayi.adaoto.com.tr/web/login" : "");
+        ? B2bPortalAddress.LegacyAdaLoginUrl : "");
     public string PortalHost => TryPortalUri(PortalUrl, out var uri) ? uri.IdnHost : "Adres gerekli";
 
     internal static bool TryPortalUri(string? value, out Uri uri)

@@ -81,7 +81,7 @@ internal sealed partial class SupplierHarRecorder : IDisposable
         var safe = new JsonArray();
         if (raw.ValueKind == JsonValueKind.Object)
             foreach (var caught in raw.EnumerateObject().Take(100))
-                safe.Add(new JsonObject { ["name"] = caught.Name, ["value"] = "[REDACTED]" });
+                safe.Add(new JsonObject { ["name"] = caught.Name, ["value"] = HarSanitizer.Redacted });
         return safe;
     }
     private void OnResponded(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs args)
@@ -100,17 +100,17 @@ internal sealed partial class SupplierHarRecorder : IDisposable
         if (stopped || disposed) return;
         try
         {
-            using var doc = JsonDocument.Parse(args.ParameterObjectAsJson); var root = doc.RootElement; var id = Text(root, "requestId"); if (!TakePending(id, out var p)) return;
+            using var doc = JsonDocument.Parse(args.ParameterObjectAsJson); var root = doc.RootElement; var id = Text(root, "requestId"); if (!TakePending(id, out var item)) return;
             double encoded = root.TryGetProperty("encodedDataLength", out var value) ? value.GetDouble() : 0;
-            bool textual = p.Mime.Contains("json", StringComparison.OrdinalIgnoreCase) || p.Mime.Equals("text/html", StringComparison.OrdinalIgnoreCase) || p.Mime.Contains("javascript", StringComparison.OrdinalIgnoreCase);
-            if (!textual || encoded > 512 * 1024 || reads.Count >= 4) { Add(p, null); return; }
-            var read = ReadBody(id, p);
+            bool textual = item.Mime.Contains("json", StringComparison.OrdinalIgnoreCase) || item.Mime.Equals("text/html", StringComparison.OrdinalIgnoreCase) || item.Mime.Contains("javascript", StringComparison.OrdinalIgnoreCase);
+            if (!textual || encoded > SupplierCaptureLimits.MaxBodyBytes || reads.Count >= 4) { Add(item, null); return; }
+            var read = ReadBody(id, item);
             reads.Add(read);
             try { await read; } finally { reads.Remove(read); }
         }
         catch (Exception caught) when (IsRecordingFailure(caught)) { Omitted++; }
     }
-    private async Task ReadBody(string id, Pending p)
+    private async Task ReadBody(string id, Pending item)
     {
         string? stored = null;
         try
@@ -120,11 +120,11 @@ internal sealed partial class SupplierHarRecorder : IDisposable
             {
                 using var content = JsonDocument.Parse(raw); var root = content.RootElement; var value = Text(root, "body");
                 if (root.TryGetProperty("base64Encoded", out var encoded) && encoded.ValueKind == JsonValueKind.True) value = Encoding.UTF8.GetString(Convert.FromBase64String(value));
-                stored = Encoding.UTF8.GetByteCount(value) <= 512 * 1024 ? p.Mime.Contains("javascript", StringComparison.OrdinalIgnoreCase) ? new HarTextSanitizer(sanitizer.Scrub).Clean(value) : sanitizer.Body(value) : null;
+                stored = Encoding.UTF8.GetByteCount(value) <= SupplierCaptureLimits.MaxBodyBytes ? item.Mime.Contains("javascript", StringComparison.OrdinalIgnoreCase) ? new HarTextSanitizer(sanitizer.Scrub).Clean(value) : sanitizer.Body(value) : null;
             }
         }
         catch (Exception caught) when (IsRecordingFailure(caught)) { Omitted++; }
-        if (!disposed) Add(p, stored);
+        if (!disposed) Add(item, stored);
     }
     private void OnFailed(object? sender, CoreWebView2DevToolsProtocolEventReceivedEventArgs args)
     {
@@ -132,7 +132,7 @@ internal sealed partial class SupplierHarRecorder : IDisposable
         try
         {
             using var doc = JsonDocument.Parse(args.ParameterObjectAsJson);
-            if (TakePending(Text(doc.RootElement, "requestId"), out var p)) Add(p, null);
+            if (TakePending(Text(doc.RootElement, "requestId"), out var item)) Add(item, null);
         }
         catch (Exception caught) when (IsRecordingFailure(caught)) { Omitted++; }
     }
@@ -145,7 +145,7 @@ internal sealed partial class SupplierHarRecorder : IDisposable
             var candidateDocument = sanitizer.Archive(JsonSerializer.SerializeToElement(new { log = new { entries = new[] { item.Entry } } }), portalUrl, origins);
             var entry = candidateDocument.GetProperty("log").GetProperty("entries")[0].Clone();
             int entryBytes = Encoding.UTF8.GetByteCount(entry.GetRawText());
-            if (bytes + entryBytes > 2 * 1024 * 1024 - 2 * 1024) { Full = true; Changed?.Invoke(); return; }
+            if (bytes + entryBytes > SupplierCaptureLimits.MaxArchiveBytes - 2 * 1024) { Full = true; Changed?.Invoke(); return; }
             entries.Add(entry); bytes += entryBytes; Changed?.Invoke();
         }
         catch (Exception caught) when (IsRecordingFailure(caught)) { Omitted++; }

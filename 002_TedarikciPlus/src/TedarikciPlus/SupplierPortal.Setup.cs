@@ -118,7 +118,7 @@ public partial class SupplierPortal
   private async void BeginCartRowsSetup(object sender, RoutedEventArgs e) {
     if (trainingStep is not (PortalTrainingStep.CartPage or PortalTrainingStep.CartRows) || setupLifetime is not { } session ||
         Session is not { } browser || !SupplierAccount.TryPortalUri(account.PortalUrl, out var entry)) return;
-    var manual = Equals(((ContentControl)CartRowsSetupButton).Content, "Alanları elle seç");
+    var manual = Equals(CartRowsSetupButton.Content, "Alanları elle seç");
     StopCartRowsSetup();
     SaveCartRowsButton.Visibility = Visibility.Collapsed;
     var address = new B2bPortalAddress(entry);

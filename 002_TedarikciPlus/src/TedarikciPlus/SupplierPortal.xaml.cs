@@ -549,7 +549,7 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
     }
     if (match == null || preview == null) return false;
     PreviewCartRows(match, preview, true);
-    ((ContentControl)CartRowsSetupButton).Content = "Alanları elle seç";
+    CartRowsSetupButton.Content = "Alanları elle seç";
     return true;
   }
   private void PreviewCartRows(PortalCartRows layout, LearnedPortalCart.CartRowsSnapshot snapshot, bool reused) {
@@ -1275,7 +1275,7 @@ public partial class SupplierPortal : System.Windows.Window, IDisposable
   }
   private static async Task StopSignInRecorderAsync(CoreWebView2 browser)
   {
-    try { await browser.ExecuteScriptAsync("window.__tedarikciSignInRecorder?.stop(); true"); }
+    try { await browser.ExecuteScriptAsync(LearnedPortalSignIn.StopScript); }
     catch (Exception error) when (error is COMException or InvalidOperationException) { }
   }
   internal event Action SupportRequested;
