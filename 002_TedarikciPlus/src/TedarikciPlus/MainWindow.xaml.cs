@@ -260,7 +260,7 @@ public partial class MainWindow : Window
     {
         if (trayIcon is null)
         {
-            System.Windows.Resources.StreamResourceInfo? iconResource = Application.GetResourceStream(new Uri("pack://application:,,,/TedarikciPlus;component/Assets/Raldatra.ico"));
+            System.Windows.Resources.StreamResourceInfo? iconResource = Application.GetResourceStream(new Uri("pack://application:,,,/TedarikciPlus;component/Assets/TedarikciPlus.ico"));
             if (iconResource is not null)
             {
                 using Stream iconStream = iconResource.Stream;

@@ -48,7 +48,7 @@ internal static class PortalLogo
     }
 
     private static string CachePath(Uri address) => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TedarikciPlus", "PortalLogos",
+        AccountStore.DirectoryPath, "PortalLogos",
         Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(address.GetLeftPart(UriPartial.Path)))) + ".png");
 
     private static BitmapSource? ReadCached(Uri address)

@@ -48,7 +48,7 @@ public partial class StockPatternWindow : Window
                     : item.Active ? "Önce bu biçim denenir"
                     : "Örnek bekliyor";
                 return $"{Supplier(item.Integration)} · {item.Brand} → {item.Prefix}{item.Separator}… · " +
-                    $"{item.ConfirmedProducts}/{3} " +
+                    $"{item.ConfirmedProducts}/{StockPatternProgress.Required} " +
                     $"farklı ürün doğrulandı · {state}";
             })
             .ToArray();

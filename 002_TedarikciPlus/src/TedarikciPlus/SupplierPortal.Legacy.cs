@@ -9,6 +9,6 @@ public partial class SupplierPortal
     string.Concat(value.ToUpperInvariant().Normalize(System.Text.NormalizationForm.FormD).Where(char.IsLetterOrDigit)).Replace('ı', 'I');
   private static readonly B2bPortalAddress LegacyAdaPortal = new(B2bPortalAddress.LegacyAdaOrigin);
   internal static string ProfileFolder(SupplierAccount account) =>
-    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TedarikciPlus",
+    Path.Combine(AccountStore.DirectoryPath,
       LegacyAdaPortal.IsSameOrigin(account.PortalUrl) ? "AdaOto" : "Portals", account.Id.ToString("N"));
 }
