@@ -93,9 +93,9 @@ internal sealed partial class B2bPortalResults : IDisposable
                         if (RequestPortal.Supports(address.Origin))
                         {
                             var root = document.RootElement;
-                            if (root.TryGetProperty("ProductSearchResult", out var az))
+                            if (root.TryGetProperty("ProductSearchResult", out var searchResult))
                             {
-                                root = PortalStockCodes.ExpandJson(az);
+                                root = PortalStockCodes.ExpandJson(searchResult);
                             }
                             var parsed = RequestPortal.ParseSearch(root, new SupplierAccount(Guid.Empty, supplier, "", "", "", address.Origin));
                             return ((IReadOnlyList<PartOffer>, StockCodeReport))(parsed.Offers, parsed.CodeReport);

@@ -54,7 +54,7 @@ internal sealed record QueryExperience(
 
         if (chosen is null)
         {
-            var chenHistory = history
+            var canonicalHistory = history
                 .Where(h => h is not null
                     && h.Product is { Brand: not null, Code: not null }
                     && h.Query is not null
@@ -65,20 +65,20 @@ internal sealed record QueryExperience(
                     && SmartProductCode.Normalize(h.Query) == ManufacturerCodeIdentity.Canonical(
                         h.Product.Brand, h.Product.Code))
                 .ToArray();
-            var independentChenCodes = chenHistory
+            var independentCanonicalCodes = canonicalHistory
                 .Where(h => h.VerifiedHits > 0)
                 .Select(h => ManufacturerCodeIdentity.Canonical(
                     h.Product.Brand, h.Product.Code))
                 .Distinct(StringComparer.Ordinal)
                 .Count();
-            var chenCandidate = candidates.FirstOrDefault(q =>
+            var baseCodeCandidate = candidates.FirstOrDefault(q =>
                 q.Key.Strategy == SearchStrategy.BaseCode
                 && (allowed?.Invoke(q.Text) ?? true));
-            if (independentChenCodes >= 3
-                && chenHistory.All(h => h.WithoutVerifiedHit == 0)
-                && chenCandidate is not null)
+            if (independentCanonicalCodes >= 3
+                && canonicalHistory.All(h => h.WithoutVerifiedHit == 0)
+                && baseCodeCandidate is not null)
             {
-                return new[] { chenCandidate }.Concat(candidates)
+                return new[] { baseCodeCandidate }.Concat(candidates)
                     .DistinctBy(q => SmartProductCode.Normalize(q.Text))
                     .ToArray();
             }
