@@ -368,15 +368,7 @@ public partial class MainWindow : Window
                     SetBrandRouteStatus(reference, $"{brandRoute.Brand} · {prioritySupplierName} sonrasında diğer toptancılar aranıyor.");
                     var firstResults = results;
                     var secondResults = await Query(remainingAccounts, cancellation.Token);
-                    var combined = new SupplierSearch.Outcome[firstResults.Length + secondResults.Length];
-                    var copyPosition = 0;
-                    ReadOnlySpan<SupplierSearch.Outcome> first = firstResults;
-                    first.CopyTo(combined.AsSpan(copyPosition, first.Length));
-                    copyPosition += first.Length;
-                    ReadOnlySpan<SupplierSearch.Outcome> second = secondResults;
-                    second.CopyTo(combined.AsSpan(copyPosition, second.Length));
-                    copyPosition += second.Length;
-                    results = combined;
+                    results = [.. firstResults, .. secondResults];
                     SetBrandRouteStatus(reference, $"{brandRoute.Brand} · Önce {prioritySupplierName}, ardından diğer toptancılar arandı.");
                 }
                 else SetBrandRouteStatus(reference, $"{brandRoute.Brand} · {prioritySupplierName} arandı.");
